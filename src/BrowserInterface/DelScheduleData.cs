@@ -1,0 +1,101 @@
+using System;
+using System.Reflection;
+using log4net;
+using SignageWin.Exceptions;
+using SignageWin.IO;
+using System.Xml.Linq;
+using SignageWin.Persistences.Entities;
+using SignageWin.Repositories;
+using SignageWin.Resources;
+using SignageWin.Persistences;
+using System.Xml;
+using System.Collections.Generic;
+namespace SignageWin.BrowserInterface
+{
+    public class DelScheduleData : IBrowserInterface
+    {
+        private static readonly ILog logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+        private class ParameterName
+        {
+            internal static string ScheduleId = "schedule_id";
+        }
+
+        private class ErrorCode
+        {
+            internal static string NullScheduleId = "NULL_SCHEDULE_ID";
+            internal static string InvalidScheduleId = "INVALID_SCHEDULE_ID";
+            internal static string FailedDeleteInfo = "FAILED_DELETE_INFO";
+        }
+
+        private IRepository<Schedule> repository;
+
+
+        public DelScheduleData(IRepository<Schedule> repository)
+        {
+            this.repository = repository;
+        }
+
+        public DelScheduleData()
+            : this(new Repository<SignageContext, Schedule>())
+        {
+        }
+
+        public string GetInterfaceName()
+        {
+            return "DelScheduleDataIF.php";
+        }
+
+        public bool Request(string parameters, out string responseXml)
+        {
+            var result = true;
+
+            try
+            {
+                Parameter parameter = new Parameter(parameters);
+                if (!parameter.ContainsKey(ParameterName.ScheduleId))
+                {
+                    throw new SignageWinException(ErrorCode.NullScheduleId, parameters);
+                }
+
+                string[] scheduleId = parameter[ParameterName.ScheduleId].Split(',');
+
+                int num;
+
+                foreach (string schedId in scheduleId)
+                {
+                    if (!int.TryParse(schedId, out num))
+                    {
+                        throw new SignageWinException(ErrorCode.InvalidScheduleId, parameters);
+                    }
+
+                    Schedule schedule = repository.Find(num);
+
+                    repository.Remove(schedule);
+
+                    var xml = new Persistences.Xml.Schedule();
+                    var storage = Storage.CreateInstance(xml, num, "01");
+                    storage.DeleteContentFile();
+
+                    repository.Save(true);
+                   
+                }
+
+                responseXml = ResponseWebIFXmlFactory.CreateSuccessXml(null);
+            }
+            catch (SignageWinException e)
+            {
+                responseXml = ResponseWebIFXmlFactory.CreateFailXml(e.ErrorCode, null);
+                result = false;
+            }
+
+            catch (Exception e)
+            {
+                responseXml = ResponseWebIFXmlFactory.CreateFailXml(ErrorCode.FailedDeleteInfo, null);
+                result = false;
+            }
+            logger.Debug(responseXml);
+            return result;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+namespace SignageWin.BrowserInterface
+{
+	public interface IBrowserInterface
+	{
+		[Obsolete]
+		string GetInterfaceName();
+		bool Request(string parameters, out string responseXml);
+	}
+}

@@ -1,0 +1,7 @@
+namespace SignageWin.BrowserInterface
+{
+	public interface IBrowserInterfaceFactory
+	{
+		IBrowserInterface CreateInstance(string interfaceName);
+	}
+}

@@ -1,0 +1,9 @@
+using MediaInfoLib;
+using SignageWin.Persistences.Entities;
+namespace SignageWin.Media
+{
+	internal interface IContentInformationGetter
+	{
+		string GetProperty(string PropertyName, StreamKind kind);
+	}
+}

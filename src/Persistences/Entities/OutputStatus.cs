@@ -1,0 +1,10 @@
+namespace SignageWin.Persistences.Entities
+{
+	public enum OutputStatus
+	{
+		None,
+		Preparing,
+		Transfering,
+		Done
+	}
+}

@@ -1,0 +1,10 @@
+namespace SignageWin.Persistences.Entities
+{
+	public enum TimeTableDetailTypes
+	{
+		Audio,
+		Brightness,
+		Content,
+		Power
+	}
+}
