@@ -8,14 +8,10 @@
 using System;
 using System.Collections.Generic;
 using System.Timers;
-using SignageWin.Contents;
 using SignageWin.Exceptions;
 using SignageWin.Persistences;
 using SignageWin.Persistences.Entities;
 using SignageWin.Repositories;
-using SignageWin.Initializer;
-using SignageWin.Utilities.Compression;
-using SignageWin.Misc;
 namespace SignageWin.BrowserInterface
 {
 	/// <summary>

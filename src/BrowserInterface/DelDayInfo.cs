@@ -12,7 +12,6 @@ using SignageWin.Persistences.Entities;
 using System.Linq.Expressions;
 using System.Data.Entity.Infrastructure;
 using SignageWin.Repositories;
-using SignageWin.Resources;
 using System.Globalization;
 
 namespace SignageWin.BrowserInterface

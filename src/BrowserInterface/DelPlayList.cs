@@ -13,7 +13,6 @@ using SignageWin.Persistences.Entities;
 using SignageWin.Persistences.Xml.Common;
 using System.Data.Entity.Infrastructure;
 using SignageWin.Repositories;
-using SignageWin.Resources;
 
 namespace SignageWin.BrowserInterface
 {

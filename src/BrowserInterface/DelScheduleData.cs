@@ -6,7 +6,6 @@ using SignageWin.IO;
 using System.Xml.Linq;
 using SignageWin.Persistences.Entities;
 using SignageWin.Repositories;
-using SignageWin.Resources;
 using SignageWin.Persistences;
 using System.Xml;
 using System.Collections.Generic;

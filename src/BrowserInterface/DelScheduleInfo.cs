@@ -3,6 +3,7 @@ using System.IO;
 using System.Xml.Linq;
 using System.Linq;
 using SignageWin.Exceptions;
+using SignageWin.Persistences;
 using SignageWin.Persistences.Entities;
 using SignageWin.Repositories;
 using log4net;

@@ -6,7 +6,7 @@ using System.IO;
 using SignageWin.IO;
 using SignageWin.Exceptions;
 using SignageWin.Repositories;
-using SignageWin.Resources;
+using SignageWin.Persistences;
 using SignageWin.Persistences.Entities;
 
 namespace SignageWin.BrowserInterface

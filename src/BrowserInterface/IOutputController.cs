@@ -8,6 +8,4 @@ namespace SignageWin.BrowserInterface
 		string GetScheduleName();
 		bool Exists();
 	}
-	internal delegate void TaskCompleteEventHandler(object sender, EventArgs e);
-	internal delegate void OutputCompleteEventHandler(object sender, EventArgs e);
 }

@@ -15,10 +15,7 @@ using SignageWin.Exceptions;
 using SignageWin.Persistences;
 using SignageWin.Persistences.Entities;
 using SignageWin.Repositories;
-using SignageWin.Utilities.Compression;
-using SignageWin.Misc;
 using System.Windows.Forms;
-using ShellNamespace;
 namespace SignageWin.BrowserInterface
 {
 	/// <summary>

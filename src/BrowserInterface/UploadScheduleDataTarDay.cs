@@ -16,7 +16,6 @@ using SignageWin.Persistences;
 namespace SignageWin.BrowserInterface
 {
     using SignageWin.Persistences.Entities;
-    using SignageWin.BrowserInterface.Models;
     using SignageWin.Repositories;
     using SignageWin.Exceptions;
     using System.IO;

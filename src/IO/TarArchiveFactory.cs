@@ -88,25 +88,6 @@ namespace SignageWin.IO {
     }
 
     /// <summary>
-    /// tar.gzの疑似クラスです。
-    /// </summary>
-    /// <versio n="1.1.0.0" date="2013/12/25">[added] : クラスを新規作成。</versio>
-    public class TarArchive {
-        /// <summary>
-        /// backup.infoのXドキュメントを取得/設定します。
-        /// </summary>
-        public XDocument BackupInfo {
-            get;
-            set;
-        }
-
-        /// <summary>
-        /// Tarエントリのコンテントのリストを取得/設定します。
-        /// </summary>
-        public List<TarContent> Contents = new List<TarContent>();
-    }
-
-    /// <summary>
     /// tar.gz内に格納するコンテンツです。
     /// </summary>
     /// <versio n="1.1.0.0" date="2013/12/25">[added] : クラスを新規作成。</versio>

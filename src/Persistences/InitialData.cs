@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Collections.Generic;
-using SignageWin.Deserializers;
 using SignageWin.Persistences.Entities;
 using SignageWin.Properties;
 using SignageWin.Repositories;

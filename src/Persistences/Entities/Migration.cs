@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
 using System.Reflection;
-using SignageWin.Extensions;
 using SignageWin.Persistences.Entities.Migrations;
 
 namespace SignageWin.Persistences.Entities

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using SignageWin.Common;
 
 namespace SignageWin.Persistences.Entities
 {

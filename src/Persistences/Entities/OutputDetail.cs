@@ -3,7 +3,6 @@ using System;
 
 namespace SignageWin.Persistences.Entities
 {
-    using Common;
     public class OutputDetail : EntityBase
     {
         public int Id { get; set; }

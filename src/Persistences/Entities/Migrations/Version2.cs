@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using SignageWin.Common;
-using SignageWin.Persistences.Repository;
 using SignageWin.Properties;
 
 namespace SignageWin.Persistences.Entities.Migrations
