@@ -136,8 +136,8 @@ namespace SignageWin
 				targetVersion = SignageContext.DbSchemaVersion;
 			}
 
-			var migrator = new Migration( isDryRun: true );
-			migrator.Execute( databaseFile: dbPath, targetVersion: targetVersion );
+			var migrator = new Migration( _force: true );
+			migrator.Execute( filePath: dbPath, Targetversion: targetVersion );
 
 			// DBに一件もコンテンツ情報がないなら，初期データをインサート
 			var factory = new RegContentFactory();

@@ -15,6 +15,7 @@ using SignageWin.Persistences;
 using SignageWin.Persistences.Xml;
 using SignageWin.Exceptions;
 using SignageWin.Persistences.Entities;
+using Schedule = SignageWin.Persistences.Xml.Schedule;
 using SignageWin.Repositories;
 using System.IO;
 using System.Windows.Forms;

@@ -2,6 +2,7 @@ using SignageWin.BrowserInterface.Common;
 using SignageWin.Exceptions;
 using SignageWin.Persistences;
 using SignageWin.Persistences.Entities;
+using Schedule = SignageWin.Persistences.Entities.Schedule;
 using SignageWin.Persistences.Xml;
 using SignageWin.Persistences.Xml.Common;
 using SignageWin.Repositories;

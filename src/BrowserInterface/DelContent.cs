@@ -3,6 +3,7 @@ using SignageWin.Exceptions;
 using SignageWin.IO;
 using SignageWin.Persistences;
 using SignageWin.Persistences.Entities;
+using Brightness = SignageWin.Persistences.Entities.Brightness;
 using SignageWin.Persistences.Xml.Common;
 using SignageWin.Persistences.Xml.Contents;
 using SignageWin.Repositories;

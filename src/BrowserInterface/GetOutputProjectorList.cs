@@ -7,6 +7,7 @@ using log4net;
 using SignageWin.Exceptions;
 using SignageWin.Persistences;
 using SignageWin.Persistences.Entities;
+using Schedule = SignageWin.Persistences.Entities.Schedule;
 using SignageWin.Persistences.Xml;
 using SignageWin.Repositories;
 

@@ -18,7 +18,7 @@ using System.Xml;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using log4net;
-using SharpCompress.Writer;
+using SharpCompress.Writers;
 using SignageWin.BrowserInterface.Common;
 using SignageWin.Exceptions;
 using SignageWin.IO;
@@ -40,12 +40,11 @@ namespace SignageWin.BrowserInterface
 
         DateTime OutputDateTime = DateTime.Now;
         private List<TarArchive> TarArchives = new List<TarArchive>();
-        private SharpCompress.Common.CompressionInfo CompressionInfo;
+        private SharpCompress.Common.CompressionType CompressionInfo;
         private Stream stream = null;
         public LanOutput(Parameter parameter, RegContentFactory factory) : base(parameter, factory)
         {
-            CompressionInfo = new SharpCompress.Common.CompressionInfo();
-            CompressionInfo.Type = SharpCompress.Common.CompressionType.None;
+            CompressionInfo = SharpCompress.Common.CompressionType.None;
         }
 
         private string GetTarFileName(int seq, int totalCount)

@@ -7,7 +7,7 @@ namespace SignageWin.BrowserInterface
 {
     public class ResponseWebIFXmlFactory
     {
-        public static string CreateSuccessXml(string ChildNode)
+        public static string CreateSuccessXml(object ChildNode)
         {
             return new System.Text.StringBuilder()
                .AppendLine(@"<?xml version=""1.0"" encoding=""utf-8""?>")
@@ -36,7 +36,7 @@ namespace SignageWin.BrowserInterface
             return tsw.GetStringBuilder().ToString();
         }
 
-        public static string CreateFailXml(string ErrorCode, string ErrorMessage)
+        public static string CreateFailXml(string ErrorCode, object ErrorMessage)
         {
             var stb = new System.Text.StringBuilder()
                .AppendLine(@"<?xml version=""1.0"" encoding=""utf-8""?>")

@@ -14,6 +14,8 @@ using SignageWin.Data;
 
 using ContentsBase = SignageWin.Persistences.Xml.Contents.ContentsBase;
 using Environment = SignageWin.Persistences.Entities.Environment;
+using Brightness = SignageWin.Persistences.Entities.Brightness;
+using Duration = SignageWin.Data.Duration;
 using SignageWin.IO.Extensions;
 using SignageWin.IO;
 

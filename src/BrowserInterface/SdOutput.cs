@@ -9,6 +9,7 @@ using System.Windows.Forms;
 using SignageWin.IO;
 using SignageWin.Persistences;
 using SignageWin.Persistences.Entities;
+using Schedule = SignageWin.Persistences.Entities.Schedule;
 using SignageWin.Persistences.Xml.Contents;
 using SignageWin.Persistences.Xml;
 using SignageWin.Repositories;
@@ -40,18 +41,18 @@ namespace SignageWin.BrowserInterface
         /// <param name="factory">リポジトリのファクトリーオブジェクトです。</param>
         public SdOutput(Parameter parameter, RegContentFactory factory) : base(parameter, factory)
         {
-            if (!parameter.ContainsKey(ParameterName.OutputPath) || !Directory.Exists(parameter[ParameterName.OutputPath]))
+            if (!parameter.ContainsKey(OutputScheduleData.ParameterName.OutputPath) || !Directory.Exists(parameter[OutputScheduleData.ParameterName.OutputPath]))
             {
-                throw new SignageWinException(ErrorCode.InvalidOutputPath, parameter.OriginalValue);
+                throw new SignageWinException(OutputScheduleData.ErrorCode.InvalidOutputPath, parameter.OriginalValue);
             }
 
             String[] drives = Directory.GetLogicalDrives();
-            if(drives.Any(d => d.Equals(parameter[ParameterName.OutputPath]) && new DriveInfo(parameter[ParameterName.OutputPath]).DriveType == DriveType.Removable))
+            if(drives.Any(d => d.Equals(parameter[OutputScheduleData.ParameterName.OutputPath]) && new DriveInfo(parameter[OutputScheduleData.ParameterName.OutputPath]).DriveType == DriveType.Removable))
             { 
                 SelectedRemovableDiskRoot = true;
             }
             
-            destinationRoot = parameter[ParameterName.OutputPath];
+            destinationRoot = parameter[OutputScheduleData.ParameterName.OutputPath];
         }
 
         /// <summary>
@@ -154,17 +155,17 @@ namespace SignageWin.BrowserInterface
                         {
                             if (SelectedRemovableDiskRoot)
                             {
-                                throw new SignageWinException(ErrorCode.PermissionDeniedRemovableMedia, destinationRoot);
+                                throw new SignageWinException(OutputScheduleData.ErrorCode.PermissionDeniedRemovableMedia, destinationRoot);
                             }
                             else
                             {
-                                throw new SignageWinException(ErrorCode.PermissionDenied, destinationRoot);
+                                throw new SignageWinException(OutputScheduleData.ErrorCode.PermissionDenied, destinationRoot);
                             }
                         }
                     }
                     catch (PathTooLongException e)
                     {
-                        throw new SignageWinException(ErrorCode.TooLongOutputFilePath, e.Message);
+                        throw new SignageWinException(OutputScheduleData.ErrorCode.TooLongOutputFilePath, e.Message);
                     }
 
                     var tasks = new[] { 
@@ -196,7 +197,7 @@ namespace SignageWin.BrowserInterface
                                 }
                                 catch (Exception e)
                                 {
-                                    throw new SignageWinException(ErrorCode.FaildDelOutputPath, e.Message);
+                                    throw new SignageWinException(OutputScheduleData.ErrorCode.FaildDelOutputPath, e.Message);
                                 }
                                 
                                 string sourcePath = Path.Combine(Storage.StorageRootPath, Storage.RelativePath, ScheduleId.ToString());
@@ -319,7 +320,7 @@ namespace SignageWin.BrowserInterface
                                     var timeTableXmlString = XmlStringFactory.CreateXmlString(timeTable, 0);
 
                                     // シリアライズに耐えうるか確認
-                                    var day = Factory.CreateXmlBase(new StringReader(timeTableXmlString)) as Day;
+                                    var day = Factory.CreateXmlBase(new StringReader(timeTableXmlString)) as Persistences.Xml.Day;
 
                                     foreach (DayItem item in day.AudioList.Items)
                                     {
@@ -547,7 +548,7 @@ namespace SignageWin.BrowserInterface
         {
             if (schedule.Contents.Any(c => SignagePath.Combine(destinationRoot, Storage.RelativePath, c.GetInformationXmlPath()).Length > 247))
             {
-                throw new SignageWinException(ErrorCode.TooLongOutputFilePath, "長すぎるパス:" + 
+                throw new SignageWinException(OutputScheduleData.ErrorCode.TooLongOutputFilePath, "長すぎるパス:" + 
                                                Path.Combine(destinationRoot, Storage.RelativePath, schedule.Contents.First(c => SignagePath.Combine(destinationRoot, Storage.RelativePath, c.GetInformationXmlPath()).Length > 247).GetInformationXmlPath()));
             }            
         }

@@ -14,12 +14,12 @@ using SignageWin.Persistences;
 using SignageWin.Persistences.Entities;
 using SignageWin.Properties;
 using SignageWin.Repositories;
-using SharpCompress.Reader.Rar;
+using SharpCompress.Readers.Rar;
 using SharpCompress.Common;
-using SharpCompress.Reader;
+using SharpCompress.Readers;
 using SharpCompress;
-using SharpCompress.Reader.Tar;
-using SharpCompress.Writer;
+using SharpCompress.Readers.Tar;
+using SharpCompress.Writers;
 
 namespace SignageWin.BrowserInterface
 {
@@ -35,20 +35,20 @@ namespace SignageWin.BrowserInterface
 
         internal override void Upload()
         {
-            var scheduleName = this.parameter[ParameterName.ScheduleName];
+            var scheduleName = this.parameter[UploadScheduleData.ParameterName.ScheduleName];
             
-            if (!this.parameter.ContainsKey(ParameterName.UploadFolderPath))
-                throw new SignageWinException(ErrorCode.NullUploadFolderPath, parameter.OriginalValue);
+            if (!this.parameter.ContainsKey(UploadScheduleData.ParameterName.UploadFolderPath))
+                throw new SignageWinException(UploadScheduleData.ErrorCode.NullUploadFolderPath, parameter.OriginalValue);
 
-            if (!Directory.Exists(this.parameter[ParameterName.UploadFolderPath]))
-                throw new SignageWinException(ErrorCode.InvalidFolderPath, parameter.OriginalValue);
+            if (!Directory.Exists(this.parameter[UploadScheduleData.ParameterName.UploadFolderPath]))
+                throw new SignageWinException(UploadScheduleData.ErrorCode.InvalidFolderPath, parameter.OriginalValue);
 
             // The data must sit in the Storage.RelativePath subfolder of the given folder, so that
             // subfolder is checked again below.
-            var directoryInfo = new DirectoryInfo(Path.Combine(this.parameter[ParameterName.UploadFolderPath], Storage.RelativePath));
+            var directoryInfo = new DirectoryInfo(Path.Combine(this.parameter[UploadScheduleData.ParameterName.UploadFolderPath], Storage.RelativePath));
 
             if (!directoryInfo.Exists)
-                throw new SignageWinException(ErrorCode.InvalidFolderPath, parameter.OriginalValue);
+                throw new SignageWinException(UploadScheduleData.ErrorCode.InvalidFolderPath, parameter.OriginalValue);
 
             // ファイルを取り込み
             this.LoadFromFolder(directoryInfo, scheduleName);
@@ -66,7 +66,7 @@ namespace SignageWin.BrowserInterface
             // Stays 0 when the info file is missing or its first line is not an integer, and the
             // method then returns null. An empty info file makes First throw.
             int scheduleId = 0;
-            string uploadedSchedule = this.parameter[ParameterName.ScheduleName];
+            string uploadedSchedule = this.parameter[UploadScheduleData.ParameterName.ScheduleName];
             IRepository<Schedule> scheduleRepo = this.factory.CreateRepository(typeof(Schedule)) as IRepository<Schedule>;
 
             // スケジュールのExportIDが取得できればそれをスケジュールIDとします。

@@ -17,8 +17,8 @@ namespace SignageWin.BrowserInterface
 {
     using SharpCompress.Common;
     using SharpCompress.Common.Tar;
-    using SharpCompress.Reader.Tar;
-    using SharpCompress.Writer;
+    using SharpCompress.Readers.Tar;
+    using SharpCompress.Writers;
     using SignageWin.Exceptions;
     using SignageWin.IO;
     using SignageWin.Persistences;
@@ -47,16 +47,15 @@ namespace SignageWin.BrowserInterface
             TarReader reader = null;
             FileStream fs = null;
 
-            CompressionInfo compInfo = new CompressionInfo();
-            compInfo.Type = CompressionType.None;
+            CompressionType compInfo = CompressionType.None;
 
             try
             {
                 oStream = File.OpenRead(tarFile);
 
-                // KeepStreamsOpen keeps oStream open so the loop below can seek and read it
+                // LeaveStreamOpen keeps oStream open so the loop below can seek and read it
                 // directly between entries.
-                reader = TarReader.Open(oStream, Options.KeepStreamsOpen);
+                reader = TarReader.Open(oStream, new SharpCompress.Readers.ReaderOptions { LeaveStreamOpen = true, ArchiveEncoding = new ArchiveEncoding { Default = Encoding.UTF8 } });
                 while (reader.MoveToNextEntry())
                 {
                     if (reader.Entry.IsDirectory)
@@ -77,9 +76,9 @@ namespace SignageWin.BrowserInterface
                     // 100バイト目が0x00の場合は.Netでエントリが取れないので、バイトデータから取得する
                     if (buffer[99] == 0x00)
                     { 
-                        // Trimming the zero padding turns a short name such as "a/b.txt" followed
-                        // by null bytes into just "a/b.txt".
-                        fileName = System.Text.Encoding.UTF8.GetString(buffer).TrimEnd('\0');
+                        // The reader has already resolved a ././@LongLink name, whose header name
+                        // field the library writer leaves cut short and zero-padded.
+                        fileName = reader.Entry.Key;
                     }
                     else
                     {
@@ -168,12 +167,12 @@ namespace SignageWin.BrowserInterface
         /// </summary>
         internal override void Upload()
         {
-            var scheduleName = this.parameter[ParameterName.ScheduleName];
+            var scheduleName = this.parameter[UploadScheduleData.ParameterName.ScheduleName];
 
-            if (!this.parameter.ContainsKey(ParameterName.UploadFilePath))
-                throw new SignageWinException(ErrorCode.NullUploadFilePath, parameter.OriginalValue);
+            if (!this.parameter.ContainsKey(UploadScheduleData.ParameterName.UploadFilePath))
+                throw new SignageWinException(UploadScheduleData.ErrorCode.NullUploadFilePath, parameter.OriginalValue);
 
-            IDividedRestoreFile tar = DividedRestoreFileFactory.Create(parameter[ParameterName.UploadFilePath]);
+            IDividedRestoreFile tar = DividedRestoreFileFactory.Create(parameter[UploadScheduleData.ParameterName.UploadFilePath]);
 
             string tmpPath = Path.Combine(Storage.SignageExeRoot, "tmp", "tar");
             string tmpTarPath = Path.Combine(tmpPath, Storage.RelativePath);
@@ -206,11 +205,11 @@ namespace SignageWin.BrowserInterface
         internal override Schedule GetUpdateScheduleData(DirectoryInfo Root)
         {
             // スケジュール更新なし、パッケージファイルから判定する
-            string uploadedSchedule = this.parameter[ParameterName.ScheduleName];
+            string uploadedSchedule = this.parameter[UploadScheduleData.ParameterName.ScheduleName];
             // When a schedule name is given, no existing schedule is chosen here.
             if (!string.IsNullOrEmpty(uploadedSchedule)) return null;
 
-            string packageFile = Path.GetFileName(this.parameter[ParameterName.UploadFilePath]);
+            string packageFile = Path.GetFileName(this.parameter[UploadScheduleData.ParameterName.UploadFilePath]);
             // The network ID is the file name up to the first underscore, e.g. "NET01_day.tar"
             // gives "NET01". A name with no underscore is used whole.
             string networkId = packageFile.Split('_')[0];

@@ -68,7 +68,7 @@ namespace SignageWin.BrowserInterface
                 }
                 else
                 {
-                    throw new SignageWinException(ErrorCode.FailedGetBackupinfo, "想定外のXML backup_info/mode : " + backupInfoMode);
+                    throw new SignageWinException(UploadScheduleData.ErrorCode.FailedGetBackupinfo, "想定外のXML backup_info/mode : " + backupInfoMode);
                 }
             }
 

@@ -15,8 +15,8 @@ using System.Xml.Linq;
 using System.Xml.XPath;
 using log4net;
 using SignageWin.Persistences;
-using SharpCompress.Reader;
-using SharpCompress.Reader.Tar;
+using SharpCompress.Readers;
+using SharpCompress.Readers.Tar;
 using SharpCompress.Common;
 using SharpCompress.Common.Tar;
 
@@ -251,15 +251,14 @@ namespace SignageWin.BrowserInterface
             TarReader reader = null;
             //解凍したファイルを書き込むファイルのストリーム
             FileStream outFile = null;
-            CompressionInfo comInfo = new CompressionInfo();
-            comInfo.Type = CompressionType.None;
+            CompressionType comInfo = CompressionType.None;
 
             try
             {
                 //圧縮ファイルのストリームを読み込み
                 inputStream = File.OpenRead(zipFilePath);
                 //tarReaderを用意する。
-                reader = TarReader.Open(inputStream);
+                reader = TarReader.Open(inputStream, new SharpCompress.Readers.ReaderOptions { ArchiveEncoding = new ArchiveEncoding { Default = Encoding.UTF8 } });
                
                 //エントリを移動する、移動できるエントリがある場合、true
                 while (reader.MoveToNextEntry())
@@ -293,9 +292,8 @@ namespace SignageWin.BrowserInterface
                         }
                         else
                         {
-                            //もし100バイトを越えてなかった場合
-                            string keyStrTmp = Encoding.UTF8.GetString(buf);
-                            keyStr = keyStrTmp.TrimEnd('\0');
+                            //100バイトを越える名前(././@LongLink)もリーダーが解決済みなので、エントリのKeyを使う
+                            keyStr = reader.Entry.Key;
                         }
 
                         //ファイルネーム

@@ -11,7 +11,7 @@ namespace SignageWin.Exceptions
 
 
         public SignagePreOutputCheckException(string ErrorCode, int OutputId,
-            IList<int> ProjectorIds, IList<string> DeviceNames, string ErrorMessage) : base(ErrorCode, ErrorMessage)
+            IList<int> ProjectorIds, IList<string> DeviceNames, string ErrorMessage = "") : base(ErrorCode, ErrorMessage)
         {
             this.OutputId = OutputId;
             this.ProjectorIds = ProjectorIds;

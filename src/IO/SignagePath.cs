@@ -6,7 +6,7 @@ namespace SignageWin.IO
 {
     public class SignagePath
     {
-        public static string Combine(string[] pathes)
+        public static string Combine(params string[] pathes)
         {
             string path = Path.Combine(pathes);
             return path.Replace('\\' , '/');

@@ -17,6 +17,7 @@ namespace SignageWin.Persistences
     using Xml.Contents;
     using Xml.Setup;
     using Xml.Codec;
+    using Duration = SignageWin.Data.Duration;
 
     public class RegContentFactory
     {
@@ -1009,7 +1010,7 @@ namespace SignageWin.Persistences
         {
         }
 
-        public virtual object BeginTransaction()
+        public virtual DbContextTransaction BeginTransaction()
         {
             return this.context.Database.BeginTransaction();
         }

@@ -18,5 +18,13 @@ namespace SignageWin.Persistences.Entities
         /// 名前
         /// </summary>
         public string Label { get; set; }
+
+        /// <summary>
+        /// 属する型の文字列を返します。
+        /// </summary>
+        public override string GetTypeString()
+        {
+            return null;
+        }
     }
 }

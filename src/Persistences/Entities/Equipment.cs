@@ -88,5 +88,13 @@ namespace SignageWin.Persistences.Entities
         /// 親の参照
         /// </summary>
         public virtual Schedule Schedule { get; set; }
+
+        /// <summary>
+        /// 属する型の文字列を返します。
+        /// </summary>
+        public override string GetTypeString()
+        {
+            return null;
+        }
     }
 }

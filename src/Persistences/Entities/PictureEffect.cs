@@ -24,5 +24,13 @@ namespace SignageWin.Persistences.Entities
         /// ラベル
         /// </summary>
         public string Label { get; set; }
+
+        /// <summary>
+        /// 属する型の文字列を返します。
+        /// </summary>
+        public override string GetTypeString()
+        {
+            return null;
+        }
     }
 }

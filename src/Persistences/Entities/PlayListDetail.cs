@@ -87,5 +87,13 @@ namespace SignageWin.Persistences.Entities
             // their thumbnail folders.
             return Content.ScheduleId.HasValue ? Content.ScheduleId.Value : 0;
         }
+
+        /// <summary>
+        /// 属する型の文字列を返します。
+        /// </summary>
+        public override string GetTypeString()
+        {
+            return Content.GetTypeString();
+        }
     }
 }

@@ -8,6 +8,8 @@ using SignageWin.Persistences.Xml.Contents;
 using SignageWin.Persistences.Xml.Setup;
 using Duration = SignageWin.Data.Duration;
 using Brightness = SignageWin.Persistences.Entities.Brightness;
+using Power = SignageWin.Persistences.Entities.Power;
+using PlayList = SignageWin.Persistences.Entities.PlayList;
 
 namespace SignageWin.Persistences.Xml
 {
@@ -70,7 +72,7 @@ namespace SignageWin.Persistences.Xml
                         item.ItemInfo = timeTableDetail.Content.GetXmlFilePath();
                     }
 
-                    if (timeTableDetail.TimeTableDetailType == TimeTableDetailTypes.Media)
+                    if (timeTableDetail.TimeTableDetailType == TimeTableDetailTypes.Audio)
                     {
                         day.AudioList.Items.Add(item);
                     }
@@ -181,7 +183,7 @@ namespace SignageWin.Persistences.Xml
             {
                 xmlText = ContentsXmlStringFactory.CreateXmlString(entity);
             }
-            else if(entity is Codec)
+            else if(entity is Entities.Codec)
             {
                 xmlText = ContentsXmlStringFactory.CreateXmlString(entity);
             }

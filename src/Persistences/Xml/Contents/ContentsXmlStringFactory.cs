@@ -71,7 +71,7 @@ namespace SignageWin.Persistences.Xml.Contents {
             } else if (entity is Entities.PlayList) {
                 var plist = entity as Entities.PlayList;
                 var cnt = plist as Content;
-                var playList = new Xml.PlayList();
+                var playList = new Xml.Contents.PlayList();
                 playList.Id = cnt.Id.ToString();
                 playList.Duration = new Duration(cnt.Duration).ToString("hh\\:mm\\:ss");
                 playList.Name = cnt.Label;
@@ -83,7 +83,7 @@ namespace SignageWin.Persistences.Xml.Contents {
                 playList.Version = Common.XmlUtility.GetVersion(SignageWin.Persistences.Xml.Common.XmlDefinition.InfomationTagType.item);
 
                 foreach (var item in plist.PlayListDetails) {
-                    var xmlItem = new Xml.Item();
+                    var xmlItem = new Xml.Contents.Item();
 
                     xmlItem.BeforeEffect = item.PictureEffect != null ? item.PictureEffect.Name : null;
                     xmlItem.Duration = new Duration(item.Duration).ToString("hh\\:mm\\:ss");
