@@ -1,0 +1,79 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using System.Xml.Linq;
+using SignageWin;
+using SignageWin.BrowserInterface;
+using SignageWin.Persistences;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SignageWin.Tests
+{
+    /// <summary>
+    /// Starts the program once per run, as Program.Main does (storage folder, the real FormMain on a
+    /// UI thread: migration and seeding), and calls the jobs as the page does.
+    /// XDG_CONFIG_HOME (set by tests/run.sh) puts the storage and database in a temporary folder.
+    /// </summary>
+    public static class App
+    {
+        private static readonly object gate = new object();
+        public static Form Main { get; private set; }
+
+        public static void Start()
+        {
+            lock (gate)
+            {
+                if (Main != null) return;
+                log4net.Config.XmlConfigurator.Configure();
+                Directory.CreateDirectory(Storage.SignageExeRoot);
+                var loaded = new ManualResetEvent(false);
+                var ui = new Thread(() =>
+                {
+                    var form = new FormMain();
+                    form.Load += (s, e) => loaded.Set();
+                    Application.Run(form);
+                });
+                ui.SetApartmentState(ApartmentState.STA);
+                ui.IsBackground = true;
+                ui.Start();
+                Assert.True(loaded.WaitOne(TimeSpan.FromSeconds(60)), "FormMain did not load");
+                Main = FormMain.Instance;
+            }
+        }
+
+        /// <summary>The page's CSMethodRequest: the handler runs on a worker thread.</summary>
+        public static XElement Call(string name, string parameters, out bool ok)
+        {
+            Start();
+            string xml = null;
+            ok = Task.Run(() => new BrowserInterfaceFactory().CreateInstance(name).Request(parameters, out xml)).Result;
+            return XDocument.Parse(xml).Root;
+        }
+
+        public static XElement Ok(string name, string parameters)
+        {
+            bool ok;
+            var response = Call(name, parameters, out ok);
+            Assert.True(ok, response.ToString());
+            Assert.Equal("true", (string)response.Element("result").Element("result_cd"));
+            return response;
+        }
+
+        /// <summary>Asserts the job fails with the error code and returns the response.</summary>
+        public static XElement Fails(string name, string parameters, string errorCode)
+        {
+            bool ok;
+            var response = Call(name, parameters, out ok);
+            Assert.False(ok, response.ToString());
+            Assert.Equal(errorCode, (string)response.Element("result").Element("error_cd"));
+            return response;
+        }
+
+        public static string Root => Path.Combine(Storage.StorageRootPath, Storage.RelativePath);
+        public static string Db => Path.Combine(Storage.SignageExeRoot, "Signage.sqlite");
+    }
+}

@@ -1,0 +1,39 @@
+using System.Data.SQLite;
+using System.IO;
+using Xunit;
+
+namespace SignageWin.Tests
+{
+    public class StartTests
+    {
+        private static long Scalar(string sql)
+        {
+            using (var cn = new SQLiteConnection("Data Source=" + App.Db))
+            {
+                cn.Open();
+                return (long)new SQLiteCommand(sql, cn).ExecuteScalar();
+            }
+        }
+
+        [Fact]
+        public void StartMigratesToNineAndSeedsScheduleZero()
+        {
+            App.Start();
+            Assert.Equal(9, Scalar("SELECT MAX(Version) FROM SchemaInfoes"));
+            // power, live, two default stills and brightness 0..100% by 10
+            Assert.Equal(15, Scalar("SELECT COUNT(*) FROM Contents WHERE ScheduleId IS NULL"));
+            Assert.Equal(12, Scalar("SELECT COUNT(*) FROM PictureEffects"));
+            Assert.Equal(20, Scalar("SELECT COUNT(*) FROM ColorSettings"));
+            Assert.Equal(1, Scalar("SELECT COUNT(*) FROM Equipments"));
+            Assert.True(Scalar("SELECT COUNT(*) FROM DefaultSettings") >= 1);
+            Assert.True(Scalar("SELECT COUNT(*) FROM Environments") >= 1);
+
+            var zero = Path.Combine(App.Root, "0");
+            Assert.True(File.Exists(Path.Combine(zero, "contents", "still", "circular_light_1.bmp")));
+            Assert.True(File.Exists(Path.Combine(zero, "info", "contents", "still", "circular_light_1.info")));
+            Assert.True(File.Exists(Path.Combine(zero, "thumbnail", "brightness", "brightness_050.png")));
+            Assert.Contains("<type>off</type>", File.ReadAllText(Path.Combine(zero, "setup", "DefaultInfo.xml")));
+            Assert.True(File.Exists(Path.Combine(zero, "setup", "EnvironmentInfo.xml")));
+        }
+    }
+}
