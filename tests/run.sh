@@ -8,7 +8,7 @@ content="/usr/share/Lorvolin/Content Management Software"
 mkdir -p "$content/Initial/setup" && cp -r content/. "$content/" || exit 1
 runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 home=$(mktemp -d)
-XDG_CONFIG_HOME="$home" MONO_IOMAP=all xvfb-run -a mono "$runner" tests/SignageWin.Tests/bin/Debug/net48/SignageWin.Tests.dll -noshadow "$@" | tee "$home/out.txt"
+XDG_CONFIG_HOME="$home" MONO_IOMAP=all timeout 2400 xvfb-run -a mono "$runner" tests/SignageWin.Tests/bin/Debug/net48/SignageWin.Tests.dll -noshadow "$@" | tee "$home/out.txt"
 rc=$?
 summary=$(grep -E "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+" "$home/out.txt" | tail -1)
 total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$summary"); failed=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$summary")

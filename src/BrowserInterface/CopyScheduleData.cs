@@ -287,17 +287,17 @@ namespace SignageWin.BrowserInterface
                     if (content is Audio)
                     {
                         this.CopyData<Audio>(content, newScheduleId, beforAfterContentId);
-                        OnCopyComplete(this, new System.EventArgs());
+                        OnCopyComplete(this, System.EventArgs.Empty);
                     }
                     else if (content is Brightness)
                     {
                         this.CopyData<Brightness>(content, newScheduleId, beforAfterContentId);
-                        OnCopyComplete(this, new System.EventArgs());
+                        OnCopyComplete(this, System.EventArgs.Empty);
                     }
                     else if (content is Persistences.Entities.Live)
                     {
                         this.CopyData<Persistences.Entities.Live>(content, newScheduleId, beforAfterContentId);
-                        OnCopyComplete(this, new System.EventArgs());
+                        OnCopyComplete(this, System.EventArgs.Empty);
                     }
                     else if (content is Persistences.Entities.PlayList)
                     {
@@ -305,17 +305,17 @@ namespace SignageWin.BrowserInterface
                     else if (content is Persistences.Entities.Power)
                     {
                         this.CopyData<Persistences.Entities.Power>(content, newScheduleId, beforAfterContentId);
-                        OnCopyComplete(this, new System.EventArgs());
+                        OnCopyComplete(this, System.EventArgs.Empty);
                     }
                     else if (content is Still)
                     {
                         this.CopyData<Still>(content, newScheduleId, beforAfterContentId);
-                        OnCopyComplete(this, new System.EventArgs());
+                        OnCopyComplete(this, System.EventArgs.Empty);
                     }
                     else if (content is Video)
                     {
                         this.CopyData<Video>(content, newScheduleId, beforAfterContentId);
-                        OnCopyComplete(this, new System.EventArgs());
+                        OnCopyComplete(this, System.EventArgs.Empty);
                     }
                 }
                 catch (Exception e)
@@ -353,7 +353,7 @@ namespace SignageWin.BrowserInterface
                 plRep.Save(true);
                 CreateXml(copyPl, null);
                 beforAfterContentId[pl.Id] = copyPl.Id;
-                OnCopyComplete(this, new System.EventArgs());
+                OnCopyComplete(this, System.EventArgs.Empty);
             }
             #endregion
             #endregion
@@ -401,20 +401,20 @@ namespace SignageWin.BrowserInterface
                 shcTblRep.Save(true);
             }
             #endregion
-            OnCopyComplete(this, new System.EventArgs());
+            OnCopyComplete(this, System.EventArgs.Empty);
 
             #region DefaultSetting
             var dsRep = factory.CreateRepository(typeof(DefaultSetting)) as IRepository<DefaultSetting>;
             var ds = dsRep.Single(ds2 => ds2.ScheduleId.Value.Equals(scheduleId));
             this.CopyData<DefaultSetting>(ds, sc, beforAfterContentId);
-            OnCopyComplete(this, new System.EventArgs());
+            OnCopyComplete(this, System.EventArgs.Empty);
             #endregion
 
             #region Environment
             var evRep = factory.CreateRepository(typeof(Persistences.Entities.Environment)) as IRepository<Persistences.Entities.Environment>;
             var sourceEnv = evRep.Single(env => env.ScheduleId.Value.Equals(scheduleId));
             this.CopyData<Persistences.Entities.Environment>(sourceEnv, sc, beforAfterContentId);
-            OnCopyComplete(this, new System.EventArgs());
+            OnCopyComplete(this, System.EventArgs.Empty);
             #endregion
 
             // return value

@@ -77,7 +77,7 @@ namespace SignageWin.BrowserInterface
                 }
                 if (p.ContainsKey(ParameterName.Search) && string.IsNullOrEmpty(p[ParameterName.Search]) == false)
                 {
-                    equipments = equipments.Where(eq => eq.Name.Contains(p[ParameterName.Search]));
+                    equipments = equipments.Where(eq => eq.DeviceName.Contains(p[ParameterName.Search]));
                 }
                 if (p.ContainsKey(ParameterName.Sort) && string.IsNullOrEmpty(p[ParameterName.Sort]) == false)
                 {

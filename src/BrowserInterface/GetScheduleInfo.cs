@@ -51,7 +51,7 @@ namespace SignageWin.BrowserInterface
                     info = reader.ReadToEnd();
                 }
 
-                responseXml = ResponseWebIFXmlFactory.CreateSuccessXml(info);
+                responseXml = ResponseWebIFXmlFactory.CreateSuccessXml(System.Xml.Linq.XElement.Parse(info));
             }
             catch (SignageWinException e)
             {

@@ -82,7 +82,7 @@ namespace SignageWin.BrowserInterface
                 using (StreamReader sr = new StreamReader(weekdayInfoPath))
                 {
                     string dayInfoContent = sr.ReadToEnd();
-                    responseXml = ResponseWebIFXmlFactory.CreateSuccessXml(dayInfoContent);
+                    responseXml = ResponseWebIFXmlFactory.CreateSuccessXml(System.Xml.Linq.XElement.Parse(dayInfoContent));
                 }
             }
             catch (SignageWinException ex)

@@ -891,7 +891,7 @@ namespace SignageWin.BrowserInterface
         {
             return new TarContent()
             {
-                FilePath = ConvertToProjectorUrl(file.FullName),
+                FilePath = file.FullName,
                 FileSize = file.Length,
             };
         }

@@ -128,8 +128,6 @@ namespace SignageWin.BrowserInterface
 
                     dialog.Multiselect = multi.Equals(1);
 
-                    dialog.Filter = param[ParameterName.Extension];
-
                     // *.* で指定されているか
                     // 指定していないとにはフィルタを行う
                     bool allExtension = false;
@@ -178,6 +176,8 @@ namespace SignageWin.BrowserInterface
                     {
                         throw new SignageWinException(ErrorCode.InvalidExtension, parameters);
                     }
+
+                    dialog.Filter = param[ParameterName.Extension];
 
                     if (param.ContainsKey(ParameterName.Title))
                     {

@@ -231,7 +231,7 @@ namespace SignageWin.BrowserInterface
                 SqliteUtil.DBBackup(dbPath, dbCopy);
 
                 var hashes = new XElement("files");
-                using (var parts = new PartFileStream(basePath, GetPartSize(), writtenFiles))
+                using (var parts = new PartFileStream(basePath, DefaultPartSize, writtenFiles))
                 {
                     using (var tar = new Utf8TarWriter(parts, CompressionType.None))
                     {
@@ -326,17 +326,6 @@ namespace SignageWin.BrowserInterface
             }
             if (drive.AvailableFreeSpace <= need)
                 throw new SignageWinException(ErrorCode.ShortOfSpace, errorMessage);
-        }
-
-        /// <summary>
-        /// 分割サイズ : 設定 "LimitBackupFileSize" があればそれ、なければ既定値
-        /// </summary>
-        private static long GetPartSize()
-        {
-            long size;
-            if (long.TryParse(ConfigurationManager.AppSettings["LimitBackupFileSize"], out size) && size > 0)
-                return size;
-            return DefaultPartSize;
         }
 
         /// <summary>

@@ -429,7 +429,7 @@ namespace SignageWin.BrowserInterface
 
                             timeTableRepository.Save(true);
                         }
-                        catch (Exception e)
+                        catch (Exception e) when (!(e is SignageWinException))
                         {
                             logger.Warn(e);
                             throw new SignageWinException(ErrorCode.FailedRegScheduleInfo, parameters);

@@ -44,7 +44,7 @@ namespace SignageWin.BrowserInterface
                .AppendLine(@"  <result>")
                .AppendLine(@"    <result_cd>false</result_cd>")
                .AppendFormat(@"    <error_cd>{0}</error_cd>", ErrorCode).AppendLine()
-               .AppendFormat(@"    <error_info>{0}</error_info>", ErrorMessage).AppendLine()
+               .AppendFormat(@"    <error_info>{0}</error_info>", System.Security.SecurityElement.Escape(System.Convert.ToString(ErrorMessage))).AppendLine()
                .AppendLine(@"  </result>")
                .Append("</response>");
             return stb.ToString();

@@ -113,6 +113,9 @@ namespace SignageWin.BrowserInterface
                 //キャンセルのイベント
                 var tokenSource = new CancellationTokenSource();
                 var token = tokenSource.Token;
+                // ダイアログ表示前に完了・エラー通知が届くとShowDialogが閉じなくなるため、表示を待ってから出力する
+                var shown = new ManualResetEventSlim();
+                pbd.VisibleChanged += (s, e) => { if (pbd.Visible) shown.Set(); };
                 for (var i = 0; i < ProjectorIds.Count(); i++)
                 {
                     var projectorId = ProjectorIds[i];
@@ -168,12 +171,14 @@ namespace SignageWin.BrowserInterface
                         throw new SignageWinException(OutputScheduleData.ErrorCode.TooLongOutputFilePath, e.Message);
                     }
 
+                    shown.Reset();
                     var tasks = new[] { 
                         // ProgressBar ダイアログ表示
                         Task.Factory.StartNew(progressBar),
                         // 出力処理
                         Task.Factory.StartNew(() =>
                         {
+                            shown.Wait(token);
                             try
                             {
                                 // 出力先パスを決定

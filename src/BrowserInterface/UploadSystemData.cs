@@ -60,7 +60,7 @@ namespace SignageWin.BrowserInterface
         {
             bool result = true;
             string tmpAllFile = string.Empty;//全てのファイルをくっつけたファイルのパス
-            string tmpFolderPath = Path.Combine(Persistences.Storage.SignageExeRoot, "TMP");//バックアップファイルを解凍するフォルダ
+            string tmpFolderPath = Path.Combine(Persistences.Storage.SignageExeRoot, "tmp");//バックアップファイルを解凍するフォルダ
 
             try
             {

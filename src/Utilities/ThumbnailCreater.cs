@@ -30,7 +30,7 @@ namespace SignageWin.Utilities
                     thumbnail = inImg.GetThumbnailImage(w, h, () => false, IntPtr.Zero);
 
                     thumbnailName = fileName + ".jpg";      //jpgにする
-                    string dest = thumbnailPath + @"\" + thumbnailName;
+                    string dest = Path.Combine(thumbnailPath, thumbnailName);
                     //すでに存在していた場合エラーが発生するので、削除する
                     if (File.Exists(dest)) {
                         File.Delete(dest);

@@ -20,11 +20,11 @@ namespace SignageWin.Tests
         {
             App.Start();
             Assert.Equal(9, Scalar("SELECT MAX(Version) FROM SchemaInfoes"));
-            // power, live, two default stills and brightness 0..100% by 10
-            Assert.Equal(15, Scalar("SELECT COUNT(*) FROM Contents WHERE ScheduleId IS NULL"));
+            // power, live, two default stills and brightness 0..100% by 10 (other tests may move or copy them)
+            Assert.Equal(15, Scalar("SELECT COUNT(DISTINCT Name) FROM Contents WHERE Name IN ('POWER','live_HTMI','circular_light_1','circular_light_2') OR Name LIKE 'brightness_%'"));
             Assert.Equal(12, Scalar("SELECT COUNT(*) FROM PictureEffects"));
             Assert.Equal(20, Scalar("SELECT COUNT(*) FROM ColorSettings"));
-            Assert.Equal(1, Scalar("SELECT COUNT(*) FROM Equipments"));
+            Assert.Equal(1, Scalar("SELECT COUNT(*) FROM Equipments WHERE Original = 1 AND DeviceName = 'Default Projector'"));
             Assert.True(Scalar("SELECT COUNT(*) FROM DefaultSettings") >= 1);
             Assert.True(Scalar("SELECT COUNT(*) FROM Environments") >= 1);
 

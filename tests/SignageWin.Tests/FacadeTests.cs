@@ -1,0 +1,86 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using log4net;
+using log4net.Appender;
+using log4net.Repository.Hierarchy;
+using SignageWin.BrowserInterface;
+using Xunit;
+
+namespace SignageWin.Tests
+{
+    /// <summary>Issue 4: the Facade the page calls (title, log, closing) and the page call without an engine.</summary>
+    public class FacadeTests
+    {
+        private static T OnUi<T>(Func<T> f)
+        {
+            App.Start();
+            return (T)App.Main.Invoke(f);
+        }
+
+        [Fact]
+        public void SetAppTitleSetsTheMainWindowTitle()
+        {
+            var before = OnUi(() => FormMain.Instance.Text);
+            var title = "Title " + Guid.NewGuid().ToString("N");
+            try
+            {
+                OnUi(() => { new Facade(new WebBrowser()).SetAppTitle(title); return 0; });
+                Assert.Equal(title, OnUi(() => FormMain.Instance.Text));
+            }
+            finally
+            {
+                OnUi(() => FormMain.Instance.Text = before);
+            }
+        }
+
+        [Theory]
+        [InlineData("debug", "DEBUG")]
+        [InlineData("info", "INFO")]
+        [InlineData("WARN", "WARN")]
+        [InlineData("error", "ERROR")]
+        [InlineData("fatal", "FATAL")]
+        [InlineData("trace", "WARN")]
+        public void WriteLogReachesTheJavaScriptLoggerAtItsLevel(string priority, string level)
+        {
+            App.Start();
+            var logger = (Logger)LogManager.GetLogger("JavaScript").Logger;
+            var memory = new MemoryAppender();
+            logger.AddAppender(memory);
+            try
+            {
+                var message = "page says " + Guid.NewGuid().ToString("N");
+                new Facade(null).WriteLog(priority, message);
+                var e = memory.GetEvents().Single();
+                Assert.Equal(level, e.Level.Name);
+                Assert.Equal("JavaScript", e.LoggerName);
+                Assert.Equal(message, e.RenderedMessage);
+            }
+            finally
+            {
+                logger.RemoveAppender(memory);
+            }
+        }
+
+        [Fact]
+        public void CloseApplicationRepliesSuccess()
+        {
+            var response = App.Ok("CloseApplicationIF.php", "");
+            Assert.Null(response.Element("result").Element("error_cd"));
+        }
+
+        [Fact]
+        public void UserCloseIsHeldBackAndHandedToThePage()
+        {
+            // FormClosing → JavaScript.Invoke("app.closeApplicationWindow"): under Mono there is no document
+            var args = new FormClosingEventArgs(CloseReason.UserClosing, false);
+            var onClosing = typeof(Form).GetMethod("OnFormClosing", BindingFlags.Instance | BindingFlags.NonPublic);
+            OnUi(() => onClosing.Invoke(App.Main, new object[] { args }));
+            Assert.True(args.Cancel);
+            Assert.True(OnUi(() => App.Main.Visible));
+            Assert.Null(OnUi(() => new JavaScript(new WebBrowser()).Invoke("app.closeApplicationWindow")));
+            Assert.Null(OnUi(() => new JavaScript(new WebBrowser()).Invoke("CSMethodResponse", null, null, "<response/>", "")));
+        }
+    }
+}
