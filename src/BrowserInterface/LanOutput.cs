@@ -189,6 +189,9 @@ namespace SignageWin.BrowserInterface
             pbd.StartPosition = FormStartPosition.CenterScreen;
             OnOutputComplete += new OutputCompleteEventHandler(pbd.ProgressChanged);
             OnTaskComplete += new TaskCompleteEventHandler(pbd.TaskComplete);
+            // ダイアログ表示前(Loadで進捗が0に戻る)に進捗が届くと完了にならないため、表示を待ってからTarを作成する
+            var shown = new ManualResetEventSlim();
+            pbd.VisibleChanged += (s, e) => { if (pbd.Visible) shown.Set(); };
 
             var equipmentRepository = this.Factory.CreateRepository(typeof(Equipment)) as IRepository<Equipment>;
 
@@ -330,6 +333,7 @@ namespace SignageWin.BrowserInterface
                             {
                                 try
                                 {
+                                    shown.Wait(token);
                                     if (!System.IO.Directory.Exists(TarFileTempOutputPath))
                                     {
                                         System.IO.Directory.CreateDirectory(TarFileTempOutputPath);

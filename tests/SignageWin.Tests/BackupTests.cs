@@ -177,12 +177,13 @@ namespace SignageWin.Tests
         }
 
         /// <summary>Asserts the imported schedule has the source's day, dated run, playlist and still file.</summary>
-        private static int AssertImported(string name, int days)
+        // the source schedule also takes whatever days and playlists other tests left in the draft
+        private static int AssertImported(string name, int days, int source)
         {
             var id = Convert.ToInt32(Scalar("SELECT Id FROM Schedules WHERE Name = @p0", name));
-            Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM TimeTables WHERE ScheduleId = @p0", id));
+            Assert.Equal(Scalar("SELECT COUNT(*) FROM TimeTables WHERE ScheduleId = @p0", source), Scalar("SELECT COUNT(*) FROM TimeTables WHERE ScheduleId = @p0", id));
             Assert.Equal((long)days, Scalar("SELECT COUNT(*) FROM ScheduleTimeTables WHERE ScheduleId = @p0", id));
-            Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM PlayListDetails d JOIN Contents p ON p.Id = d.PlayListId WHERE p.ScheduleId = @p0", id));
+            Assert.Equal(Scalar("SELECT COUNT(*) FROM PlayListDetails d JOIN Contents p ON p.Id = d.PlayListId WHERE p.ScheduleId = @p0", source), Scalar("SELECT COUNT(*) FROM PlayListDetails d JOIN Contents p ON p.Id = d.PlayListId WHERE p.ScheduleId = @p0", id));
             Assert.True(File.Exists(Path.Combine(App.Root, id.ToString(), "contents", "still", "circular_light_1.bmp")));
             return id;
         }
@@ -206,7 +207,7 @@ namespace SignageWin.Tests
 
                 var fromSd = Unique("FromSd");
                 App.Ok("UploadScheduleDataIF.php", P("schedule_name", fromSd, "upload", "folder", "upload_folder_path", sd));
-                AssertImported(fromSd, 1);
+                AssertImported(fromSd, 1, id);
 
                 // LAN output writes signage_all_<time>_01_01.tar; a projector keeps it under its network id
                 App.Ok("OutputScheduleDataIF.php", Output("LAN", id, pid, ""));
@@ -221,21 +222,21 @@ namespace SignageWin.Tests
 
                 var fromAll = Unique("FromAll");
                 App.Ok("UploadScheduleDataIF.php", P("schedule_name", fromAll, "upload", "file", "upload_file_path", all));
-                AssertImported(fromAll, 1);
+                AssertImported(fromAll, 1, id);
 
                 // no job writes day or weekday tars: they are the LAN tar with its backup_info for that kind
                 var dayTar = Path.Combine(tars, networkId + "_20300202_01_01.tar");
                 Retar(all, dayTar, "<backup_info><mode>backup_day</mode><target_date>20300202</target_date></backup_info>");
                 var fromDay = Unique("FromDay");
                 App.Ok("UploadScheduleDataIF.php", P("schedule_name", fromDay, "upload", "file", "upload_file_path", dayTar));
-                var dayId = AssertImported(fromDay, 2);
+                var dayId = AssertImported(fromDay, 2, id);
                 Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM ScheduleTimeTables WHERE ScheduleId = @p0 AND ScheduleExecute = '20300202' AND ScheduleType = 0", dayId));
 
                 var weekTar = Path.Combine(tars, networkId + "_Sunday_01_01.tar");
                 Retar(all, weekTar, "<backup_info><mode>backup_week</mode></backup_info>");
                 var fromWeek = Unique("FromWeek");
                 App.Ok("UploadScheduleDataIF.php", P("schedule_name", fromWeek, "upload", "file", "upload_file_path", weekTar));
-                var weekId = AssertImported(fromWeek, 2);
+                var weekId = AssertImported(fromWeek, 2, id);
                 Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM ScheduleTimeTables WHERE ScheduleId = @p0 AND ScheduleExecute = 'Sunday' AND ScheduleType = 2", weekId));
 
                 App.Fails("UploadScheduleDataIF.php", P("schedule_name", fromSd, "upload", "folder", "upload_folder_path", sd), "ALREADY_EXIST_SCHEDULE_NAME");

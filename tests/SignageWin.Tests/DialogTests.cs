@@ -58,7 +58,6 @@ namespace SignageWin.Tests
             throw new TimeoutException("dialog did not open");
         }
 
-        private static void Shot(string n) { Thread.Sleep(800); System.Diagnostics.Process.Start("bash", "-c 'import -window root /tmp/dlg_" + n + ".png'").WaitForExit(); }
         private static Control Named(Control parent, string name) => parent.Controls.Find(name, true).Single();
 
         /// <summary>Opens the tree from "/" down to the folder and selects it.</summary>
@@ -85,7 +84,6 @@ namespace SignageWin.Tests
             Assert.Equal(new[] { "Output", "Pick", "Take", "False" }, Ui(() => new[] { dialog.Text, Named(dialog, "captionLabel").Text,
                 Named(dialog, "okButton").Text, Named(dialog, "newFolderButton").Visible.ToString() }));
             SelectFolder(dialog, dir);
-            Shot("folder");
             Click(Named(dialog, "okButton"));
             var response = End(job);
             Assert.Equal(dir, Selected(response));
@@ -115,7 +113,6 @@ namespace SignageWin.Tests
             Assert.Equal("Make", Ui(() => Named(dialog, "newFolderButton").Text));
             Click(Named(dialog, "newFolderButton"));
             var input = WaitForm(f => f.Name == "InputNewFolderDialog");
-            Shot("input");
             foreach (var bad in new[] { "  ", "old" })
             {
                 Ui(() => { Named(input, "errorLabel").Text = ""; Named(input, "nameTextBox").Text = bad; ((Button)Named(input, "okButton")).PerformClick(); });
@@ -194,7 +191,7 @@ namespace SignageWin.Tests
         [Fact]
         public void FileDialogCancelReturnsNoFile()
         {
-            var job = Begin(File_, "multi_select=&extension=" + Uri.EscapeDataString("All|*.*"));
+            var job = Begin(File_, "multi_select=&extension=" + Uri.EscapeDataString("Image|*.png"));
             Click(FileButton(FileDialog(), "Cancel"));
             Assert.Empty(Files(End(job)));
         }

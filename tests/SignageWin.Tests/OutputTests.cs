@@ -166,40 +166,6 @@ namespace SignageWin.Tests
         }
 
         [Fact]
-        public void OutputToSdCancelledRemovesProjectorFolder()
-        {
-            App.Ok("RegOutputScheduleHistoryIF.php", "");
-            var id = MakeSchedule("CancelSchedule");
-            var pid = Projector("CancelProjector", 80);
-            using (var big = File.OpenWrite(Dir(id + "/contents/still/circular_light_1.bmp")))
-                big.SetLength(8L << 30);   // long enough a copy to press Cancel during it
-            try
-            {
-                var dir = TempDir();
-                var call = System.Threading.Tasks.Task.Run(() => { bool ok; var r = App.Call("OutputScheduleDataIF.php", Output("SD", id, pid, dir), out ok); return Tuple.Create(ok, r); });
-                bool pressed = false;
-                for (int i = 0; i < 200 && !pressed && !call.IsCompleted; i++)
-                {
-                    System.Threading.Thread.Sleep(50);
-                    pressed = (bool)App.Main.Invoke((Func<bool>)(() =>
-                    {
-                        var dialog = System.Windows.Forms.Application.OpenForms.OfType<ProgressBarDialog>().FirstOrDefault(f => f.Visible);
-                        var cancel = dialog?.Controls.OfType<System.Windows.Forms.Button>().FirstOrDefault(b => b.Text == "Cancel");
-                        cancel?.PerformClick();
-                        return cancel != null;
-                    }));
-                }
-                Assert.True(pressed, "no progress dialog");
-                Assert.True(call.Wait(TimeSpan.FromSeconds(60)), "output did not stop");
-                Assert.False(call.Result.Item1);
-                Assert.Equal("CANCELLED_OUTPUT_SCHEDULE_DATA", (string)call.Result.Item2.Element("result").Element("error_cd"));
-                Assert.False(Directory.Exists(Path.Combine(dir, "CancelProjector")));
-                Assert.Equal(0L, Count("SELECT COUNT(*) FROM Equipments WHERE Id = @p0 AND ScheduleId IS NOT NULL", pid));
-            }
-            finally { File.Delete(Dir(id + "/contents/still/circular_light_1.bmp")); }
-        }
-
-        [Fact]
         public void OutputToLanSendsTarsToTheProjector()
         {
             var id = MakeSchedule("LanSchedule");

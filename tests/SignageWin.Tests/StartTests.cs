@@ -21,7 +21,7 @@ namespace SignageWin.Tests
             App.Start();
             Assert.Equal(9, Scalar("SELECT MAX(Version) FROM SchemaInfoes"));
             // power, live, two default stills and brightness 0..100% by 10 (other tests may move or copy them)
-            Assert.Equal(15, Scalar("SELECT COUNT(DISTINCT Name) FROM Contents WHERE Name IN ('POWER','live_HTMI','circular_light_1','circular_light_2') OR Name LIKE 'brightness_%'"));
+            Assert.Equal(15, Scalar("SELECT COUNT(DISTINCT Name) FROM Contents WHERE Name IN ('POWER','live_HTMI','circular_light_1','circular_light_2','brightness_000','brightness_010','brightness_020','brightness_030','brightness_040','brightness_050','brightness_060','brightness_070','brightness_080','brightness_090','brightness_100')"));
             Assert.Equal(12, Scalar("SELECT COUNT(*) FROM PictureEffects"));
             Assert.Equal(20, Scalar("SELECT COUNT(*) FROM ColorSettings"));
             Assert.Equal(1, Scalar("SELECT COUNT(*) FROM Equipments WHERE Original = 1 AND DeviceName = 'Default Projector'"));
