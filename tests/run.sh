@@ -13,7 +13,7 @@ for f in tests/SignageWin.Tests/*Tests.cs; do
   class=$(basename "$f" .cs)
   case " $* " in *" $class "*) continue;; esac
   home=$(mktemp -d)
-  XDG_CONFIG_HOME="$home" MONO_IOMAP=all timeout 900 xvfb-run -a mono "$runner" tests/SignageWin.Tests/bin/Debug/net48/SignageWin.Tests.dll -noshadow -class "SignageWin.Tests.$class" | tee "$home/out.txt" || rc=1
+  HOME="$home" XDG_CONFIG_HOME="$home" MONO_IOMAP=all timeout 900 xvfb-run -a mono "$runner" tests/SignageWin.Tests/bin/Debug/net48/SignageWin.Tests.dll -noshadow -class "SignageWin.Tests.$class" | tee "$home/out.txt" || rc=1
   summary=$(grep -E "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+" "$home/out.txt" | tail -1)
   [ -n "$summary" ] || { failed=$((failed + 1)); rc=1; continue; }
   t=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$summary"); fl=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$summary")

@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -118,6 +119,9 @@ namespace SignageWin.BrowserInterface
                 this.OnTaskComplete += pbd.TaskComplete;
 
                 pbd.StartPosition = FormStartPosition.CenterScreen;
+                // ダイアログ表示前(Loadで進捗が0に戻る)に完了が届くと閉じられないため、表示を待ってからコピーする
+                var shown = new ManualResetEventSlim();
+                pbd.VisibleChanged += (s, e) => { if (pbd.Visible) shown.Set(); };
 
                 int scheduleId = 0;
 
@@ -192,6 +196,7 @@ namespace SignageWin.BrowserInterface
                                     }),
                                                Task<string>.Factory.StartNew(() =>
                                                {
+                                                   shown.Wait();
                                                    return this.executeCopy(scheduleId, scheduleName, count, maxSequenceNumber, sourceSchedule);
                                                })};
 

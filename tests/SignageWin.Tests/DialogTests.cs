@@ -181,10 +181,7 @@ namespace SignageWin.Tests
         {
             var dir = NewDir("a.png", "b.bmp", "c.png");
             var job = Begin(File_, "multi_select=1&extension=" + Uri.EscapeDataString("Image|*.png;*.bmp"));
-            var dialog = FileDialog();
-            Open(dialog, dir);
-            Thread.Sleep(500);
-            Open(dialog, "\"a.png\" \"b.bmp\"");
+            Open(FileDialog(), "\"" + Path.Combine(dir, "a.png") + "\" \"" + Path.Combine(dir, "b.bmp") + "\"");
             Assert.Equal(new[] { "a.png", "b.bmp" }, Files(End(job)).Select(f => Path.GetFileName(f)).OrderBy(f => f).ToArray());
         }
 
