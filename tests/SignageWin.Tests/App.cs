@@ -1,5 +1,7 @@
 using System;
+using System.Data.SQLite;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -72,6 +74,23 @@ namespace SignageWin.Tests
             Assert.Equal(errorCode, (string)response.Element("result").Element("error_cd"));
             return response;
         }
+
+        /// <summary>Reads one value from the program's database; @p0, @p1… take the values.</summary>
+        public static object Scalar(string sql, params object[] args)
+        {
+            using (var c = new SQLiteConnection("Data Source=" + Db))
+            using (var cmd = new SQLiteCommand(sql, c))
+            {
+                c.Open();
+                for (int i = 0; i < args.Length; i++) cmd.Parameters.AddWithValue("@p" + i, args[i]);
+                var v = cmd.ExecuteScalar();
+                return v is int ? (long)(int)v : v;
+            }
+        }
+
+        /// <summary>The page's parameter string from name, value pairs.</summary>
+        public static string P(params string[] nameValues) =>
+            string.Join("&", Enumerable.Range(0, nameValues.Length / 2).Select(i => nameValues[2 * i] + "=" + Uri.EscapeDataString(nameValues[2 * i + 1])));
 
         public static string Root => Path.Combine(Storage.StorageRootPath, Storage.RelativePath);
         public static string Db => Path.Combine(Storage.SignageExeRoot, "Signage.sqlite");

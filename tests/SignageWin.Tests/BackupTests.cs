@@ -7,6 +7,7 @@ using System.Xml.Linq;
 using SharpCompress.Common;
 using SharpCompress.Readers;
 using Xunit;
+using static SignageWin.Tests.App;
 
 namespace SignageWin.Tests
 {
@@ -14,23 +15,6 @@ namespace SignageWin.Tests
     /// schedule import (UploadScheduleData) and its check (ExistsScheduleData).</summary>
     public class BackupTests
     {
-        private static object Scalar(string sql, params object[] values)
-        {
-            using (var cn = new SQLiteConnection("Data Source=" + App.Db))
-            {
-                cn.Open();
-                var cmd = new SQLiteCommand(sql, cn);
-                for (int i = 0; i < values.Length; i++) cmd.Parameters.AddWithValue("@p" + i, values[i]);
-                return cmd.ExecuteScalar();
-            }
-        }
-
-        private static string P(params string[] nameValues)
-        {
-            return string.Join("&", Enumerable.Range(0, nameValues.Length / 2)
-                .Select(i => nameValues[2 * i] + "=" + Uri.EscapeDataString(nameValues[2 * i + 1])));
-        }
-
         private static string NewDir()
         {
             var dir = Path.Combine(Path.GetTempPath(), "bk" + Guid.NewGuid().ToString("N"));

@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using Xunit;
+using static SignageWin.Tests.App;
 
 namespace SignageWin.Tests
 {
@@ -67,18 +68,6 @@ namespace SignageWin.Tests
         /// <summary>Registers a file in the draft schedule; returns its item_info_path.</summary>
         private static string Reg(string path) =>
             (string)App.Ok("RegContentIF.php", "schedule_id=&item_info=" + E(Item(TypeOf(path), path))).Element("item_info_path");
-
-        private static object Scalar(string sql, params object[] args)
-        {
-            using (var c = new SQLiteConnection("Data Source=" + App.Db))
-            using (var cmd = new SQLiteCommand(sql, c))
-            {
-                c.Open();
-                for (int i = 0; i < args.Length; i++) cmd.Parameters.AddWithValue("@p" + i, args[i]);
-                var v = cmd.ExecuteScalar();
-                return v is int ? (long)(int)v : v;
-            }
-        }
 
         private static string Abs(string relative) => Path.Combine(App.Root, relative.Replace('\\', '/'));
 

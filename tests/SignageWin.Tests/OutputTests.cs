@@ -2,9 +2,13 @@ using System;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 using System.Xml.Linq;
 using SignageWin.BrowserInterface;
 using Xunit;
+using static SignageWin.Tests.App;
 
 namespace SignageWin.Tests
 {
@@ -12,22 +16,6 @@ namespace SignageWin.Tests
     {
         private static readonly Random rnd = new Random();
         private const string Sched = "PRIVATE/TORTALOR/DORTALOR/DISPLAY/SCHEDULE";
-
-        private static object Scalar(string sql, params object[] args)
-        {
-            using (var cn = new SQLiteConnection("Data Source=" + App.Db))
-            {
-                cn.Open();
-                var cmd = new SQLiteCommand(sql, cn);
-                for (int i = 0; i < args.Length; i++) cmd.Parameters.AddWithValue("@p" + i, args[i]);
-                return cmd.ExecuteScalar();
-            }
-        }
-
-        private static string P(params string[] nv)
-        {
-            return string.Join("&", Enumerable.Range(0, nv.Length / 2).Select(i => nv[2 * i] + "=" + Uri.EscapeDataString(nv[2 * i + 1])));
-        }
 
         /// <summary>A playlist (one seeded still), a day timetable playing it and a dated schedule, made by the page's jobs.</summary>
         private static int MakeSchedule(string name)
@@ -163,6 +151,32 @@ namespace SignageWin.Tests
                 Assert.False(File.Exists(Path.Combine(dir, "SpaceProjector", Sched, "ExportScheduleInfo.txt")));
             }
             finally { File.Delete(Dir(id + "/pad.bin")); }
+        }
+
+        private static void Run(string command, string arguments) =>
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(command, arguments) { UseShellExecute = false }).WaitForExit();
+
+        [Fact]
+        public void OutputToSdCancelledFromItsDialogRemovesTheFolder()
+        {
+            App.Ok("RegOutputScheduleHistoryIF.php", "");
+            var id = MakeSchedule("CancelSchedule");
+            var pid = Projector("CancelProjector", 80);
+            var media = Dir(id + "/contents/still/circular_light_1.bmp").Replace('\\', '/');
+            File.Delete(media);
+            Run("mkfifo", "\"" + media + "\"");   // the copy waits on it until the test opens it for writing
+            var dir = TempDir();
+            var job = Task.Run(() => { bool ok; return App.Call("OutputScheduleDataIF.php", Output("SD", id, pid, dir), out ok); });
+            Form dialog = null;
+            for (int i = 0; i < 300 && dialog == null; i++, Thread.Sleep(100))
+                dialog = (Form)App.Main.Invoke((Func<Form>)(() => Application.OpenForms.OfType<ProgressBarDialog>().FirstOrDefault(f => f.Visible)));
+            for (int i = 0; i < 300 && !Directory.Exists(Path.Combine(dir, "CancelProjector", Sched, "contents")); i++) Thread.Sleep(100);
+            App.Main.BeginInvoke((Action)(() => dialog.Controls.OfType<Button>().Single().PerformClick()));
+            Assert.True(job.Wait(TimeSpan.FromSeconds(30)), "output did not return");
+            Assert.Equal("CANCELLED_OUTPUT_SCHEDULE_DATA", (string)job.Result.Element("result").Element("error_cd"));
+            Assert.False(Directory.Exists(Path.Combine(dir, "CancelProjector")));
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM OutputDetails d JOIN Outputs o ON o.Id = d.OutputId WHERE d.EquipmentId = @p0 AND d.Status = 3", pid));
+            Run("timeout", "5 dd if=/dev/null of=\"" + media + "\"");   // lets the stopped copy end
         }
 
         [Fact]

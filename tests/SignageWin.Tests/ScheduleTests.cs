@@ -8,6 +8,7 @@ using SignageWin.Persistences;
 using SignageWin.Persistences.Xml;
 using Xunit;
 using XmlPlayList = SignageWin.Persistences.Xml.Contents.PlayList;
+using static SignageWin.Tests.App;
 
 namespace SignageWin.Tests
 {
@@ -21,17 +22,6 @@ namespace SignageWin.Tests
         private static string Date(int days) => DateTime.Today.AddDays(days).ToString("yyyyMMdd");
         private static string Abs(string relative) => Path.Combine(App.Root, relative.Replace('\\', '/'));
         private static XElement X(string name, params object[] content) => new XElement(name, content);
-
-        private static object Scalar(string sql, params object[] args)
-        {
-            using (var cn = new SQLiteConnection("Data Source=" + App.Db))
-            {
-                cn.Open();
-                var cmd = new SQLiteCommand(sql, cn);
-                for (int i = 0; i < args.Length; i++) cmd.Parameters.AddWithValue("@p" + i, args[i]);
-                return cmd.ExecuteScalar();
-            }
-        }
 
         /// <summary>Reads a written file back the way the program does.</summary>
         private static T Read<T>(string relative) where T : class

@@ -4,23 +4,13 @@ using System.Diagnostics;
 using System.IO;
 using System.Xml.Linq;
 using Xunit;
+using static SignageWin.Tests.App;
 
 namespace SignageWin.Tests
 {
     /// <summary>Issue 9: environment, default settings and key/value jobs on the draft (schedule 0).</summary>
     public class SettingTests
     {
-        private static object Scalar(string sql, params object[] values)
-        {
-            using (var cn = new SQLiteConnection("Data Source=" + App.Db))
-            {
-                cn.Open();
-                var cmd = new SQLiteCommand(sql, cn);
-                for (var i = 0; i < values.Length; i++) cmd.Parameters.AddWithValue("@p" + i, values[i]);
-                return cmd.ExecuteScalar();
-            }
-        }
-
         private static long Draft(string table, string column) =>
             Convert.ToInt64(Scalar("SELECT " + column + " FROM " + table + " WHERE ScheduleId IS NULL"));
 
