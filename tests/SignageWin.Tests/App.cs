@@ -47,6 +47,30 @@ namespace SignageWin.Tests
             }
         }
 
+        /// <summary>Runs on the UI thread of the running FormMain.</summary>
+        public static T Ui<T>(Func<T> f)
+        {
+            Start();
+            return (T)Main.Invoke(f);
+        }
+
+        public static void Ui(Action a) => Ui(() => { a(); return 0; });
+
+        /// <summary>A click that may open a modal form: posted, so the caller does not wait in it.</summary>
+        public static void Click(Control button) => Main.BeginInvoke((Action)(() => ((IButtonControl)button).PerformClick()));
+
+        /// <summary>Waits up to 30 s for a visible form that matches.</summary>
+        public static Form WaitForm(Func<Form, bool> match)
+        {
+            for (int i = 0; i < 300; i++)
+            {
+                var form = Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && match(f)));
+                if (form != null) return form;
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("dialog did not open");
+        }
+
         /// <summary>The page's CSMethodRequest: the handler runs on a worker thread.</summary>
         public static XElement Call(string name, string parameters, out bool ok)
         {

@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using System.Xml.Linq;
 using SignageWin.IF;
 using Xunit;
+using static SignageWin.Tests.App;
 
 namespace SignageWin.Tests
 {
@@ -18,11 +19,6 @@ namespace SignageWin.Tests
     {
         private const string Folder = "OpenFolderSelectDialogIF.php", File_ = "OpenFileSelectDialogIF.php";
         private static readonly string Work = Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") ?? Path.GetTempPath(), "dialogs");
-
-        private static T Ui<T>(Func<T> f) => (T)App.Main.Invoke(f);
-        private static void Ui(Action a) => App.Main.Invoke(a);
-        /// <summary>A click that may open a modal form: posted, so the caller does not wait in it.</summary>
-        private static void Click(Control button) => App.Main.BeginInvoke((Action)(() => ((IButtonControl)button).PerformClick()));
 
         private static string NewDir(params string[] files)
         {
@@ -45,17 +41,6 @@ namespace SignageWin.Tests
             Assert.True(job.Wait(TimeSpan.FromSeconds(30)), "job did not return");
             Assert.True(ok == job.Result.Item1, job.Result.Item2.ToString());
             return job.Result.Item2;
-        }
-
-        private static Form WaitForm(Func<Form, bool> match)
-        {
-            for (int i = 0; i < 300; i++)
-            {
-                var form = Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && match(f)));
-                if (form != null) return form;
-                Thread.Sleep(100);
-            }
-            throw new TimeoutException("dialog did not open");
         }
 
         private static Control Named(Control parent, string name) => parent.Controls.Find(name, true).Single();

@@ -7,31 +7,26 @@ using log4net.Appender;
 using log4net.Repository.Hierarchy;
 using SignageWin.BrowserInterface;
 using Xunit;
+using static SignageWin.Tests.App;
 
 namespace SignageWin.Tests
 {
     /// <summary>Issue 4: the Facade the page calls (title, log, closing) and the page call without an engine.</summary>
     public class FacadeTests
     {
-        private static T OnUi<T>(Func<T> f)
-        {
-            App.Start();
-            return (T)App.Main.Invoke(f);
-        }
-
         [Fact]
         public void SetAppTitleSetsTheMainWindowTitle()
         {
-            var before = OnUi(() => FormMain.Instance.Text);
+            var before = Ui(() => FormMain.Instance.Text);
             var title = "Title " + Guid.NewGuid().ToString("N");
             try
             {
-                OnUi(() => { new Facade(new WebBrowser()).SetAppTitle(title); return 0; });
-                Assert.Equal(title, OnUi(() => FormMain.Instance.Text));
+                Ui(() => new Facade(new WebBrowser()).SetAppTitle(title));
+                Assert.Equal(title, Ui(() => FormMain.Instance.Text));
             }
             finally
             {
-                OnUi(() => FormMain.Instance.Text = before);
+                Ui(() => FormMain.Instance.Text = before);
             }
         }
 
@@ -76,11 +71,11 @@ namespace SignageWin.Tests
             // FormClosing → JavaScript.Invoke("app.closeApplicationWindow"): under Mono there is no document
             var args = new FormClosingEventArgs(CloseReason.UserClosing, false);
             var onClosing = typeof(Form).GetMethod("OnFormClosing", BindingFlags.Instance | BindingFlags.NonPublic);
-            OnUi(() => onClosing.Invoke(App.Main, new object[] { args }));
+            Ui(() => onClosing.Invoke(App.Main, new object[] { args }));
             Assert.True(args.Cancel);
-            Assert.True(OnUi(() => App.Main.Visible));
-            Assert.Null(OnUi(() => new JavaScript(new WebBrowser()).Invoke("app.closeApplicationWindow")));
-            Assert.Null(OnUi(() => new JavaScript(new WebBrowser()).Invoke("CSMethodResponse", null, null, "<response/>", "")));
+            Assert.True(Ui(() => App.Main.Visible));
+            Assert.Null(Ui(() => new JavaScript(new WebBrowser()).Invoke("app.closeApplicationWindow")));
+            Assert.Null(Ui(() => new JavaScript(new WebBrowser()).Invoke("CSMethodResponse", null, null, "<response/>", "")));
         }
     }
 }

@@ -167,11 +167,9 @@ namespace SignageWin.Tests
             Run("mkfifo", "\"" + media + "\"");   // the copy waits on it until the test opens it for writing
             var dir = TempDir();
             var job = Task.Run(() => { bool ok; return App.Call("OutputScheduleDataIF.php", Output("SD", id, pid, dir), out ok); });
-            Form dialog = null;
-            for (int i = 0; i < 300 && dialog == null; i++, Thread.Sleep(100))
-                dialog = (Form)App.Main.Invoke((Func<Form>)(() => Application.OpenForms.OfType<ProgressBarDialog>().FirstOrDefault(f => f.Visible)));
+            var dialog = WaitForm(f => f is ProgressBarDialog);
             for (int i = 0; i < 300 && !Directory.Exists(Path.Combine(dir, "CancelProjector", Sched, "contents")); i++) Thread.Sleep(100);
-            App.Main.BeginInvoke((Action)(() => dialog.Controls.OfType<Button>().Single().PerformClick()));
+            Click(Ui(() => dialog.Controls.OfType<Button>().Single()));
             Assert.True(job.Wait(TimeSpan.FromSeconds(30)), "output did not return");
             Assert.Equal("CANCELLED_OUTPUT_SCHEDULE_DATA", (string)job.Result.Element("result").Element("error_cd"));
             Assert.False(Directory.Exists(Path.Combine(dir, "CancelProjector")));
