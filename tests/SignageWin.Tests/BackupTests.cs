@@ -122,43 +122,7 @@ namespace SignageWin.Tests
 
         // ---- schedule import ----
 
-        private static readonly Random rnd = new Random();
-
         private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
-
-        /// <summary>A playlist of a seeded still, a day playing it and a dated schedule, made by the page's jobs.</summary>
-        private static int MakeSchedule(string name)
-        {
-            var time = new DateTime(2030, 1, 1).AddSeconds(rnd.Next(100000000)).ToString("yyyy/MM/dd HH:mm:ss");
-            var playlist = new XElement("playlist", new XElement("name", name), new XElement("update_time", time), new XElement("duration", "00:00:20"),
-                new XElement("item_list", new XElement("item", new XAttribute("type", "still"), new XElement("before_effect", "fade"),
-                    new XElement("item_info", "0/info/contents/still/circular_light_1.info"), new XElement("duration", "00:00:20"))));
-            var listPath = ((string)App.Ok("RegPlayListIF.php", P("schedule_id", "0", "playlist_info", playlist.ToString())).Element("playlist_info_path")).Replace('\\', '/');
-            var day = new XElement("day", new XElement("name", name), new XElement("update_time", time),
-                new XElement("item_list", new XElement("item", new XAttribute("type", "playlist"), new XElement("before_effect", "fade"),
-                    new XElement("color", Scalar("SELECT MIN(Id) FROM ColorSettings").ToString()),
-                    new XElement("item_info", "0/info/playlist/" + Path.GetFileName(listPath)),
-                    new XElement("start_time", "00:00:00"), new XElement("end_time", "24:00:00"), new XElement("duration", "24:00:00"))),
-                new XElement("audio_list"), new XElement("brightness_list"), new XElement("power_list"));
-            var dayPath = ((string)App.Ok("RegDayInfoIF.php", P("schedule_id", "0", "day_info", day.ToString())).Element("day_info_path")).Replace('\\', '/');
-            var schedule = new XElement("schedule", new XElement("schedule_info_list", new XElement("schedule_info",
-                new XElement("day", "20300101"), new XElement("item_info", dayPath))));
-            return (int)App.Ok("RegScheduleInfoIF.php", P("schedule_name", name, "schedule_info", schedule.ToString())).Element("schedule_id");
-        }
-
-        private static int Projector(string device, int port, string networkId)
-        {
-            App.Ok("RegProjectorListIF.php", P("projector_device", device, "projector_id", "", "projector_ip_address", "127.0.0.1", "user_name", "admin",
-                "user_password", "pw", "port_number", port.ToString(), "projector_name", device, "network_id", networkId, "mac_address", ""));
-            return Convert.ToInt32(Scalar("SELECT Id FROM Equipments WHERE DeviceName = @p0", device));
-        }
-
-        private static string Output(string outputTo, int scheduleId, int projectorId, string outputPath)
-        {
-            var caption = outputTo == "SD" ? "${device_name}<br />${proceeding}" : "Info<br />Preparing<br />${device_name} sending";
-            return P("schedule_id", scheduleId.ToString(), "output_to", outputTo, "projector_id", projectorId.ToString(), "output_path", outputPath,
-                "output_id", "0", "title", "Output", "caption", caption, "all_output_cnt", "1", "output_start_no", "1", "cancel_btn_text", "Cancel");
-        }
 
         /// <summary>Asserts the imported schedule has the source's day, dated run, playlist and still file.</summary>
         // the source schedule also takes whatever days and playlists other tests left in the draft
@@ -176,13 +140,13 @@ namespace SignageWin.Tests
         public void UploadScheduleFromSdFolderAndLanTar()
         {
             var name = Unique("Src");
-            var id = MakeSchedule(name);
+            var id = OutputTests.MakeSchedule(name);
             var device = Unique("Pj");
             var dir = NewDir();
             using (var pj = new ProjectorTests.StandIn("--name", device))
             {
-                var pid = Projector(device, pj.Port, Unique("NET"));
-                App.Ok("OutputScheduleDataIF.php", Output("SD", id, pid, dir));
+                var pid = OutputTests.Projector(device, pj.Port, Unique("NET"));
+                App.Ok("OutputScheduleDataIF.php", OutputTests.Output("SD", id, pid, dir));
                 var sd = Path.Combine(dir, device);
                 var exists = App.Ok("ExistsScheduleDataIF.php", P("sd_root", sd));
                 Assert.Equal("true", (string)exists.Element("exists_schedule_information"));
@@ -194,7 +158,7 @@ namespace SignageWin.Tests
                 AssertImported(fromSd, 1, id);
 
                 // LAN output writes signage_all_<time>_01_01.tar; a projector keeps it under its network id
-                App.Ok("OutputScheduleDataIF.php", Output("LAN", id, pid, ""));
+                App.Ok("OutputScheduleDataIF.php", OutputTests.Output("LAN", id, pid, ""));
                 var sent = Directory.GetFiles(pj.Folder, "*.tar").Single();
                 var networkId = (string)Scalar("SELECT NetworkId FROM Equipments WHERE Id = @p0", pid);
                 var tars = NewDir();

@@ -18,7 +18,7 @@ namespace SignageWin.Tests
         private const string Sched = "PRIVATE/TORTALOR/DORTALOR/DISPLAY/SCHEDULE";
 
         /// <summary>A playlist (one seeded still), a day timetable playing it and a dated schedule, made by the page's jobs.</summary>
-        private static int MakeSchedule(string name)
+        internal static int MakeSchedule(string name)
         {
             var time = new DateTime(2030, 1, 1).AddSeconds(rnd.Next(100000000)).ToString("yyyy/MM/dd HH:mm:ss");
             var playlist = new XElement("playlist", new XElement("name", name), new XElement("update_time", time), new XElement("duration", "00:00:20"),
@@ -37,14 +37,14 @@ namespace SignageWin.Tests
             return (int)App.Ok("RegScheduleInfoIF.php", P("schedule_name", name, "schedule_info", schedule.ToString())).Element("schedule_id");
         }
 
-        private static int Projector(string name, int port)
+        internal static int Projector(string name, int port, string networkId = "")
         {
             App.Ok("RegProjectorListIF.php", P("projector_device", name, "projector_id", "", "projector_ip_address", "127.0.0.1", "user_name", "admin",
-                "user_password", "pw", "port_number", port.ToString(), "projector_name", name, "network_id", "", "mac_address", ""));
+                "user_password", "pw", "port_number", port.ToString(), "projector_name", name, "network_id", networkId, "mac_address", ""));
             return Convert.ToInt32(Scalar("SELECT Id FROM Equipments WHERE DeviceName = @p0", name));
         }
 
-        private static string Output(string outputTo, int scheduleId, int projectorId, string outputPath)
+        internal static string Output(string outputTo, int scheduleId, int projectorId, string outputPath)
         {
             var caption = outputTo == "SD" ? "${device_name}<br />${proceeding}" : "Info<br />Preparing<br />${device_name} sending";
             return P("schedule_id", scheduleId.ToString(), "output_to", outputTo, "projector_id", projectorId.ToString(), "output_path", outputPath,
