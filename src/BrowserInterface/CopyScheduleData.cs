@@ -388,6 +388,7 @@ namespace SignageWin.BrowserInterface
                     copyDtl.ContentId = beforAfterContentId[(int)originalDtl.ContentId];
                     }
                     copyDtl.PictureEffect = null;
+                    copyDtl.ColorSetting = null;
                     tableDetailRep.Add(copyDtl);
                 }
                 CreateXml(ct, timeTable.SequenceNumber);

@@ -291,7 +291,8 @@ namespace SignageWin.BrowserInterface
                             }
 
                             // 初期状態（0番ディレクトリ）内の各コンテンツをスケジュールへ移動する
-                            foreach (var content in contentRepository.FindAll(c => c.ScheduleId == null))
+                            var draftContents = contentRepository.FindAll(c => c.ScheduleId == null);
+                            foreach (var content in draftContents)
                             {
                                 logger.DebugFormat(">>>>> contents Create Start : {0} >>>>>", content.Name);
 
@@ -381,10 +382,17 @@ namespace SignageWin.BrowserInterface
                                     File.Delete(sourceXml);
                                 }
 
-                                // XMLファイル書き込み
-                                Storage.CreateXmlFile(content);
+                                // XMLファイル書き込み（プレイリストは項目がすべて移動してから書く）
+                                if (!(content is PlayList))
+                                {
+                                    Storage.CreateXmlFile(content);
+                                }
 
                                 logger.DebugFormat("<<<<< contents Create OK : {0} <<<<<", content.Name);
+                            }
+                            foreach (var playList in draftContents.OfType<PlayList>())
+                            {
+                                Storage.CreateXmlFile(playList);
                             }
 
                             // 未割当の音声コンテンツがない場合は音声サムネイルをコピー

@@ -6,7 +6,7 @@
  * dialog on a worker thread: the constructor creates no window handles and the tree is filled in
  * the Load handler, which runs on the thread that shows it. Texts and options are read in Load, so
  * set them before ShowDialog. OK copies the selected node's path into SelectedPath and ends the
- * dialog with OK; a SelectedPath set beforehand is opened and selected when the dialog loads.
+ * dialog with OK.
  */
 using System;
 using System.Collections.Generic;
@@ -42,8 +42,7 @@ namespace SignageWin.IF
         public bool ShowRemovableDiskSubFolders { get; set; }
 
         /// <summary>
-        /// 選択されたフォルダのフルパス。表示前に設定するとそのフォルダを開いて選択する。
-        /// OKで閉じたときだけ選択中のノードのパスで上書きされる。
+        /// 選択されたフォルダのフルパス。OKで閉じたときだけ選択中のノードのパスが入る。
         /// </summary>
         public string SelectedPath { get; set; } = "";
 
@@ -80,10 +79,6 @@ namespace SignageWin.IF
             newFolderButton.Visible = CreateNewFolder;
 
             LoadRoots();
-            if (!string.IsNullOrEmpty(SelectedPath))
-            {
-                SelectPath(SelectedPath);
-            }
             UpdateButtons();
         }
 
@@ -251,64 +246,6 @@ namespace SignageWin.IF
         private void TreeView_AfterSelect(object sender, TreeViewEventArgs e)
         {
             UpdateButtons();
-        }
-
-        /// <summary>
-        /// 指定パスまでツリーを展開して選択する。途中までしか辿れなければそこを選択する。
-        /// </summary>
-        private void SelectPath(string path)
-        {
-            string full;
-            try
-            {
-                full = Path.GetFullPath(path);
-            }
-            catch (Exception)
-            {
-                return;
-            }
-
-            // パスを含む一番長いルートから辿る（Linuxでは "/" よりホームを優先）
-            TreeNode node = null;
-            int rootLength = -1;
-            foreach (TreeNode root in treeView.Nodes)
-            {
-                string rootPath = (string)root.Tag;
-                if (IsSameOrParent(rootPath, full) && rootPath.Length > rootLength)
-                {
-                    node = root;
-                    rootLength = rootPath.Length;
-                }
-            }
-            if (node == null)
-            {
-                return;
-            }
-
-            string rest = full.Substring(Math.Min(rootLength, full.Length));
-            foreach (string name in rest.Split(new[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                LoadChildren(node);
-                TreeNode child = node.Nodes.Cast<TreeNode>()
-                    .FirstOrDefault(n => n.Tag != null && PathComparer.Equals(n.Text, name));
-                if (child == null)
-                {
-                    break;
-                }
-                node.Expand();
-                node = child;
-            }
-            treeView.SelectedNode = node;
-            node.EnsureVisible();
-        }
-
-        private static bool IsSameOrParent(string parent, string path)
-        {
-            string p = parent.TrimEnd(Path.DirectorySeparatorChar);
-            string q = path.TrimEnd(Path.DirectorySeparatorChar);
-            return PathComparer.Equals(p, q)
-                || q.StartsWith(p + Path.DirectorySeparatorChar, Path.DirectorySeparatorChar == '\\'
-                    ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
         }
 
         #endregion // ツリー

@@ -180,7 +180,7 @@ namespace SignageWin.Tests
                 var dayId = AssertImported(fromDay, 2, id);
                 Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM ScheduleTimeTables WHERE ScheduleId = @p0 AND ScheduleExecute = '20300202' AND ScheduleType = 0", dayId));
 
-                var weekTar = Path.Combine(tars, networkId + "_Sunday_01_01.tar");
+                var weekTar = Path.Combine(Directory.CreateDirectory(Path.Combine(tars, "week_tars")).FullName, networkId + "_Sunday_01_01.tar");
                 Retar(all, weekTar, "<backup_info><mode>backup_week</mode></backup_info>");
                 var fromWeek = Unique("FromWeek");
                 App.Ok("UploadScheduleDataIF.php", P("schedule_name", fromWeek, "upload", "file", "upload_file_path", weekTar));

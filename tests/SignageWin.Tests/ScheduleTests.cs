@@ -211,9 +211,18 @@ namespace SignageWin.Tests
         [Fact]
         public void RegScheduleInfoSavesDraftAsScheduleAndAddsItems()
         {
+            // a still registered after the playlist (so of a higher Id) and put into it by an update
+            var list = NewPlaylist("Saved list");
+            var bmp = Path.Combine(Path.GetTempPath(), "later" + Next() + ".bmp");
+            File.Copy(Abs("0/contents/still/circular_light_1.bmp"), bmp, true);
+            var later = (string)App.Ok("RegContentIF.php", "schedule_id=&item_info=" + E(X("item", new XAttribute("type", "still"), X("label", "Later"),
+                X("url", bmp), X("thumbnail", ""), X("duration", "00:00:10"), X("original", "false")).ToString())).Element("item_info_path");
+            App.Ok("RegPlayListIF.php", "schedule_id=&update_filename=" + Path.GetFileName(list) + "&playlist_info=" + E(X("playlist", X("name", "Saved list"),
+                X("update_time", "2001/01/01 00:00:00"), X("duration", "00:00:10"), X("item_list", X("item", new XAttribute("type", "still"), X("before_effect", "fade"), X("item_info", later), X("duration", "00:00:10")))).ToString()));
             int id; string day;
             var date = Date(7);
             var r = NewSchedule("Saved " + Next(), date, out id, out day);
+            Assert.Equal(id + later.Substring(1), Read<XmlPlayList>(id + list.Substring(1)).ItemList.Items.Single().ItemInfo.Replace('\\', '/'));
             var sch = id + "/info/schedule/" + date + ".sch";
             Assert.Equal(sch, (string)r.Element("schedule_info_path"));
             var written = Read<Schedule>(sch);
@@ -293,14 +302,19 @@ namespace SignageWin.Tests
         {
             int id; string day;
             var date = Date(13);
+            NewDay("Second day");
             NewSchedule("Original " + Next(), date, out id, out day);
             var name = "Copy " + Next();
+            var colorRows = Scalar("SELECT COUNT(*) FROM ColorSettings");
             var copy = (int)App.Ok("CopyScheduleDataIF.php", "base_schedule_id=" + id + "&new_schedule_name=" + E(name) +
                 "&title=Copy&caption=" + E("Copying ${schedule}") + "&cancel_btn_text=Stop").Element("schedule_id");
             Assert.NotEqual(id, copy);
             Assert.Equal(name, Scalar("SELECT Name FROM Schedules WHERE Id=@p0", copy));
             Assert.Equal(Scalar("SELECT COUNT(*) FROM Contents WHERE ScheduleId=@p0", id), Scalar("SELECT COUNT(*) FROM Contents WHERE ScheduleId=@p0", copy));
             Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM ScheduleTimeTables WHERE ScheduleId=@p0", copy));
+            const string colors = "SELECT group_concat(ColorSettingId) FROM (SELECT d.ColorSettingId FROM TimeTableDetails d JOIN TimeTables t ON t.Id=d.TimeTableId WHERE t.ScheduleId=@p0 ORDER BY d.Id)";
+            Assert.Equal(Scalar(colors, id), Scalar(colors, copy));
+            Assert.Equal(colorRows, Scalar("SELECT COUNT(*) FROM ColorSettings"));
             Assert.Equal(Read<Day>(day).Name, Read<Day>(copy + day.Substring(id.ToString().Length)).Name);
             Assert.Equal(date, Read<Schedule>(copy + "/info/schedule/" + date + ".sch").Day);
             Assert.True(File.Exists(Abs(copy + "/contents/still/circular_light_1.bmp")));
