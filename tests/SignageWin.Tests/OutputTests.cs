@@ -1,5 +1,4 @@
 using System;
-using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -60,8 +59,6 @@ namespace SignageWin.Tests
 
         private static string Dir(string path) => Path.Combine(path.Split('/').Prepend(App.Root).ToArray());
 
-        private static long Count(string sql, params object[] args) => Convert.ToInt64(Scalar(sql, args));
-
         private static string[] Entries(string tar)
         {
             using (var stream = File.OpenRead(tar))
@@ -107,7 +104,7 @@ namespace SignageWin.Tests
             Assert.True(File.Exists(Path.Combine(root, "thumbnail", "still", "circular_light_1.jpg")));
             Assert.True(File.Exists(Path.Combine(root, "setup", "DefaultInfo.xml")));
             Assert.True(File.Exists(Path.Combine(root, "setup", "EnvironmentInfo.xml")));
-            Assert.Equal(1L, Count("SELECT COUNT(*) FROM OutputDetails d JOIN Outputs o ON o.Id = d.OutputId WHERE d.EquipmentId = @p0 AND o.ScheduleId = @p1 AND o.OutputMethod = 'SD' AND d.Status = 3", pid, id));
+            Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM OutputDetails d JOIN Outputs o ON o.Id = d.OutputId WHERE d.EquipmentId = @p0 AND o.ScheduleId = @p1 AND o.OutputMethod = 'SD' AND d.Status = 3", pid, id));
             Assert.Equal(id.ToString(), Scalar("SELECT ScheduleId FROM Equipments WHERE Id = @p0", pid).ToString());
         }
 
@@ -118,11 +115,11 @@ namespace SignageWin.Tests
             var id = MakeSchedule("ProgressSchedule");
             var pid = Projector("ProgressProjector", 80);
             App.Ok("OutputScheduleDataIF.php", Output("SD", id, pid, TempDir()));
-            Assert.Equal(1L, Count("SELECT COUNT(*) FROM Outputs WHERE EndFlag = 0"));
+            Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM Outputs WHERE EndFlag = 0"));
             Assert.Equal("100", (string)App.Ok("GetOutputScheduleProgressIF.php", "").Element("output_progress"));
 
             App.Ok("RegOutputScheduleHistoryIF.php", "");
-            Assert.Equal(0L, Count("SELECT COUNT(*) FROM Outputs WHERE EndFlag = 0"));
+            Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM Outputs WHERE EndFlag = 0"));
         }
 
         [Theory]
@@ -173,7 +170,7 @@ namespace SignageWin.Tests
             Assert.True(job.Wait(TimeSpan.FromSeconds(30)), "output did not return");
             Assert.Equal("CANCELLED_OUTPUT_SCHEDULE_DATA", (string)job.Result.Element("result").Element("error_cd"));
             Assert.False(Directory.Exists(Path.Combine(dir, "CancelProjector")));
-            Assert.Equal(0L, Count("SELECT COUNT(*) FROM OutputDetails d JOIN Outputs o ON o.Id = d.OutputId WHERE d.EquipmentId = @p0 AND d.Status = 3", pid));
+            Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM OutputDetails d JOIN Outputs o ON o.Id = d.OutputId WHERE d.EquipmentId = @p0 AND d.Status = 3", pid));
             Run("timeout", "5 dd if=/dev/null of=\"" + media + "\"");   // lets the stopped copy end
         }
 
@@ -195,7 +192,7 @@ namespace SignageWin.Tests
                     "IMEXPORT/work/__backup_info_01.xml" })
                     Assert.Contains(entry, entries);
                 Assert.True(File.Exists(Path.Combine(pj.Folder, "managedata_upload_info.txt")));
-                Assert.Equal(1L, Count("SELECT COUNT(*) FROM OutputDetails d JOIN Outputs o ON o.Id = d.OutputId WHERE d.EquipmentId = @p0 AND o.ScheduleId = @p1 AND o.OutputMethod = 'LAN' AND d.Status = 3", pid, id));
+                Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM OutputDetails d JOIN Outputs o ON o.Id = d.OutputId WHERE d.EquipmentId = @p0 AND o.ScheduleId = @p1 AND o.OutputMethod = 'LAN' AND d.Status = 3", pid, id));
                 Assert.Equal(id.ToString(), Scalar("SELECT ScheduleId FROM Equipments WHERE Id = @p0", pid).ToString());
             }
         }
