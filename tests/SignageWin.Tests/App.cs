@@ -99,7 +99,7 @@ namespace SignageWin.Tests
             return response;
         }
 
-        /// <summary>Reads one value from the program's database; @p0, @p1… take the values.</summary>
+        /// <summary>Reads one value from the program's database (foreign keys off: no cascades); @p0, @p1… take the values.</summary>
         public static object Scalar(string sql, params object[] args)
         {
             using (var c = new SQLiteConnection("Data Source=" + Db))

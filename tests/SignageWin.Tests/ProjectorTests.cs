@@ -4,13 +4,13 @@
 // (pj.Port, pj.Folder: where it keeps uploaded parts) and kills it on Dispose. Options: see
 // stubs/Projector/Projector.cs.
 using System;
-using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Xunit;
+using static SignageWin.Tests.App;
 
 namespace SignageWin.Tests
 {
@@ -44,17 +44,6 @@ namespace SignageWin.Tests
             }
         }
 
-        private static object Sql(string sql, params object[] values)
-        {
-            using (var cn = new SQLiteConnection("Data Source=" + App.Db))   // foreign keys off: no cascades
-            {
-                cn.Open();
-                var cmd = new SQLiteCommand(sql, cn);
-                for (int i = 0; i < values.Length; i++) cmd.Parameters.AddWithValue("@p" + i, values[i]);
-                return cmd.ExecuteScalar();
-            }
-        }
-
         private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
 
         private static string Esc(string value) => Uri.EscapeDataString(value);
@@ -63,11 +52,11 @@ namespace SignageWin.Tests
         private static long AddProjector(string device, int port = 80)
         {
             App.Ok("RegProjectorListIF.php", $"projector_device={Esc(device)}&projector_id=&projector_ip_address=127.0.0.1&user_name=admin&user_password=pw&port_number={port}&projector_name=Hall&network_id=N1&mac_address=00:11:22:33:44:55");
-            return (long)Sql("SELECT MAX(Id) FROM Equipments");
+            return (long)Scalar("SELECT MAX(Id) FROM Equipments");
         }
 
         private static long AddSchedule() =>
-            (long)Sql("INSERT INTO Schedules(SequenceNumber, Name, CreatedAt) VALUES (90, @p0, '2026-01-01'); SELECT last_insert_rowid()", Unique("S"));
+            (long)Scalar("INSERT INTO Schedules(SequenceNumber, Name, CreatedAt) VALUES (90, @p0, '2026-01-01'); SELECT last_insert_rowid()", Unique("S"));
 
         [Fact]
         public void GetProjectorDataReadsNameIdAndMacFromTheProjector()
@@ -120,14 +109,14 @@ namespace SignageWin.Tests
         {
             var device = Unique("PJ");
             var id = AddProjector(device + "-and-more-than-24-chars");   // cut to 24
-            Assert.Equal(device + "-and-more-than", (string)Sql("SELECT DeviceName FROM Equipments WHERE Id=@p0", id));
+            Assert.Equal(device + "-and-more-than", (string)Scalar("SELECT DeviceName FROM Equipments WHERE Id=@p0", id));
             Assert.Equal("Hall|127.0.0.1|admin|pw|N1|00:11:22:33:44:55|80|0",
-                (string)Sql("SELECT Name||'|'||IpAddress||'|'||LoginId||'|'||Password||'|'||NetworkId||'|'||MacAddress||'|'||PortNumber||'|'||Original FROM Equipments WHERE Id=@p0", id));
+                (string)Scalar("SELECT Name||'|'||IpAddress||'|'||LoginId||'|'||Password||'|'||NetworkId||'|'||MacAddress||'|'||PortNumber||'|'||Original FROM Equipments WHERE Id=@p0", id));
 
-            Sql("UPDATE Equipments SET Original=1 WHERE Id=@p0", id);
+            Scalar("UPDATE Equipments SET Original=1 WHERE Id=@p0", id);
             App.Ok("RegProjectorIF.php", $"projector_device={device}B&projector_id={id}&projector_ip_address=127.000.0.001&user_name=root&user_password=pw2&port_number=8080&projector_name=Foyer&network_id=N2&mac_address=M2");
             Assert.Equal(device + "B|Foyer|127.0.0.1|root|pw2|N2|M2|8080|0",
-                (string)Sql("SELECT DeviceName||'|'||Name||'|'||IpAddress||'|'||LoginId||'|'||Password||'|'||NetworkId||'|'||MacAddress||'|'||PortNumber||'|'||Original FROM Equipments WHERE Id=@p0", id));
+                (string)Scalar("SELECT DeviceName||'|'||Name||'|'||IpAddress||'|'||LoginId||'|'||Password||'|'||NetworkId||'|'||MacAddress||'|'||PortNumber||'|'||Original FROM Equipments WHERE Id=@p0", id));
         }
 
         [Theory]
@@ -142,9 +131,9 @@ namespace SignageWin.Tests
         [InlineData("projector_device=X&projector_id=999999&projector_ip_address=127.0.0.1&user_name=a&user_password=b", "NOTFOUND_PROJECTOR")]
         public void RegProjectorChecksItsParameters(string parameters, string errorCode)
         {
-            var before = (long)Sql("SELECT COUNT(*) FROM Equipments");
+            var before = (long)Scalar("SELECT COUNT(*) FROM Equipments");
             App.Fails("RegProjectorListIF.php", parameters, errorCode);
-            Assert.Equal(before, (long)Sql("SELECT COUNT(*) FROM Equipments"));
+            Assert.Equal(before, (long)Scalar("SELECT COUNT(*) FROM Equipments"));
         }
 
         [Fact]
@@ -157,15 +146,15 @@ namespace SignageWin.Tests
             var filler = Unique("F");
             try
             {
-                for (var n = (long)Sql("SELECT COUNT(*) FROM Equipments"); n < 98; n++)
-                    Sql("INSERT INTO Equipments(DeviceName) VALUES (@p0)", filler + n);
+                for (var n = (long)Scalar("SELECT COUNT(*) FROM Equipments"); n < 98; n++)
+                    Scalar("INSERT INTO Equipments(DeviceName) VALUES (@p0)", filler + n);
                 AddProjector(Unique("PJ"));   // the 99th
                 App.Fails("RegProjectorListIF.php", $"projector_device={Unique("PJ")}&projector_id=&projector_ip_address=127.0.0.1&user_name=a&user_password=b", "LIMIT_PROJECTOR_COUNT");
-                Assert.Equal(99L, (long)Sql("SELECT COUNT(*) FROM Equipments"));
+                Assert.Equal(99L, (long)Scalar("SELECT COUNT(*) FROM Equipments"));
             }
             finally
             {
-                Sql("DELETE FROM Equipments WHERE DeviceName LIKE @p0", filler + "%");
+                Scalar("DELETE FROM Equipments WHERE DeviceName LIKE @p0", filler + "%");
             }
         }
 
@@ -177,8 +166,8 @@ namespace SignageWin.Tests
             var b = AddProjector(tag + "b");
             // search is on the registered name (DeviceName; the default projector has no Name),
             // sorts 0..3: id asc/desc, Name asc/desc
-            Sql("UPDATE Equipments SET Name=@p0 WHERE Id=@p1", "zz-2", a);
-            Sql("UPDATE Equipments SET Name=@p0 WHERE Id=@p1", "zz-1", b);
+            Scalar("UPDATE Equipments SET Name=@p0 WHERE Id=@p1", "zz-2", a);
+            Scalar("UPDATE Equipments SET Name=@p0 WHERE Id=@p1", "zz-1", b);
             Func<string, string> ids = sort => string.Join(",", App.Ok("GetProjectorListIF.php", $"projector_id=all&search={tag}&sort={sort}")
                 .Element("projector_info_list").Elements("projector_info").Select(p => (string)p.Element("projector_id")));
             Assert.Equal($"{a},{b}", ids("0"));
@@ -209,7 +198,7 @@ namespace SignageWin.Tests
             var a = AddProjector(Unique("D"));
             var b = AddProjector(Unique("D"));
             App.Ok(job, $"projector_id={a},{b}");
-            Assert.Equal(0L, (long)Sql("SELECT COUNT(*) FROM Equipments WHERE Id IN (@p0, @p1)", a, b));
+            Assert.Equal(0L, (long)Scalar("SELECT COUNT(*) FROM Equipments WHERE Id IN (@p0, @p1)", a, b));
         }
 
         [Theory]
@@ -225,21 +214,21 @@ namespace SignageWin.Tests
         [Fact]
         public void RegDefaultProjectorAddsTheDefaultOnlyWhenThereIsNone()
         {
-            var before = (long)Sql("SELECT COUNT(*) FROM Equipments");
+            var before = (long)Scalar("SELECT COUNT(*) FROM Equipments");
             App.Ok("RegDefaultProjectorIF.php", "");
-            Assert.Equal(before, (long)Sql("SELECT COUNT(*) FROM Equipments"));
+            Assert.Equal(before, (long)Scalar("SELECT COUNT(*) FROM Equipments"));
 
             // empty the table (foreign keys off here, so nothing cascades) and put the rows back after
-            Sql("DROP TABLE IF EXISTS EquipmentsKeep; CREATE TABLE EquipmentsKeep AS SELECT * FROM Equipments; DELETE FROM Equipments");
+            Scalar("DROP TABLE IF EXISTS EquipmentsKeep; CREATE TABLE EquipmentsKeep AS SELECT * FROM Equipments; DELETE FROM Equipments");
             try
             {
                 App.Ok("RegDefaultProjectorIF.php", "");
-                Assert.Equal("1|1", (string)Sql("SELECT COUNT(*)||'|'||MIN(Original) FROM Equipments WHERE DeviceName<>''"));
-                Assert.Equal(1L, (long)Sql("SELECT COUNT(*) FROM Equipments"));
+                Assert.Equal("1|1", (string)Scalar("SELECT COUNT(*)||'|'||MIN(Original) FROM Equipments WHERE DeviceName<>''"));
+                Assert.Equal(1L, (long)Scalar("SELECT COUNT(*) FROM Equipments"));
             }
             finally
             {
-                Sql("DELETE FROM Equipments; INSERT INTO Equipments SELECT * FROM EquipmentsKeep; DROP TABLE EquipmentsKeep");
+                Scalar("DELETE FROM Equipments; INSERT INTO Equipments SELECT * FROM EquipmentsKeep; DROP TABLE EquipmentsKeep");
             }
         }
 
@@ -250,10 +239,10 @@ namespace SignageWin.Tests
             var a = AddProjector(Unique("O"));
             var b = AddProjector(Unique("O"));
             App.Ok("RegOutputProjectorIF.php", $"schedule_id={schedule}&projector_id={a},{b}");
-            Assert.Equal(2L, (long)Sql("SELECT COUNT(*) FROM Equipments WHERE ScheduleId=@p0 AND Id IN (@p1, @p2)", schedule, a, b));
+            Assert.Equal(2L, (long)Scalar("SELECT COUNT(*) FROM Equipments WHERE ScheduleId=@p0 AND Id IN (@p1, @p2)", schedule, a, b));
             var listed = App.Ok("GetProjectorListIF.php", $"projector_id={a}").Descendants("projector_info").Single();
             Assert.Equal(schedule.ToString(), (string)listed.Element("schedule_id"));
-            Assert.Equal((string)Sql("SELECT Name FROM Schedules WHERE Id=@p0", schedule), (string)listed.Element("schedule_name"));
+            Assert.Equal((string)Scalar("SELECT Name FROM Schedules WHERE Id=@p0", schedule), (string)listed.Element("schedule_name"));
         }
 
         [Theory]
@@ -274,8 +263,8 @@ namespace SignageWin.Tests
             var schedule = AddSchedule();
             var a = AddProjector(Unique("G"));
             var b = AddProjector(Unique("G"));
-            Func<string, long> output = method => (long)Sql("INSERT INTO Outputs(OutputMethod, ScheduleId, CreatedAt, EndFlag) VALUES (@p0, @p1, '2026-01-01', 1); SELECT last_insert_rowid()", method, schedule);
-            Action<long, long, int> detail = (o, eq, status) => Sql("INSERT INTO OutputDetails(EquipmentId, OutputId, Status, CreatedAt) VALUES (@p0, @p1, @p2, '2026-01-01')", eq, o, status);
+            Func<string, long> output = method => (long)Scalar("INSERT INTO Outputs(OutputMethod, ScheduleId, CreatedAt, EndFlag) VALUES (@p0, @p1, '2026-01-01', 1); SELECT last_insert_rowid()", method, schedule);
+            Action<long, long, int> detail = (o, eq, status) => Scalar("INSERT INTO OutputDetails(EquipmentId, OutputId, Status, CreatedAt) VALUES (@p0, @p1, @p2, '2026-01-01')", eq, o, status);
             detail(output("SD"), a, 3);
             var lan = output("LAN");
             detail(lan, a, 3);

@@ -1,4 +1,3 @@
-using System.Data.SQLite;
 using System.IO;
 using Xunit;
 
@@ -6,14 +5,7 @@ namespace SignageWin.Tests
 {
     public class StartTests
     {
-        private static long Scalar(string sql)
-        {
-            using (var cn = new SQLiteConnection("Data Source=" + App.Db))
-            {
-                cn.Open();
-                return (long)new SQLiteCommand(sql, cn).ExecuteScalar();
-            }
-        }
+        private static long Scalar(string sql) => (long)App.Scalar(sql);
 
         [Fact]
         public void StartMigratesToNineAndSeedsScheduleZero()
