@@ -38,7 +38,18 @@ namespace SignageWin.BrowserInterface
             Task.Run(() =>
                 {
                     object responseFunction;
-                    if (bIf.Request(parameters, out xml))
+                    bool result;
+                    try
+                    {
+                        result = bIf.Request(parameters, out xml);
+                    }
+                    catch (Exception e)
+                    {
+                        logger.Error(e);
+                        xml = ResponseWebIFXmlFactory.CreateFailXml("UNKNOWN_ERROR");
+                        result = false;
+                    }
+                    if (result)
                     {
                         responseFunction = successFunction;
                         logger.Debug("result true");

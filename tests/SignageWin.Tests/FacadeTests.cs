@@ -77,5 +77,27 @@ namespace SignageWin.Tests
             Assert.Null(Ui(() => new JavaScript(new WebBrowser()).Invoke("app.closeApplicationWindow")));
             Assert.Null(Ui(() => new JavaScript(new WebBrowser()).Invoke("CSMethodResponse", null, null, "<response/>", "")));
         }
+
+        [Fact]
+        public void RequestThatThrowsIsLoggedAndStillAnswersThePage()
+        {
+            // a day file that is not XML: GetDayInfo's read throws; the answer ends in JavaScript.Invoke (no document under Mono)
+            var memory = new MemoryAppender();
+            var loggers = new[] { typeof(Facade), typeof(JavaScript) }.Select(t => (Logger)LogManager.GetLogger(t).Logger).ToArray();
+            foreach (var l in loggers) l.AddAppender(memory);
+            try
+            {
+                var browser = Ui(() => new WebBrowser());
+                new Facade(browser).CSMethodRequest("GetDayInfoIF.php", null, null, null, "schedule_id=&day_info_path=0/contents/still/circular_light_1.bmp");
+                for (int i = 0; i < 100 && !memory.GetEvents().Any(e => e.RenderedMessage == "No document to call CSMethodResponse"); i++)
+                    System.Threading.Thread.Sleep(100);
+                Assert.Contains(memory.GetEvents(), e => e.Level.Name == "ERROR" && e.RenderedMessage.Contains("XmlException"));
+                Assert.Contains(memory.GetEvents(), e => e.RenderedMessage == "No document to call CSMethodResponse");
+            }
+            finally
+            {
+                foreach (var l in loggers) l.RemoveAppender(memory);
+            }
+        }
     }
 }
