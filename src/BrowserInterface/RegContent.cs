@@ -407,6 +407,7 @@ namespace SignageWin.BrowserInterface
                             Exception target;
                             for (target = dbue; target.InnerException != null; target = target.InnerException) ;
                             logger.Warn(dbue);
+                            throw new SignageWinException(ErrorCode.UploadFailedContent, target.Message);
 
                         }
 
@@ -636,7 +637,7 @@ namespace SignageWin.BrowserInterface
                     double ratio;
                     if (wrat == hrat)
                     {
-                        ratio = 1;
+                        ratio = wrat;
                     }
                     else
                     {

@@ -131,15 +131,19 @@ namespace SignageWin.BrowserInterface
                 if (itemInfoReq.Original.Equals("true") && itemInfoReq.Type.Equals("still"))
                 {
                     //静止画で原稿かつ既存のコンテンツの更新
-                    content = repCont.Single(c => (reqScheduleId.Equals(0) ? !c.ScheduleId.HasValue :
+                    content = repCont.SingleOrDefault(c => (reqScheduleId.Equals(0) ? !c.ScheduleId.HasValue :
                         (c.ScheduleId.HasValue && c.ScheduleId.Value.Equals(reqScheduleId))) && c.Name.Equals(contentName));
                 }
                 else
                 {
                     //原稿以外の更新
                     string fileName = Path.GetFileName(itemInfoSdCard.Url);
-                    content = repCont.Single(c => (reqScheduleId.Equals(0) ? !c.ScheduleId.HasValue :
+                    content = repCont.SingleOrDefault(c => (reqScheduleId.Equals(0) ? !c.ScheduleId.HasValue :
                         (c.ScheduleId.HasValue && c.ScheduleId.Value.Equals(reqScheduleId))) && c.Name.Equals(fileName));
+                }
+                if (content == null)
+                {
+                    throw new SignageWinException(ErrorCode.InvalidItemInfoPath, parameters);
                 }
 
                 content.Label = itemInfoReq.Label;

@@ -20,7 +20,7 @@ namespace SignageWin.Tests
         private static int counter;
 
         // 11 s: the checkers refuse what is shorter than 10 s (VideoContentChecker, GeneralCheck).
-        private const string VideoArgs = "-f lavfi -i testsrc=size=320x240:rate={0}:duration={1} -f lavfi -i sine=duration={1} -c:v libx264 -pix_fmt yuv420p -b:v 100k -c:a aac -b:a 32k -shortest";
+        private const string VideoArgs = "-f lavfi -i testsrc=size={2}x{3}:rate={0}:duration={1} -f lavfi -i sine=duration={1} -c:v libx264 -pix_fmt yuv420p -b:v 100k -c:a aac -b:a 32k -shortest";
         private const string AudioArgs = "-f lavfi -i sine=frequency=440:duration=11 -ac 1 -ar 22050 -c:a libmp3lame -b:a 32k";
 
         /// <summary>A new file of a unique name: a drawn bmp/jpg, or a video/audio made by ffmpeg.</summary>
@@ -29,7 +29,7 @@ namespace SignageWin.Tests
             string path = Path.Combine(Dir, "m" + System.Threading.Interlocked.Increment(ref counter) + "_" + Guid.NewGuid().ToString("N").Substring(0, 6) + "." + ext);
             if (ext == "mp4" || ext == "mp3")
             {
-                string args = ext == "mp4" ? string.Format(VideoArgs, fps, seconds) : AudioArgs;
+                string args = ext == "mp4" ? string.Format(VideoArgs, fps, seconds, w, h) : AudioArgs;
                 using (var p = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -y " + args + " \"" + path + "\"") { UseShellExecute = false }))
                 {
                     p.WaitForExit();
@@ -173,6 +173,18 @@ namespace SignageWin.Tests
             Assert.Equal(type == "video" ? "25" : "0", (string)cod.Element("video_frame_rate"));
         }
 
+        [Theory]
+        [InlineData(320, 240, 1066, 800)]
+        [InlineData(640, 400, 1280, 800)]
+        public void RegContentStoresVideoSizeScaledToTheDisplay(int w, int h, long width, long height)
+        {
+            var path = Media("mp4", w: w, h: h);
+            Reg(path);
+            var id = Scalar("SELECT Id FROM Contents WHERE Name=@p0 AND ScheduleId IS NULL", Path.GetFileName(path));
+            Assert.Equal(width, Scalar("SELECT Width FROM Codecs WHERE Id=@p0", id));
+            Assert.Equal(height, Scalar("SELECT Height FROM Codecs WHERE Id=@p0", id));
+        }
+
         [Fact]
         public void RegContentRegistersBrightnessOnce()
         {
@@ -205,6 +217,16 @@ namespace SignageWin.Tests
             Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM Contents WHERE Name=@p0", Path.GetFileName(path)));
         }
 
+        [Fact]
+        public void RegContentFailsWhenTheRecordIsNotSaved()
+        {
+            // no schedule 9999: the record breaks its foreign key
+            var path = Media("bmp");
+            App.Fails("RegContentIF.php", "schedule_id=9999&item_info=" + E(Item("still", path)), "UPLOAD_FAILED_CONTENT");
+            Assert.False(File.Exists(Abs("9999/contents/still/" + Path.GetFileName(path))));
+            Assert.False(File.Exists(Abs("9999/info/contents/still/" + Path.GetFileName(path) + ".info")));
+        }
+
         // ---- UpdContentIF.php ----
 
         [Fact]
@@ -222,6 +244,7 @@ namespace SignageWin.Tests
             Assert.Equal(url, (string)item.Element("url"));
 
             App.Fails("UpdContentIF.php", "schedule_id=&item_info_path=" + E(info) + "&item_info=" + E(Item("still", url, "Long", "24:00:01")), "INVALID_DURATION");
+            App.Fails("UpdContentIF.php", "schedule_id=9999&item_info_path=" + E(info) + "&item_info=" + E(Item("still", url, "Other")), "INVALID_ITEM_INFO_PATH");
             Assert.Equal("Renamed", Scalar("SELECT Label FROM Contents WHERE Name=@p0", Path.GetFileName(path)));
         }
 
