@@ -150,7 +150,7 @@ namespace SignageWin.BrowserInterface
                         throw new SignageWinException(ErrorCode.AlreadyExistScheduleName, parameters);
                     var maxSequenceNumber = 0;
                     var count = repository.Count();
-                    if (count > 99)
+                    if (count >= 99)
                         throw new SignageWinException(ErrorCode.LimitScheduleCount, parameters);
                     if (count > 0)
                         maxSequenceNumber = repository.ListAll().Max(s => s.SequenceNumber);

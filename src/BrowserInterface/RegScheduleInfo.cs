@@ -243,7 +243,7 @@ namespace SignageWin.BrowserInterface
 
                             // スケジュール作成上限チェック。
                             var count = repository.Count();
-                            if ( count > 99 )
+                            if ( count >= 99 )
                             {
                                 throw new SignageWinException(ErrorCode.LimitScheduleCount, parameters);
                             }

@@ -90,7 +90,7 @@ namespace SignageWin.BrowserInterface
                     }
                 }
                 // スケジュール数が上限超えている場合はアップロード不可（登録可能、スケジュール一覧上の登録上限）
-                if (cnt > 99)
+                if (cnt >= 99)
                 {
                     throw new SignageWinException(UploadScheduleData.ErrorCode.LimitScheduleCount, Root.FullName);
                 }
