@@ -44,7 +44,7 @@ namespace SignageWin.BrowserInterface
             /// <summary>
             /// ファイルパス不正。
             /// </summary>
-            internal static string InvalidOriginalFilePath = "NULL_ORIGINAL_FILE_PATH";
+            internal static string InvalidOriginalFilePath = "INVALID_ORIGINAL_FILE_PATH";
 
             /// <summary>
             /// URL未送信。

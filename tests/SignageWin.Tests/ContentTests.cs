@@ -388,7 +388,7 @@ namespace SignageWin.Tests
         public void MakeThumbnailRejectsMissingOrBadFile()
         {
             App.Fails("MakeThumbnailIF.php", "", "NULL_ORIGINAL_FILE_PATH");
-            App.Fails("MakeThumbnailIF.php", "original_file_path=" + E(Path.Combine(Dir, "none.jpg")), "NULL_ORIGINAL_FILE_PATH");
+            App.Fails("MakeThumbnailIF.php", "original_file_path=" + E(Path.Combine(Dir, "none.jpg")), "INVALID_ORIGINAL_FILE_PATH");
             var text = Path.Combine(Dir, "text.jpg");
             File.WriteAllText(text, "not an image");
             App.Fails("MakeThumbnailIF.php", "original_file_path=" + E(text), "FAILD_MAKE_THUMBNAIL");
