@@ -30,11 +30,11 @@ namespace SignageWin.BrowserInterface {
 
                 if (ch.Equals('&')) {
                     nameMode = true;
+                    var value = System.Uri.UnescapeDataString(sbValue.ToString());
                     if (ContainsKey(sb.ToString())) {
-                        sbValue.Insert(0, ",");
-                        sbValue.Insert(0, this[sb.ToString()]);
+                        value = this[sb.ToString()] + "," + value;
                     }
-                    this[sb.ToString()] = System.Uri.UnescapeDataString(sbValue.ToString());
+                    this[sb.ToString()] = value;
                     sb.Clear();
                     sbValue.Clear();
                     continue;
@@ -48,11 +48,11 @@ namespace SignageWin.BrowserInterface {
                 throw new ParameterException(parameter);
             }
 
+            var lastValue = System.Uri.UnescapeDataString(sbValue.ToString());
             if (ContainsKey(sb.ToString())) {
-                sbValue.Insert(0, ",");
-                sbValue.Insert(0, this[sb.ToString()]);
+                lastValue = this[sb.ToString()] + "," + lastValue;
             }
-            this[sb.ToString()] = System.Uri.UnescapeDataString(sbValue.ToString());
+            this[sb.ToString()] = lastValue;
         }
     }
 }
