@@ -111,7 +111,7 @@ namespace SignageWin.BrowserInterface
 
                 playList = repPlaylist
                                 .Single(pl => pl.Name.Equals(fileName) &&
-                                      scheduleId.Equals(0) ?  !pl.ScheduleId.HasValue : pl.ScheduleId.Value.Equals(scheduleId) && pl.Id.Equals(contentId)
+                                      (scheduleId.Equals(0) ?  !pl.ScheduleId.HasValue : pl.ScheduleId.Value.Equals(scheduleId)) && pl.Id.Equals(contentId)
                                 );
 
                 /*****使われているplaylistの確認 *****/

@@ -82,6 +82,10 @@ namespace SignageWin.BrowserInterface
                 // スケジュール情報ファイルパスの組み立て
                 var path = SignageWin.IO.SignagePath.Combine(Persistences.Storage.StorageRootPath, Persistences.Storage.RelativePath,
                     param[ParameterName.ScheduleInfoPath]);
+                if (!RegDayInfo.IsUnderStorage(path))
+                {
+                    throw new SignageWinException(ErrorCode.InvalidScheduleInfoPath, parameters);
+                }
 
                 // ファイル存在チェック
                 if (File.Exists(path) == false)
@@ -100,8 +104,12 @@ namespace SignageWin.BrowserInterface
                 
                 // スケジュールIDと日付で対象スケジュールを検索
                 var schedules = factory.CreateRepository(typeof(ScheduleTimeTable)) as IRepository<ScheduleTimeTable>;
-                var st = schedules.Single(sd => sd.ScheduleId == scheduleId 
+                var st = schedules.SingleOrDefault(sd => sd.ScheduleId == scheduleId 
                                                 && sd.ScheduleExecute == date.ToString());
+                if (st == null)
+                {
+                    throw new SignageWinException(ErrorCode.FailedDeleteInfo, parameters);
+                }
 
                 //指定されたscheduleを削除する
                 schedules.Remove(st);

@@ -24,7 +24,7 @@ namespace SignageWin.BrowserInterface
 
         public string GetInterfaceName()
         {
-            return "GetInterfaceName";
+            return "GetContentIF.php";
         }
 
         public bool Request(string parameters, out string responseXml)

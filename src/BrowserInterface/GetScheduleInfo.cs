@@ -43,7 +43,7 @@ namespace SignageWin.BrowserInterface
 
                 var filePath = SignagePath.Combine(Storage.StorageRootPath, Storage.RelativePath, parameter[ParameterName.ScheduleInfoPath]);
 
-                if (!File.Exists(filePath))
+                if (!RegDayInfo.IsUnderStorage(filePath) || !File.Exists(filePath))
                 throw new SignageWinException(ErrorCode.InvalidScheduleInfoPath, parameter[ParameterName.ScheduleInfoPath]);
 
                 using (var reader = File.OpenText(filePath))

@@ -73,7 +73,7 @@ namespace SignageWin.BrowserInterface
                 string weekdayInfoPath = SignagePath.Combine(Persistences.Storage.StorageRootPath, Persistences.Storage.RelativePath, param[ParameterName.WeekdayInfoPath]);
 
                 // ファイル存在チェック
-                if (System.IO.File.Exists(weekdayInfoPath) == false)
+                if (!RegDayInfo.IsUnderStorage(weekdayInfoPath) || System.IO.File.Exists(weekdayInfoPath) == false)
                 {
                     throw new SignageWinException(ErrorCode.InvalidWeekdayInfoPath, param[ParameterName.WeekdayInfoPath]);
                 }

@@ -172,7 +172,7 @@ namespace SignageWin.BrowserInterface
                     }
 
                     // 拡張子リストから拡張子が取れない場合は例外
-                    if (extensionSet.Count == 0)
+                    if (extensionSet.Count == 0 && !allExtension)
                     {
                         throw new SignageWinException(ErrorCode.InvalidExtension, parameters);
                     }

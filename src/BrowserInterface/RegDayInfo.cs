@@ -367,6 +367,8 @@ namespace SignageWin.BrowserInterface
                         if (!item.Type.Equals("blank"))
                         {
                             string fileName = SignagePath.ConvertRelativeToAbsolutePath(item.ItemInfo);
+                            if (!IsUnderStorage(fileName))
+                                throw new SignageWinException(ErrorCode.NotfoundItemInfo, parameters);
                             using (StreamReader sr = new StreamReader(fileName, Encoding.UTF8))
                             {
                                 var fileItem = factory.CreateXmlBase(sr);
@@ -503,7 +505,7 @@ namespace SignageWin.BrowserInterface
                 throw new SignageWinException(ErrorCode.AfterStartTime, endTime.ToString());
         }
 
-        private static bool IsUnderStorage(string fileName)
+        internal static bool IsUnderStorage(string fileName)
         {
             var basePath = Path.Combine(Storage.StorageRootPath, Storage.RelativePath);
             var root = Path.GetFullPath(string.IsNullOrEmpty(basePath) ? "." : basePath);

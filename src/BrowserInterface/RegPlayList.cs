@@ -111,6 +111,7 @@ namespace SignageWin.BrowserInterface
 
                     // 更新ファイル名指定チェック
                     string playlistFileName;
+                    DateTime updateTime;
                     if (parameter.ContainsKey(ParameterName.UpdateFilename)
                      && !string.IsNullOrEmpty(parameter[ParameterName.UpdateFilename]))
                     {
@@ -125,10 +126,20 @@ namespace SignageWin.BrowserInterface
                         {
                             throw new SignageWinException(ErrorCode.InvalidUpdateFilename, parameters);
                         }
+                        // 更新日時のチェック
+                        if (!DateTime.TryParse(playlistXml.UpdateTime, out updateTime))
+                        {
+                            throw new SignageWinException(ErrorCode.InvalidPlaylistInfo, parameters);
+                        }
                     }
                     else
                     {
-                        playlistFileName = DateTime.Parse(playlistXml.UpdateTime).ToString("yyyyMMddHHmmss") + ".list";
+                        // 更新日時のチェック
+                        if (!DateTime.TryParse(playlistXml.UpdateTime, out updateTime))
+                        {
+                            throw new SignageWinException(ErrorCode.InvalidPlaylistInfo, parameters);
+                        }
+                        playlistFileName = updateTime.ToString("yyyyMMddHHmmss") + ".list";
 
                         // 重複プレイリストチェック
                         if (File.Exists(Path.Combine(playlistFilePath, playlistFileName)))

@@ -162,6 +162,15 @@ namespace SignageWin.Tests
         }
 
         [Fact]
+        public void FileDialogWithOnlyAllFilesFilterReturnsAnyFile()
+        {
+            var dir = NewDir("b.txt");
+            var job = Begin(File_, "multi_select=0&extension=" + Uri.EscapeDataString("All|*.*"));
+            Open(FileDialog(), Path.Combine(dir, "b.txt"));
+            Assert.Equal(new[] { Path.Combine(dir, "b.txt") }, Files(End(job)));
+        }
+
+        [Fact]
         public void FileDialogMultiSelectReturnsAllChosenFiles()
         {
             var dir = NewDir("a.png", "b.bmp", "c.png");

@@ -93,6 +93,7 @@ namespace SignageWin.Tests
             Assert.Equal("Evening list", Scalar("SELECT Label FROM Contents WHERE Id=@p0", id));
             Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM PlayListDetails WHERE PlayListId=@p0", id));
             Assert.Equal(3L, Scalar("SELECT PictureEffectId FROM PlayListDetails WHERE PlayListId=@p0 AND PlayOrder=1", id));
+            App.Fails("RegPlayListIF.php", "schedule_id=&update_filename=" + Path.GetFileName(path) + "&playlist_info=" + E(X("playlist", X("name", "No time")).ToString()), "INVALID_PLAYLIST_INFO");
         }
 
         [Fact]
@@ -177,6 +178,9 @@ namespace SignageWin.Tests
             var outside = X("day", X("name", "bad"), X("item_list",
                 DayItem("still", "../../../../../../Signage.sqlite", "08:00:00", "09:00:00", X("color", "0")))).ToString();
             App.Fails("RegDayInfoIF.php", "schedule_id=&day_info=" + E(outside), "NOTFOUND_ITEM_INFO");
+            var outsideAudio = X("day", X("name", "bad"), X("item_list"), X("audio_list",
+                DayItem("audio", "../../../../../../Signage.sqlite", "08:00:00", "09:00:00"))).ToString();
+            App.Fails("RegDayInfoIF.php", "schedule_id=&day_info=" + E(outsideAudio), "NOTFOUND_ITEM_INFO");
         }
 
         [Fact]
@@ -281,10 +285,19 @@ namespace SignageWin.Tests
             var date = Date(11);
             NewSchedule("Dated " + Next(), date, out id, out day);
             var sch = id + "/info/schedule/" + date + ".sch";
+            // a dated file outside the storage is neither read nor deleted
+            var outside = Path.Combine(Storage.SignageExeRoot, date + ".sch");
+            File.Copy(Abs(sch), outside, true);
+            App.Fails("GetScheduleInfoIF.php", "schedule_id=" + id + "&schedule_info_path=" + E("../../../../../../" + date + ".sch"), "INVALID_SCHEDULE_INFO_PATH");
+            App.Fails("DelScheduleInfoIF.php", "schedule_id=" + id + "&schedule_info_path=" + E("../../../../../../" + date + ".sch"), "INVALID_SCHEDULE_INFO_PATH");
+            Assert.True(File.Exists(outside));
             App.Ok("DelScheduleInfoIF.php", "schedule_id=" + id + "&schedule_info_path=" + E(sch));
             Assert.False(File.Exists(Abs(sch)));
             Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM ScheduleTimeTables WHERE ScheduleId=@p0", id));
             App.Fails("DelScheduleInfoIF.php", "schedule_id=" + id + "&schedule_info_path=" + E(sch), "ALREADY_DELETED");
+            // the file back without its row
+            File.Move(outside, Abs(sch));
+            App.Fails("DelScheduleInfoIF.php", "schedule_id=" + id + "&schedule_info_path=" + E(sch), "FAILED_DELETE_INFO");
         }
 
         [Fact]
@@ -366,6 +379,8 @@ namespace SignageWin.Tests
             Assert.Equal(new[] { sch }, Texts(paths));
             var info = App.Ok("GetWeekdayInfoIF.php", "schedule_id=" + id + "&weekday_info_path=" + E(sch));
             Assert.Equal(day, ((string)info.Element("weekday").Element("item_info")).Replace('\\', '/'));
+            File.Copy(Abs(sch), Path.Combine(Storage.SignageExeRoot, "Monday.sch"), true);
+            App.Fails("GetWeekdayInfoIF.php", "schedule_id=" + id + "&weekday_info_path=" + E("../../../../../../Monday.sch"), "INVALID_WEEKDAY_INFO_PATH");
 
             App.Ok("DelWeekdayInfoIF.php", "schedule_id=" + id + "&weekday_info_path=" + E(sch));
             Assert.False(File.Exists(Abs(sch)));
@@ -400,6 +415,8 @@ namespace SignageWin.Tests
         [InlineData("RegPlayListIF.php", "schedule_id=a&playlist_info=<playlist/>", "INVALID_SCHEDULE_ID")]
         [InlineData("RegPlayListIF.php", "schedule_id=&playlist_info=<playlist><update_time>2001/01/01</update_time></playlist>", "NULL_PLAYLIST_NAME")]
         [InlineData("RegPlayListIF.php", "schedule_id=&update_filename=..&playlist_info=<playlist><name>a</name></playlist>", "INVALID_UPDATE_FILENAME")]
+        [InlineData("RegPlayListIF.php", "schedule_id=&playlist_info=<playlist><name>a</name></playlist>", "INVALID_PLAYLIST_INFO")]
+        [InlineData("RegPlayListIF.php", "schedule_id=&playlist_info=<playlist><name>a</name><update_time>soon</update_time></playlist>", "INVALID_PLAYLIST_INFO")]
         [InlineData("GetPlayListListIF.php", "", "NULL_SCHEDULE_ID")]
         [InlineData("GetPlayListListIF.php", "schedule_id=a", "INVALID_SCHEDULE_ID")]
         [InlineData("DelPlayListIF.php", "playlist_info_path=x", "NULL_SCHEDULE_ID")]

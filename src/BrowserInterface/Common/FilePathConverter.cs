@@ -48,10 +48,10 @@ namespace SignageWin.BrowserInterface.Common
             // A match at index 0, or no match (-1), returns dirPath unchanged. The kept length is
             // found + 1 + the separator length, which ends one character past the separator. For
             // example, C:\a\sched\x with separator sched gives found 5 and length 11, so the
-            // result is C:\a\sched\.
+            // result is C:\a\sched\. A separator at the very end keeps the whole path.
             if (found > 0)
             {
-                fullPathName = fullPathName.Substring(0, found + 1 + suffixLen);
+                fullPathName = fullPathName.Substring(0, Math.Min(found + 1 + suffixLen, fullPathName.Length));
             }
             return fullPathName;
         }
