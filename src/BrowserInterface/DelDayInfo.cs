@@ -157,10 +157,10 @@ namespace SignageWin.BrowserInterface
 
                 /******データベースからスケジュールを削除********/
                 timeTableRep.Remove(timeTable);
-                /******スケジュールファイルを削除********/
-                File.Delete(fileInfo.FullName);
 
                 timeTableRep.Save(true);
+                /******スケジュールファイルを削除********/
+                File.Delete(fileInfo.FullName);
 
                 responseXml = ResponseWebIFXmlFactory.CreateSuccessXml(null);
               }

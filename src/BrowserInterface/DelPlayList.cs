@@ -139,11 +139,11 @@ namespace SignageWin.BrowserInterface
 
 
              repPlaylist.Remove(playList);
-             File.Delete(SignagePath.ConvertRelativeToAbsolutePath(parameter[ParameterName.PlaylistInfoPath]));
 
              responseXml = ResponseWebIFXmlFactory.CreateSuccessXml(null);
 
              repPlaylist.Save(true);
+             File.Delete(SignagePath.ConvertRelativeToAbsolutePath(parameter[ParameterName.PlaylistInfoPath]));
             }
             catch (SignageWinException e)
             {

@@ -113,10 +113,10 @@ namespace SignageWin.BrowserInterface
 
                 //指定されたscheduleを削除する
                 schedules.Remove(st);
-                //schedule時刻ファイルを削除
-                File.Delete(file.FullName);
 
                 schedules.Save(true);
+                //schedule時刻ファイルを削除
+                File.Delete(file.FullName);
 
                 // レスポンスXML作成
                 responseXml = ResponseWebIFXmlFactory.CreateSuccessXml();

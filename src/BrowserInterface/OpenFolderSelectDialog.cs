@@ -172,11 +172,14 @@ namespace SignageWin.BrowserInterface
                 FormMain.Instance.Invoke(new Action(() =>
                 {
                     //フォルダ選択ダイアログを表示
-                    if (fsd.ShowDialog() == DialogResult.Cancel)
+                    using (fsd)
                     {
-                        return;
+                        if (fsd.ShowDialog() == DialogResult.Cancel)
+                        {
+                            return;
+                        }
+                        selectedPath = fsd.SelectedPath;
                     }
-                    selectedPath = fsd.SelectedPath;
                 }), null);
                 #region 選択したパスの存在確認
                 if (!string.IsNullOrEmpty(selectedPath)
