@@ -82,7 +82,7 @@ namespace SignageWin.Persistences
             //重複を防ぐためにメモリ上でFindByRootに相当する処理を行ってからレポジトリに追加
             foreach (var content in contents)
             {
-                if (!cRepo.Any(c => (c.ScheduleId.HasValue && c.ScheduleId.Value.Equals(ScheduleId)) && c.Name.Equals(content.Name)))
+                if (!cRepo.Any(c => (ScheduleId.Equals(0) ? !c.ScheduleId.HasValue : c.ScheduleId.HasValue && c.ScheduleId.Value.Equals(ScheduleId)) && c.Name.Equals(content.Name)))
                 {
                     cRepo.Add(content);
                     Storage.CreateXmlFile(content);
@@ -96,10 +96,11 @@ namespace SignageWin.Persistences
             var peRepo = factory.CreateRepository(typeof(PictureEffect)) as IRepository<PictureEffect>;
             int defaultpeId = peRepo.Single(pe => pe.Name.Equals("off")).Id;
 
-            if (!dRepo.Any(d => d.ScheduleId.HasValue && d.ScheduleId.Value.Equals(ScheduleId)))
+            if (!dRepo.Any(d => ScheduleId.Equals(0) ? !d.ScheduleId.HasValue : d.ScheduleId.HasValue && d.ScheduleId.Value.Equals(ScheduleId)))
             {
                 var setting = new DefaultSetting()
                 {
+                    ScheduleId = ScheduleId == 0 ? (int?)null : ScheduleId,
                     Brightness = 100,
                     BrightnessPlayTime = 14400,
                     PicturePlayTime = 120,
@@ -118,10 +119,11 @@ namespace SignageWin.Persistences
 
             //Environment
             var eRepo = factory.CreateRepository(typeof(Environment)) as IRepository<Environment>;
-            if(!eRepo.Any(env=> env.ScheduleId.HasValue && env.ScheduleId.Value.Equals(ScheduleId)))
+            if(!eRepo.Any(env=> ScheduleId.Equals(0) ? !env.ScheduleId.HasValue : env.ScheduleId.HasValue && env.ScheduleId.Value.Equals(ScheduleId)))
             {
                 var environment = new Environment()
                 {
+                    ScheduleId = ScheduleId == 0 ? (int?)null : ScheduleId,
                     FixableLoadingTime = true,
                     DateChangeTime = 0,
                     StartDayOfWeek = 0,
