@@ -527,7 +527,7 @@ namespace SignageWin.Persistences
                 {
                     timeTable = repTimeTable.Find(int.Parse(day.Id));
 
-                    timeTable.TimeTableDetails.Clear();
+                    foreach (var d in timeTable.TimeTableDetails.ToList()) repTimeTableDetail.Remove(d);
                 }
                 else
                 {
@@ -591,13 +591,13 @@ namespace SignageWin.Persistences
 
                                 if (contentBase.Type.Equals("still"))
                                 {
-                                    var content = repContent.Single(c => c is Still && c.Label.Equals(contentBase.Label) && c.ScheduleId.HasValue && c.ScheduleId.Value.Equals(variable.scheduleId));
+                                    var content = repContent.Single(c => c is Still && c.Label.Equals(contentBase.Label) && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(variable.scheduleId) : variable.scheduleId.Equals(0)));
                                     detail.ContentId = content.Id;
                                     detail.Content = content;
                                 }
                                 else if (contentBase.Type.Equals("video"))
                                 {
-                                    var content = repContent.Single(c => c is Video && c.Name.Equals(contentBase.Label) && c.ScheduleId.Equals(variable.scheduleId));
+                                    var content = repContent.Single(c => c is Video && c.Name.Equals(name) && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(variable.scheduleId) : variable.scheduleId.Equals(0)));
                                     detail.ContentId = content.Id;
                                     detail.Content = content;
                                 }
@@ -608,7 +608,7 @@ namespace SignageWin.Persistences
                             }
                             else if (itemXmlBase is Xml.Contents.Live)
                             {
-                                var obj = repContent.Single(c => c is Entities.Live && c.ScheduleId.Equals(variable.scheduleId));
+                                var obj = repContent.Single(c => c is Entities.Live && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(variable.scheduleId) : variable.scheduleId.Equals(0)));
                                 detail.ContentId = obj.Id;
                                 detail.Content = obj;
                             }
@@ -656,7 +656,7 @@ namespace SignageWin.Persistences
 
                                 if (contentBase.Type.Equals("audio"))
                                 {
-                                    detail.ContentId = repContent.Single(c => c is Audio && c.Name.Equals(contentBase.Label) && c.ScheduleId.Equals(variable.scheduleId)).Id;
+                                    detail.ContentId = repContent.Single(c => c is Audio && c.Name.Equals(name) && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(variable.scheduleId) : variable.scheduleId.Equals(0))).Id;
                                 }
                                 else
                                 {
@@ -705,7 +705,7 @@ namespace SignageWin.Persistences
                             {
                                 var contentBase = itemXmlBase as Xml.Contents.Brightness;
 
-                                var content = repContent.Single(c => c is Entities.Brightness && c.Name.Equals(contentBase.Label) && c.ScheduleId.HasValue && c.ScheduleId.Value.Equals(variable.scheduleId));
+                                var content = repContent.Single(c => c is Entities.Brightness && c.Name.Equals(name) && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(variable.scheduleId) : variable.scheduleId.Equals(0)));
                                 detail.ContentId = content.Id;
                                 detail.Content = content;
                             }
@@ -751,7 +751,7 @@ namespace SignageWin.Persistences
                             {
                                 var contentBase = itemXmlBase as Xml.Contents.Power;
 
-                                var content = repContent.Single(c => c is Entities.Power && c.Name.Equals(contentBase.Label) && c.ScheduleId.HasValue && c.ScheduleId.Value.Equals(variable.scheduleId));
+                                var content = repContent.Single(c => c is Entities.Power && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(variable.scheduleId) : variable.scheduleId.Equals(0)));
                                 detail.ContentId = content.Id;
                                 detail.Content = content;
                             }
@@ -768,7 +768,7 @@ namespace SignageWin.Persistences
                 repTimeTableDetail.Save(true);
 
                 // XML出力
-                var timeTable2 = repTimeTable.ListAll()[repTimeTable.Count()-1];
+                var timeTable2 = timeTable;
 
                 var folderName = Path.Combine(RootFolder, "info", "day");
                 string path2 = Path.Combine(folderName, string.Format("day_{0:D2}.list", timeTable2.SequenceNumber));
