@@ -100,9 +100,12 @@ namespace SignageWin.Tests
         }
 
         /// <summary>Reads one value from the program's database (foreign keys off: no cascades); @p0, @p1… take the values.</summary>
-        public static object Scalar(string sql, params object[] args)
+        public static object Scalar(string sql, params object[] args) => ScalarIn(Db, sql, args);
+
+        /// <summary>Scalar on another database file.</summary>
+        public static object ScalarIn(string db, string sql, params object[] args)
         {
-            using (var c = new SQLiteConnection("Data Source=" + Db))
+            using (var c = new SQLiteConnection("Data Source=" + db))
             using (var cmd = new SQLiteCommand(sql, c))
             {
                 c.Open();

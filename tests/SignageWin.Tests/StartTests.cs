@@ -1,4 +1,5 @@
 using System.IO;
+using SignageWin.Persistences.Entities;
 using Xunit;
 
 namespace SignageWin.Tests
@@ -26,6 +27,25 @@ namespace SignageWin.Tests
             Assert.True(File.Exists(Path.Combine(zero, "thumbnail", "brightness", "brightness_050.png")));
             Assert.Contains("<type>off</type>", File.ReadAllText(Path.Combine(zero, "setup", "DefaultInfo.xml")));
             Assert.True(File.Exists(Path.Combine(zero, "setup", "EnvironmentInfo.xml")));
+        }
+
+        /// <summary>The migrations run down and up again with Force off, so any failing statement fails its step.</summary>
+        [Fact]
+        public void MigrationsGoDownAndUpAgain()
+        {
+            var db = Path.Combine(Path.GetTempPath(), "mig" + System.Guid.NewGuid().ToString("N") + ".sqlite");
+            long In(string sql) => (long)App.ScalarIn(db, sql);
+            new Migration(false).Execute(db, 1);
+            new Migration(false).Execute(db, 0);
+            Assert.Equal(0L, In("SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name NOT IN ('SchemaInfoes', 'sqlite_sequence')"));
+            new Migration(false).Execute(db, 9);
+            In("INSERT INTO Schedules(Name) VALUES('s'); INSERT INTO Outputs(OutputMethod, ScheduleId, CreatedAt) VALUES('SD', 1, 'now'); SELECT 0");
+            new Migration(false).Execute(db, 6);
+            Assert.Equal(0L, In("SELECT COUNT(*) FROM pragma_table_info('DefaultSettings') WHERE name = 'OriginalBackGroundMusic'"));
+            new Migration(false).Execute(db, 4);
+            Assert.Equal(1L, In("SELECT COUNT(*) FROM Outputs"));
+            new Migration(false).Execute(db, 9);
+            Assert.Equal(9L, In("SELECT Version FROM SchemaInfoes WHERE Id = (SELECT MAX(Id) FROM SchemaInfoes)"));
         }
     }
 }

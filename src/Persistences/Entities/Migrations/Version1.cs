@@ -88,7 +88,7 @@ namespace SignageWin.Persistences.Entities.Migrations
             //テーブルの削除
             list.Add("DROP TABLE OutputDetails");
             list.Add("DROP TABLE Outputs");
-            list.Add("DROP TABLE Pictures");
+            list.Add("DROP TABLE Stills");
             list.Add("DROP TABLE Videos");
             list.Add("DROP TABLE PlayListDetails");
             list.Add("DROP TABLE Audios");
@@ -96,14 +96,17 @@ namespace SignageWin.Persistences.Entities.Migrations
             list.Add("DROP TABLE TimeTableDetails");
             list.Add("DROP TABLE TimeTables");
             list.Add("DROP TABLE Schedules");
-            list.Add("DROP TABLE ScheduleEquipments");
+            list.Add("DROP TABLE ScheduleTimeTables");
+            list.Add("DROP TABLE DefaultSettings");
+            list.Add("DROP TABLE Environments");
             list.Add("DROP TABLE Equipments");
             list.Add("DROP TABLE ColorSettings");
             list.Add("DROP TABLE PictureEffects");
             list.Add("DROP TABLE Powers");
-            list.Add("DROP TABLE Brightness");
+            list.Add("DROP TABLE Brightnesses");
+            list.Add("DROP TABLE Lives");
             list.Add("DROP TABLE PlayLists");
-            list.Add("DROP TABLE Codec");
+            list.Add("DROP TABLE Codecs");
             list.Add("DROP TABLE KeyValues");
 
             return list;
