@@ -109,7 +109,7 @@ namespace SignageWin.Persistences.Entities
                     logger.DebugFormat("DB schema version: {0}", currentVersion);
                 }
 
-                var m = new Migration();
+                var m = this;
 
                 // 指定されたバージョンのスキーマにアップグレード、あるいは、ダウングレードする
                 logger.InfoFormat("DB Schema migrate from {0} to {1}.", currentVersion, Targetversion);
