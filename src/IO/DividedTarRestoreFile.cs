@@ -34,6 +34,10 @@ namespace SignageWin.IO
             {
                 throw new SignageWin.Exceptions.SignageWinException(ErrorCode.InvalidBackupFileName, BackupFileFullPath);
             }
+
+            // 以降は同じ基底名と総数の分割ファイルだけに一致させる
+            Match match = reg.Match(filename);
+            RegExPattern = string.Format(@"^(?:.*[\\/])?({0})_([0-9]+)_({1}){2}$", Regex.Escape(match.Groups[1].Value), match.Groups[3].Value, Regex.Escape(ext));
         }
 
         public bool HasMissingNumber()

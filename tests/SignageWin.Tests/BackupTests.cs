@@ -77,6 +77,16 @@ namespace SignageWin.Tests
             App.Fails("UploadSystemDataIF.php", P("upload_file_path", cmt), "UNMATCH_TAR_FILE");
         }
 
+        /// <summary>A tar part set checked beside another set of the same base name (another total).</summary>
+        [Fact]
+        public void TarPartsOfAnotherSetAreNotCounted()
+        {
+            var dir = NewDir();
+            foreach (var part in new[] { "01_02", "02_02", "01_03" }) File.WriteAllText(Path.Combine(dir, "NET9_all_20300101000000_" + part + ".tar"), "");
+            var tar = Path.Combine(dir, "NET9_all_20300101000000_01_02.tar");
+            Assert.Equal("true", (string)App.Ok("ValidateBackupFilesIF.php", P("backup_file_path", tar)).Element("validate_result"));
+        }
+
         [Fact]
         public void ChangedBackupIsRefusedAndNothingRestored()
         {
