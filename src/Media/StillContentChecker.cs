@@ -41,7 +41,7 @@ namespace SignageWin.Media
                 {
                     return false;
                 }
-                else if (extension.Equals(".jpg") || extension.Equals(".jpeg"))
+                else if (extension.Equals(".jpg", StringComparison.OrdinalIgnoreCase) || extension.Equals(".jpeg", StringComparison.OrdinalIgnoreCase))
                 {
                     //SystemDrawingを使用して画像サイズをチェック
                     using (Image img = Image.FromFile(filePath))
@@ -61,7 +61,7 @@ namespace SignageWin.Media
                         }
                     }
                 }
-                else if (extension.Equals(".bmp"))
+                else if (extension.Equals(".bmp", StringComparison.OrdinalIgnoreCase))
                 {
                     using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read))
                     {
@@ -75,11 +75,11 @@ namespace SignageWin.Media
                         // Little Endian
                         if (BitConverter.IsLittleEndian) headerInfo.Reverse();
 
-                        char[] bfType = { BitConverter.ToChar(headerInfo, 0), BitConverter.ToChar(headerInfo, 1) };
+                        char[] bfType = { (char)headerInfo[0], (char)headerInfo[1] };
                         int biSize = BitConverter.ToInt32(headerInfo, 14);
                         int biHeight = BitConverter.ToInt32(headerInfo, 22);
                         int biCompression = BitConverter.ToInt32(headerInfo, 30);
-                        if (bfType.ToString().Equals("BM"))
+                        if (!new string(bfType).Equals("BM"))
                         {
                             throw new MediaInfoCheckException("ビットマップではない : " + filePath);
                         }

@@ -101,6 +101,8 @@ namespace SignageWin.Tests
         [InlineData("short")]
         [InlineData("png")]
         [InlineData("wide")]
+        [InlineData("wide JPG")]
+        [InlineData("wide BMP")]
         [InlineData("fake")]
         public void CanRegContentRejectsWrongFormats(string kind)
         {
@@ -110,6 +112,8 @@ namespace SignageWin.Tests
                 case "short": path = Media("mp4", seconds: 5); break;
                 case "png": path = Path.ChangeExtension(Media("jpg"), ".png"); File.Move(Path.ChangeExtension(path, ".jpg"), path); break;
                 case "wide": path = Media("bmp", w: 2100, h: 100); break;
+                case "wide JPG": path = Media("JPG", w: 8100, h: 100); break;
+                case "wide BMP": path = Media("bmp", w: 2100, h: 100); File.Move(path, path = Path.ChangeExtension(path, ".BMP")); break;
                 default: path = Path.Combine(Dir, "fake" + Guid.NewGuid().ToString("N") + ".mp3"); File.WriteAllText(path, "not audio"); break;
             }
             App.Fails("CanRegContentIF.php", CanReg(path), "INVALID_CONTENT");
