@@ -112,9 +112,9 @@ namespace SignageWin.IO
                 }
                 return fullpath;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is SignageWin.Exceptions.SignageWinException))
             {
-                throw new SignageWin.Exceptions.SignageWinException(ErrorCode.UnmatchTarFile, ex.Message);
+                throw new SignageWin.Exceptions.SignageWinException(ErrorCode.FailedCombineFile, ex.Message);
             }
         }
     }

@@ -47,7 +47,7 @@ namespace SignageWin.IO {
                 consumeBlockSize += Contents[i].FileSize / BlockSize;
                 if (Contents[i].FileSize % BlockSize > 0) consumeBlockSize++;
 
-                if (currentFileSize + TarArchiveFactory.HeaderSize + BlockSize * consumeBlockSize > MaxSize)
+                if (tarArchive.Contents.Count() > 0 && currentFileSize + TarArchiveFactory.HeaderSize + BlockSize * consumeBlockSize > MaxSize)
                 {
                     //tarファイルのサイズを超えている場合は、ファイル作成
                     tarFiles.Add(tarArchive);

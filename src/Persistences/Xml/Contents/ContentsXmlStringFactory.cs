@@ -76,7 +76,7 @@ namespace SignageWin.Persistences.Xml.Contents {
                 playList.Duration = new Duration(cnt.Duration).ToString("hh\\:mm\\:ss");
                 playList.Name = cnt.Label;
                 if (string.IsNullOrEmpty(plist.UpdatedAt)) {
-                    playList.UpdateTime = System.DateTime.Now.ToString();
+                    playList.UpdateTime = System.DateTime.Now.ToString(Common.XmlUtility.GetDateTimeFormat(), System.Globalization.CultureInfo.InvariantCulture);
                 } else {
                     playList.UpdateTime = plist.UpdatedAt;
                 }
