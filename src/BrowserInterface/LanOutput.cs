@@ -436,6 +436,7 @@ namespace SignageWin.BrowserInterface
                                 OutputToLan(ScheduleId, projectorId, output.Id, TarFileTempOutputPath);
 
                                 historyDetail.Status = OutputStatus.Done;
+                                equipment.ScheduleId = ScheduleId;
                             }
                             catch (AggregateException aggregateEx)
                             {
@@ -452,7 +453,7 @@ namespace SignageWin.BrowserInterface
                             catch (SignageWinException ae)
                             {
                                 treport.ErrorCode = ae.ErrorCode;
-                                treport.OutputID = this.OutputId;
+                                treport.OutputID = output.Id;
                                 treport.ProjectorId = equipment.Id;
                                 treport.ProjectorName = equipment.DeviceName;
                                 treport.Message = ae.Message;
@@ -474,7 +475,7 @@ namespace SignageWin.BrowserInterface
                                 }
                             }
                         }, token);
-                        equipment.ScheduleId = ScheduleId;
+                        projectorTask.Add(compTask);
                         No++;
                     }
                     // Taskの成功完了を待つ

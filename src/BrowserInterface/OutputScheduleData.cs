@@ -249,7 +249,7 @@ namespace SignageWin.BrowserInterface
 		/// <returns>結果</returns>
 		public bool Request(string parameters, out string responseXml)
 		{
-			// Cleared by every failure path except the network failure one.
+			// Cleared by every failure path.
 			bool result=true;
 			// Declared outside the try so the catch blocks can read output_to, projector_id and
 			// output_path from it.
@@ -287,6 +287,7 @@ namespace SignageWin.BrowserInterface
 			catch (SignageNetworkException ex)
 			{
 				logger.Warn(ex.Message, ex);
+				result = false;
 				// Looks up the projector named in the exception so its DeviceName can go into the
 				// reply beside its id.
 				Equipment equipment = (Equipment)(factory.CreateRepository(typeof(Equipment)) as IRepository<Equipment>).Find(ex.ProjectorId);
@@ -327,12 +328,13 @@ namespace SignageWin.BrowserInterface
 				result = false;
 
 				XElement element = null;
-				// The reply echoes the requested medium rather than a fixed LAN value.
-				string outputTo = parameter[ParameterName.OutputTo];
-				string[] projectorIds = parameter[ParameterName.ProjectorId].Split(',');
+				// The reply echoes the requested medium rather than a fixed LAN value; a missing one
+				// (NullOutputTo) gives an empty output_to.
+				string outputTo = parameter.ContainsKey(ParameterName.OutputTo) ? parameter[ParameterName.OutputTo] : null;
+				string[] projectorIds = parameter.ContainsKey(ParameterName.ProjectorId) ? parameter[ParameterName.ProjectorId].Split(',') : null;
 				// Only LAN failures carry a per-projector list; for SD, element stays null and
 				// XElement skips null content, so failure_info holds only output_to.
-				if (outputTo.Equals(OutputMediaLAN))
+				if (OutputMediaLAN.Equals(outputTo))
 				{
 					// For LAN failures the message is read as a run of "{error,id,name}" groups.
 					string message = ex.Message;
@@ -343,9 +345,11 @@ namespace SignageWin.BrowserInterface
 					// Example: "{E1,3,ProjA}{E2,5,ProjB}" splits on '}' into "{E1,3,ProjA",
 					// "{E2,5,ProjB" and an empty tail. The empty tail is skipped, and each
 					// remaining piece has '{' removed and is split on ',' into error, id and name.
+					// A message that is no such run (e.g. FailedTar's "ScheduleId : 5") gives
+					// an empty list.
 					foreach (var i in message.Split('}'))
 					{
-						if (!string.IsNullOrEmpty(i))
+						if (i.StartsWith("{"))
 						{
 							string trim = i.Replace("{","");
 							string[] dev = trim.Split(',');

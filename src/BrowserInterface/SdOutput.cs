@@ -136,6 +136,7 @@ namespace SignageWin.BrowserInterface
                     caption1 = caption1.Replace("<br />", "\n");
                     caption1 = caption1.Replace("${device_name}", equipment.DeviceName);
                     caption2 = caption2.Replace("${proceeding}", "(" + outputNo.ToString() + "/" + ProgressBarAllOutputCnt + ")");
+                    outputNo++;
                     pbd.Caption = caption1;
                     pbd.ProceedingText = caption2;
                     pbd.CancelBtnText = ProgressBarCancelBtnText;
@@ -420,14 +421,15 @@ namespace SignageWin.BrowserInterface
 
                                 TaskComplete(null);
                             }
-                            catch (SignageWinException)
+                            catch (Exception e) when (!(e is OperationCanceledException))
                             {
                                 FormMain.Instance.Invoke((Action)(() =>
                                 {
                                     // ダイアログを閉じる
                                     pbd.TaskComplete(this, EventArgs.Empty);
                                 }));
-                                throw;
+                                if (e is SignageWinException) throw;
+                                throw new SignageWinException(OutputScheduleData.ErrorCode.NotFoundItemFile, e.Message);
                             }
                         }, token)                     
                     };

@@ -127,10 +127,14 @@ namespace SignageWin.Tests
         [InlineData("schedule_id=1&output_to=USB&projector_id=1&output_path=/tmp", "INVALID_OUTPUT_TO")]
         [InlineData("schedule_id=1&output_to=SD&projector_id=1,,2&output_path=/tmp", "INVALID_PROJECTOR_ID")]
         [InlineData("schedule_id=1&output_to=SD&projector_id=1&output_path=/nonexistent/sd", "INVALID_OUTPUT_PATH")]
+        [InlineData("schedule_id=1&projector_id=1&output_path=/tmp", "NULL_OUTPUT_TO")]
+        [InlineData("schedule_id=1&output_to=SD&output_path=/tmp", "NULL_PROJECTOR_ID")]
         public void OutputRejectsBadParameters(string parameters, string code)
         {
             var response = App.Fails("OutputScheduleDataIF.php", parameters, code);
-            Assert.Equal(new Parameter(parameters)["output_to"], (string)response.Element("result").Element("failure_info").Element("output_to"));
+            string outputTo;
+            new Parameter(parameters).TryGetValue("output_to", out outputTo);
+            Assert.Equal(outputTo ?? "", (string)response.Element("result").Element("failure_info").Element("output_to"));
         }
 
         [Fact]
@@ -148,6 +152,19 @@ namespace SignageWin.Tests
                 Assert.False(File.Exists(Path.Combine(dir, "SpaceProjector", Sched, "ExportScheduleInfo.txt")));
             }
             finally { File.Delete(Dir(id + "/pad.bin")); }
+        }
+
+        [Fact]
+        public void OutputToSdFailsOnAMissingMediaFile()
+        {
+            App.Ok("RegOutputScheduleHistoryIF.php", "");
+            var id = MakeSchedule("MissingSchedule");
+            var pid = Projector("MissingProjector", 80);
+            File.Delete(Dir(id + "/contents/still/circular_light_1.bmp"));
+            App.Fails("OutputScheduleDataIF.php", Output("LAN", id, pid, ""), "FAILED_TAR");
+            var job = Task.Run(() => { bool ok; return App.Call("OutputScheduleDataIF.php", Output("SD", id, pid, TempDir()), out ok); });
+            Assert.True(job.Wait(TimeSpan.FromSeconds(60)), "output did not return");
+            Assert.Equal("NOTFOUND_ITEM_FILE", (string)job.Result.Element("result").Element("error_cd"));
         }
 
         private static void Run(string command, string arguments) =>
@@ -209,10 +226,15 @@ namespace SignageWin.Tests
                 Assert.Empty(Directory.GetFiles(pj.Folder));
             }
 
+            using (var pj = new ProjectorTests.StandIn("--upload-error", "SYSTEM_BUSY"))
+            {
+                var refusing = Projector("RefusingProjector", pj.Port);
+                App.Fails("OutputScheduleDataIF.php", Output("LAN", id, refusing, ""), "ERR");
+                Assert.Equal(DBNull.Value, Scalar("SELECT ScheduleId FROM Equipments WHERE Id = @p0", refusing));
+            }
+
             var gone = Projector("GoneProjector", ClosedPort());
-            bool ok;
-            var failed = App.Call("OutputScheduleDataIF.php", Output("LAN", id, gone, ""), out ok);
-            Assert.Equal("NOT_FOUND_PROJECTOR", (string)failed.Element("result").Element("error_cd"));
+            var failed = App.Fails("OutputScheduleDataIF.php", Output("LAN", id, gone, ""), "NOT_FOUND_PROJECTOR");
             var projector = failed.Element("result").Element("failure_info").Element("failure_projector_list");
             Assert.Equal(gone.ToString(), (string)projector.Element("projector_id"));
             Assert.Equal("GoneProjector", (string)projector.Element("projector_name"));
