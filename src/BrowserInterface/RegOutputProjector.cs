@@ -97,6 +97,10 @@ namespace SignageWin.BrowserInterface
                 foreach (var projectorId in projectorIds)
                 {
                     var projector = repository.Find(projectorId);
+                    if (projector == null)
+                    {
+                        throw new SignageWinException(ErrorCode.InvalidProjectorId, parameters);
+                    }
                     projector.ScheduleId = scheduleId;
                 }
 

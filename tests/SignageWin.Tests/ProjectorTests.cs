@@ -250,6 +250,7 @@ namespace SignageWin.Tests
         [InlineData("schedule_id=1", "NULL_PROJECTOR_ID")]
         [InlineData("schedule_id=x&projector_id=1", "INVALID_SCHEDULE_ID")]
         [InlineData("schedule_id=1&projector_id=1,", "INVALID_PROJECTOR_ID")]
+        [InlineData("schedule_id=1&projector_id=999999", "INVALID_PROJECTOR_ID")]
         public void RegOutputProjectorChecksItsParameters(string parameters, string errorCode)
         {
             App.Fails("RegOutputProjectorIF.php", parameters, errorCode);
