@@ -197,7 +197,15 @@ namespace SignageWin.BrowserInterface
                                                Task<string>.Factory.StartNew(() =>
                                                {
                                                    shown.Wait();
-                                                   return this.executeCopy(scheduleId, scheduleName, count, maxSequenceNumber, sourceSchedule);
+                                                   try
+                                                   {
+                                                       return this.executeCopy(scheduleId, scheduleName, count, maxSequenceNumber, sourceSchedule);
+                                                   }
+                                                   catch
+                                                   {
+                                                       OnTaskComplete(this, System.EventArgs.Empty);   // ダイアログを閉じる
+                                                       throw;
+                                                   }
                                                })};
 
                     try
@@ -326,6 +334,7 @@ namespace SignageWin.BrowserInterface
                 catch (Exception e)
                 {
                     logger.Fatal(e);
+                    throw;
                 }
             }
 

@@ -268,7 +268,7 @@ namespace SignageWin.BrowserInterface
                     }
 
                     //power フォルダ内は power.info 以外をデプロイしない。
-                    if (Path.GetDirectoryName(contentFile.FullName).IndexOf("power") > 0 && Path.GetFileName(contentFile.FullName) != "power.info")
+                    if (typeDir.Name.Equals("power") && Path.GetFileName(contentFile.FullName) != "power.info")
                     {
                         continue;
                     }

@@ -150,7 +150,7 @@ namespace SignageWin.Tests
         {
             var name = Unique("Src");
             var id = OutputTests.MakeSchedule(name);
-            var device = Unique("Pj");
+            var device = Unique("power");   // the import reads contents from under a folder of that name like any other
             var dir = NewDir();
             using (var pj = new ProjectorTests.StandIn("--name", device))
             {

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using SignageWin.Persistences;
 using SignageWin.Persistences.Xml;
@@ -331,6 +332,17 @@ namespace SignageWin.Tests
             Assert.Equal(date, Read<Schedule>(copy + "/info/schedule/" + date + ".sch").Day);
             Assert.True(File.Exists(Abs(copy + "/contents/still/circular_light_1.bmp")));
             Assert.True(File.Exists(Abs(copy + "/setup/EnvironmentInfo.xml")));
+        }
+
+        [Fact]
+        public void CopyScheduleDataFailureClosesItsDialog()
+        {
+            int id; string day;
+            NewSchedule("No environment " + Next(), Date(14), out id, out day);
+            Scalar("DELETE FROM Environments WHERE ScheduleId=@p0", id);
+            var job = Task.Run(() => { bool ok; return App.Call("CopyScheduleDataIF.php", "base_schedule_id=" + id + "&new_schedule_name=" + E("Copy " + Next()) + "&title=Copy", out ok); });
+            Assert.True(job.Wait(TimeSpan.FromSeconds(60)), "copy did not return");
+            Assert.Equal("FAILED_REG_SCHEDULE_INFO", (string)job.Result.Element("result").Element("error_cd"));
         }
 
         [Fact]
