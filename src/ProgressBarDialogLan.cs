@@ -110,10 +110,10 @@ namespace SignageWin
                 return;
             }
 
-            // 進捗度の変更
+            // 進捗度の変更 (a step that asks for the sending phase is not counted: the switch discards it)
             if (EventArgs.Empty.Equals(e))
             {
-                this.ProgressBar.Value += 1;
+                if (senddingToLan == false) this.ProgressBar.Value += 1;
             }
             else
             {
