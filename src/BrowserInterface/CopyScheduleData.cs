@@ -254,6 +254,13 @@ namespace SignageWin.BrowserInterface
             }
             catch (Exception)
             {
+                // 失敗したコピーの行は戻されるため、フォルダもキャンセル時と同じく削除する
+                if (newScheduleId > 0)
+                {
+                    var rootPath = Path.Combine(Storage.StorageRootPath, Storage.RelativePath, newScheduleId.ToString());
+                    if (System.IO.Directory.Exists(rootPath))
+                        Directory.Delete(rootPath, true);
+                }
                 ret = false;
                 responseXml = ResponseWebIFXmlFactory.CreateFailXml(ErrorCode.FaildedRegScheduleInfo);
             }

@@ -343,6 +343,7 @@ namespace SignageWin.Tests
             var job = Task.Run(() => { bool ok; return App.Call("CopyScheduleDataIF.php", "base_schedule_id=" + id + "&new_schedule_name=" + E("Copy " + Next()) + "&title=Copy", out ok); });
             Assert.True(job.Wait(TimeSpan.FromSeconds(60)), "copy did not return");
             Assert.Equal("FAILED_REG_SCHEDULE_INFO", (string)job.Result.Element("result").Element("error_cd"));
+            Assert.False(Directory.Exists(Abs((id + 1).ToString())), "the failed copy's folder is left");
         }
 
         [Fact]
