@@ -288,10 +288,10 @@ namespace SignageWin.BrowserInterface
                 // プロジェクタ変更
                 else
                 {
-                    // The id is parsed with int.Parse, so a non-numeric value raises
-                    // FormatException, which is not a SignageWinException and is not caught in
-                    // this method.
-                    equipment = repository.Find(int.Parse(param[ParameterName.ProjectorId]));
+                    // A non-numeric or out-of-range id matches no row either, so it is reported
+                    // below in the same way.
+                    int projectorId;
+                    equipment = int.TryParse(param[ParameterName.ProjectorId], out projectorId) ? repository.Find(projectorId) : null;
 
                     if (equipment == null)
                     {
