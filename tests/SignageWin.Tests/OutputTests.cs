@@ -155,7 +155,7 @@ namespace SignageWin.Tests
         }
 
         [Fact]
-        public void OutputToSdFailsOnAMissingMediaFile()
+        public void OutputFailsOnAMissingMediaFile()
         {
             App.Ok("RegOutputScheduleHistoryIF.php", "");
             var id = MakeSchedule("MissingSchedule");
