@@ -241,8 +241,9 @@ namespace SignageWin.BrowserInterface
                 ret = false;
                 responseXml = ResponseWebIFXmlFactory.CreateFailXml(e.ErrorCode);
             }
-            catch (TaskCanceledException)
+            catch (Exception e)
             {
+                // キャンセル・失敗したコピーの行は戻されるため、フォルダも削除する
                 if (newScheduleId > 0)
                 {
                     var rootPath = Path.Combine(Storage.StorageRootPath, Storage.RelativePath, newScheduleId.ToString());
@@ -250,19 +251,7 @@ namespace SignageWin.BrowserInterface
                         Directory.Delete(rootPath, true);
                 }
                 ret = false;
-                responseXml = ResponseWebIFXmlFactory.CreateFailXml(ErrorCode.CancelledCopyScheduleData);
-            }
-            catch (Exception)
-            {
-                // 失敗したコピーの行は戻されるため、フォルダもキャンセル時と同じく削除する
-                if (newScheduleId > 0)
-                {
-                    var rootPath = Path.Combine(Storage.StorageRootPath, Storage.RelativePath, newScheduleId.ToString());
-                    if (System.IO.Directory.Exists(rootPath))
-                        Directory.Delete(rootPath, true);
-                }
-                ret = false;
-                responseXml = ResponseWebIFXmlFactory.CreateFailXml(ErrorCode.FaildedRegScheduleInfo);
+                responseXml = ResponseWebIFXmlFactory.CreateFailXml(e is TaskCanceledException ? ErrorCode.CancelledCopyScheduleData : ErrorCode.FaildedRegScheduleInfo);
             }
             logger.Debug(responseXml);
             return ret;
