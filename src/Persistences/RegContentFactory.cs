@@ -189,80 +189,80 @@ namespace SignageWin.Persistences
         /// <returns></returns>
         public EntityBase CreateEntity(Xml.Common.XmlBase xmlBase, string RootFolder, int scheduleId)
         {
-            var variable = new { scheduleId = scheduleId };
+            var target = new { scheduleId = scheduleId };
 
             Nullable<Int32> scheduleIdOrNull = null;
 
             if (xmlBase is Xml.Contents.Brightness)
             {
-                var obj = xmlBase as Xml.Contents.Brightness;
+                var xmlBrightness = xmlBase as Xml.Contents.Brightness;
 
                 bool original = false;
-                bool.TryParse(obj.Original, out original);
+                bool.TryParse(xmlBrightness.Original, out original);
 
                 var entity = new SignageWin.Persistences.Entities.Brightness
                 {
-                    Duration = new Duration(obj.Duration).ToInt(),
-                    Name = string.Format("brightness_{0:D3}", int.Parse(obj.BrightnessLevel)),
-                    Label = obj.Label,
-                    Thumbnail = obj.Thumbnail,
+                    Duration = new Duration(xmlBrightness.Duration).ToInt(),
+                    Name = string.Format("brightness_{0:D3}", int.Parse(xmlBrightness.BrightnessLevel)),
+                    Label = xmlBrightness.Label,
+                    Thumbnail = xmlBrightness.Thumbnail,
                     Original = original,
-                    Percentage = int.Parse(obj.BrightnessLevel),
+                    Percentage = int.Parse(xmlBrightness.BrightnessLevel),
 
-                    ScheduleId = variable.scheduleId.Equals(0) ? scheduleIdOrNull : variable.scheduleId,
+                    ScheduleId = target.scheduleId.Equals(0) ? scheduleIdOrNull : target.scheduleId,
                 };
 
                 return entity;
             }
             else if (xmlBase is ContentsBase)
             {
-                var obj = xmlBase as ContentsBase;
+                var xmlContents = xmlBase as ContentsBase;
 
-                if (obj.Type.Equals("audio"))
+                if (xmlContents.Type.Equals("audio"))
                 {
                     var entity = new Audio
                     {
-                        Duration = new Duration(obj.Duration).ToInt(),
-                        Name = Path.GetFileName(obj.Url),
-                        Label = obj.Label,
-                        Thumbnail = obj.Thumbnail,
+                        Duration = new Duration(xmlContents.Duration).ToInt(),
+                        Name = Path.GetFileName(xmlContents.Url),
+                        Label = xmlContents.Label,
+                        Thumbnail = xmlContents.Thumbnail,
 
-                        FileName = obj.Url,
+                        FileName = xmlContents.Url,
 
-                        ScheduleId = variable.scheduleId.Equals(0) ? scheduleIdOrNull : variable.scheduleId,
+                        ScheduleId = target.scheduleId.Equals(0) ? scheduleIdOrNull : target.scheduleId,
                     };
 
                     return entity;
                 }
-                else if (obj.Type.Equals("video"))
+                else if (xmlContents.Type.Equals("video"))
                 {
                     var entity = new Video
                     {
-                        Duration = new Duration(obj.Duration).ToInt(),
-                        Name = Path.GetFileName(obj.Url),
-                        Label = obj.Label,
-                        Thumbnail = obj.Thumbnail,
+                        Duration = new Duration(xmlContents.Duration).ToInt(),
+                        Name = Path.GetFileName(xmlContents.Url),
+                        Label = xmlContents.Label,
+                        Thumbnail = xmlContents.Thumbnail,
 
-                        FileName = obj.Url,
+                        FileName = xmlContents.Url,
 
-                        ScheduleId = variable.scheduleId.Equals(0) ? scheduleIdOrNull : variable.scheduleId,
+                        ScheduleId = target.scheduleId.Equals(0) ? scheduleIdOrNull : target.scheduleId,
                     };
 
                     return entity;
                 }
-                else if (obj.Type.Equals("still"))
+                else if (xmlContents.Type.Equals("still"))
                 {
                     var entity = new Still
                     {
-                        Duration = new Duration(obj.Duration).ToInt(),
-                        Name = obj.Original != null && obj.Original.Equals("true") ? Path.GetFileNameWithoutExtension(obj.Url) : Path.GetFileName(obj.Url),
-                        Label = obj.Label,
-                        Thumbnail = obj.Thumbnail,
+                        Duration = new Duration(xmlContents.Duration).ToInt(),
+                        Name = xmlContents.Original != null && xmlContents.Original.Equals("true") ? Path.GetFileNameWithoutExtension(xmlContents.Url) : Path.GetFileName(xmlContents.Url),
+                        Label = xmlContents.Label,
+                        Thumbnail = xmlContents.Thumbnail,
 
-                        FileName = obj.Url,                        
-                        Original = obj.Original != null && obj.Original.Equals("true"),
+                        FileName = xmlContents.Url,                        
+                        Original = xmlContents.Original != null && xmlContents.Original.Equals("true"),
 
-                        ScheduleId = variable.scheduleId.Equals(0) ? scheduleIdOrNull : variable.scheduleId,
+                        ScheduleId = target.scheduleId.Equals(0) ? scheduleIdOrNull : target.scheduleId,
                     };
 
                     return entity;
@@ -270,39 +270,39 @@ namespace SignageWin.Persistences
             }
             else if (xmlBase is Xml.Contents.Live)
             {
-                var obj = xmlBase as Xml.Contents.Live;
+                var xmlLive = xmlBase as Xml.Contents.Live;
 
                 var entity = new Entities.Live
                 {
-                    Duration = new Duration(obj.Duration).ToInt(),
+                    Duration = new Duration(xmlLive.Duration).ToInt(),
                     Name = "live_HTMI",
-                    Label = obj.Label,
-                    Thumbnail = obj.Thumbnail,
+                    Label = xmlLive.Label,
+                    Thumbnail = xmlLive.Thumbnail,
 
                     LiveType = "hdmi",
 
-                    ScheduleId = variable.scheduleId.Equals(0) ? scheduleIdOrNull : variable.scheduleId,
+                    ScheduleId = target.scheduleId.Equals(0) ? scheduleIdOrNull : target.scheduleId,
                 };
 
                 return entity;
             }
             else if (xmlBase is Xml.Contents.Power)
             {
-                var obj = xmlBase as Xml.Contents.Power;
+                var xmlPower = xmlBase as Xml.Contents.Power;
 
                 bool original = false;
-                bool.TryParse(obj.Original, out original);
+                bool.TryParse(xmlPower.Original, out original);
 
                 var entity = new Entities.Power
                 {
-                    Duration = new Duration(obj.Duration).ToInt(),
+                    Duration = new Duration(xmlPower.Duration).ToInt(),
                     Name = "POWER",
-                    Label = obj.Label,
-                    Thumbnail = obj.Thumbnail,
+                    Label = xmlPower.Label,
+                    Thumbnail = xmlPower.Thumbnail,
 
                     Original = original,
 
-                    ScheduleId = variable.scheduleId.Equals(0) ? scheduleIdOrNull : variable.scheduleId,
+                    ScheduleId = target.scheduleId.Equals(0) ? scheduleIdOrNull : target.scheduleId,
                 };
 
                 return entity;
@@ -310,34 +310,34 @@ namespace SignageWin.Persistences
             else if (xmlBase is Xml.Contents.PlayList)
             {
 
-                var obj = xmlBase as Xml.Contents.PlayList;
+                var xmlPlayList = xmlBase as Xml.Contents.PlayList;
 
                 
-                List<PlayListDetail> entity = new List<PlayListDetail>();
+                List<PlayListDetail> details = new List<PlayListDetail>();
 
                 int sequence = 0;
 
-                foreach (var item in obj.ItemList.Items)
+                foreach (var item in xmlPlayList.ItemList.Items)
                 {
                     var detail = new PlayListDetail();
 
                     string path = SignagePath.Combine(RootFolder, item.ItemInfo);
                     using (StreamReader reader = new StreamReader(path))
                     {
-                        Xml.Common.XmlBase xb = this.CreateXmlBase(reader);
+                        Xml.Common.XmlBase itemXmlBase = this.CreateXmlBase(reader);
 
                         var repContent = CreateRepository(typeof(Content)) as IRepository<Content>;
                         var repPictureEffect = CreateRepository(typeof(PictureEffect)) as IRepository<PictureEffect>;
                         {
                             Content content = null;
 
-                            if (xb is ContentsBase ) {
-                                var contentBase = (ContentsBase)xb;
+                            if (itemXmlBase is ContentsBase ) {
+                                var contentBase = (ContentsBase)itemXmlBase;
                                 var name = Path.GetFileName(contentBase.Url);
 
                                 if (contentBase.Type.Equals("video"))
                                 {
-                                    content = repContent.Single(c => c.Name.Equals(name) && c is Video && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(variable.scheduleId) : variable.scheduleId.Equals(0)));
+                                    content = repContent.Single(c => c.Name.Equals(name) && c is Video && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(target.scheduleId) : target.scheduleId.Equals(0)));
                                 }
 
                                 if (contentBase.Type.Equals("still"))
@@ -345,11 +345,11 @@ namespace SignageWin.Persistences
                                     if (contentBase.Original != null && contentBase.Original.Equals("true"))
                                     {
                                         var nameWithoutExtension = Path.GetFileNameWithoutExtension(name);
-                                        content = repContent.Single(c => c.Name.Equals(nameWithoutExtension) && c is Still && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(variable.scheduleId) : variable.scheduleId.Equals(0)));
+                                        content = repContent.Single(c => c.Name.Equals(nameWithoutExtension) && c is Still && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(target.scheduleId) : target.scheduleId.Equals(0)));
                                     }
                                     else
                                     {
-                                        content = repContent.Single(c => c.Name.Equals(name) && c is Still && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(variable.scheduleId) : variable.scheduleId.Equals(0)));
+                                        content = repContent.Single(c => c.Name.Equals(name) && c is Still && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(target.scheduleId) : target.scheduleId.Equals(0)));
                                     }
                                 }
                                 
@@ -363,15 +363,15 @@ namespace SignageWin.Persistences
                                     detail.PictureEffectId = repPictureEffect.Single(pe => pe.Name.Equals(item.BeforeEffect)).Id;
                                 }
 
-                                entity.Add(detail);
+                                details.Add(detail);
                             }
-                            else if (xb is Xml.Contents.Live)
+                            else if (itemXmlBase is Xml.Contents.Live)
                             {
-                                var live = (Xml.Contents.Live)xb;
+                                var live = (Xml.Contents.Live)itemXmlBase;
 
                                 if (live.Type.Equals("live"))
                                 {
-                                    content = repContent.Single(c => c is Entities.Live && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(variable.scheduleId) : variable.scheduleId.Equals(0)));
+                                    content = repContent.Single(c => c is Entities.Live && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(target.scheduleId) : target.scheduleId.Equals(0)));
                                 }
 
                                 detail.Content = content;
@@ -379,47 +379,47 @@ namespace SignageWin.Persistences
                                 detail.PlayOrder = ++sequence;
                                 detail.Duration = new Duration(item.Duration).ToInt();
 
-                                entity.Add(detail);
+                                details.Add(detail);
                             }
                         }
                     }
                 }
 
-                var listName = DateTime.Parse(obj.UpdateTime).ToString("yyyyMMddHHmmss") + ".list";
+                var listName = DateTime.Parse(xmlPlayList.UpdateTime).ToString("yyyyMMddHHmmss") + ".list";
 
                 var palyList = new Entities.PlayList
                 {
-                    PlayListDetails = entity,
-                    Duration = new Duration(obj.Duration).ToInt(),
+                    PlayListDetails = details,
+                    Duration = new Duration(xmlPlayList.Duration).ToInt(),
                     Name = listName,
-                    UpdatedAt = obj.UpdateTime,
-                    Label = obj.Name,
+                    UpdatedAt = xmlPlayList.UpdateTime,
+                    Label = xmlPlayList.Name,
 
-                    ScheduleId = variable.scheduleId.Equals(0) ? scheduleIdOrNull : variable.scheduleId,
+                    ScheduleId = target.scheduleId.Equals(0) ? scheduleIdOrNull : target.scheduleId,
                 };
 
                 return palyList;
             }
             else if (xmlBase is Xml.Setup.Environment)
             {
-                var obj = xmlBase as Xml.Setup.Environment;
+                var xmlEnvironment = xmlBase as Xml.Setup.Environment;
 
                 var entity = new SignageWin.Persistences.Entities.Environment();
 
-                entity.DateChangeTime = new Duration(obj.DayChangeTime).ToInt();
+                entity.DateChangeTime = new Duration(xmlEnvironment.DayChangeTime).ToInt();
 
-                int value;
-                if (int.TryParse(obj.StartWeekDay, out value))
+                int startDayOfWeek;
+                if (int.TryParse(xmlEnvironment.StartWeekDay, out startDayOfWeek))
                 {
-                    entity.StartDayOfWeek = value;
+                    entity.StartDayOfWeek = startDayOfWeek;
                 }
                 
-                entity.StartTime = new Duration(obj.SignageTime.StartTime).ToInt();
-                entity.EndTime = new Duration(obj.SignageTime.EndTime).ToInt();
+                entity.StartTime = new Duration(xmlEnvironment.SignageTime.StartTime).ToInt();
+                entity.EndTime = new Duration(xmlEnvironment.SignageTime.EndTime).ToInt();
                 
-                entity.FixableLoadingTime = obj.SyncPlayMode;
+                entity.FixableLoadingTime = xmlEnvironment.SyncPlayMode;
 
-                entity.ScheduleId = variable.scheduleId.Equals(0) ? scheduleIdOrNull : variable.scheduleId;
+                entity.ScheduleId = target.scheduleId.Equals(0) ? scheduleIdOrNull : target.scheduleId;
 
                 return entity;
             }
@@ -436,9 +436,9 @@ namespace SignageWin.Persistences
                     if (!string.IsNullOrEmpty(defaultSetting.BackMiusic.Url)) {
                         var url = defaultSetting.BackMiusic.Url;
 
-                        if (!defaultSetting.BackMiusic.Url.StartsWith(variable.scheduleId.ToString()))
+                        if (!defaultSetting.BackMiusic.Url.StartsWith(target.scheduleId.ToString()))
                         {
-                            url = SignagePath.Combine(variable.scheduleId.ToString(), url);
+                            url = SignagePath.Combine(target.scheduleId.ToString(), url);
                         }
 
                         var absUrl = SignagePath.ConvertRelativeToAbsolutePath(url);
@@ -486,7 +486,7 @@ namespace SignageWin.Persistences
                 entity.PicturePlayTime = new Duration(defaultSetting.Duration.Still).ToInt();
                 entity.PowerPlayTime = new Duration(defaultSetting.Duration.Power).ToInt();
 
-                entity.ScheduleId = variable.scheduleId.Equals(0) ? scheduleIdOrNull : variable.scheduleId;
+                entity.ScheduleId = target.scheduleId.Equals(0) ? scheduleIdOrNull : target.scheduleId;
 
                 return entity;
             }
@@ -504,7 +504,7 @@ namespace SignageWin.Persistences
 
                 Schedule schedule = null;
 
-                if (variable.scheduleId == 0)
+                if (target.scheduleId == 0)
                 {
                     schedule = new Schedule
                     {
@@ -516,7 +516,7 @@ namespace SignageWin.Persistences
                 }
                 else
                 {
-                    schedule = repSchedule.Find(variable.scheduleId);
+                    schedule = repSchedule.Find(target.scheduleId);
                 }
 
                 // パターンのレコードを取得
@@ -591,13 +591,13 @@ namespace SignageWin.Persistences
 
                                 if (contentBase.Type.Equals("still"))
                                 {
-                                    var content = repContent.Single(c => c is Still && c.Label.Equals(contentBase.Label) && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(variable.scheduleId) : variable.scheduleId.Equals(0)));
+                                    var content = repContent.Single(c => c is Still && c.Label.Equals(contentBase.Label) && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(target.scheduleId) : target.scheduleId.Equals(0)));
                                     detail.ContentId = content.Id;
                                     detail.Content = content;
                                 }
                                 else if (contentBase.Type.Equals("video"))
                                 {
-                                    var content = repContent.Single(c => c is Video && c.Name.Equals(name) && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(variable.scheduleId) : variable.scheduleId.Equals(0)));
+                                    var content = repContent.Single(c => c is Video && c.Name.Equals(name) && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(target.scheduleId) : target.scheduleId.Equals(0)));
                                     detail.ContentId = content.Id;
                                     detail.Content = content;
                                 }
@@ -608,9 +608,9 @@ namespace SignageWin.Persistences
                             }
                             else if (itemXmlBase is Xml.Contents.Live)
                             {
-                                var obj = repContent.Single(c => c is Entities.Live && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(variable.scheduleId) : variable.scheduleId.Equals(0)));
-                                detail.ContentId = obj.Id;
-                                detail.Content = obj;
+                                var content = repContent.Single(c => c is Entities.Live && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(target.scheduleId) : target.scheduleId.Equals(0)));
+                                detail.ContentId = content.Id;
+                                detail.Content = content;
                             }
                             else
                             {
@@ -656,7 +656,7 @@ namespace SignageWin.Persistences
 
                                 if (contentBase.Type.Equals("audio"))
                                 {
-                                    detail.ContentId = repContent.Single(c => c is Audio && c.Name.Equals(name) && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(variable.scheduleId) : variable.scheduleId.Equals(0))).Id;
+                                    detail.ContentId = repContent.Single(c => c is Audio && c.Name.Equals(name) && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(target.scheduleId) : target.scheduleId.Equals(0))).Id;
                                 }
                                 else
                                 {
@@ -705,7 +705,7 @@ namespace SignageWin.Persistences
                             {
                                 var contentBase = itemXmlBase as Xml.Contents.Brightness;
 
-                                var content = repContent.Single(c => c is Entities.Brightness && c.Name.Equals(name) && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(variable.scheduleId) : variable.scheduleId.Equals(0)));
+                                var content = repContent.Single(c => c is Entities.Brightness && c.Name.Equals(name) && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(target.scheduleId) : target.scheduleId.Equals(0)));
                                 detail.ContentId = content.Id;
                                 detail.Content = content;
                             }
@@ -751,7 +751,7 @@ namespace SignageWin.Persistences
                             {
                                 var contentBase = itemXmlBase as Xml.Contents.Power;
 
-                                var content = repContent.Single(c => c is Entities.Power && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(variable.scheduleId) : variable.scheduleId.Equals(0)));
+                                var content = repContent.Single(c => c is Entities.Power && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(target.scheduleId) : target.scheduleId.Equals(0)));
                                 detail.ContentId = content.Id;
                                 detail.Content = content;
                             }
@@ -771,14 +771,14 @@ namespace SignageWin.Persistences
                 var timeTable2 = timeTable;
 
                 var folderName = Path.Combine(RootFolder, "info", "day");
-                string path2 = Path.Combine(folderName, string.Format("day_{0:D2}.list", timeTable2.SequenceNumber));
+                string dayListPath = Path.Combine(folderName, string.Format("day_{0:D2}.list", timeTable2.SequenceNumber));
 
                 if (!System.IO.Directory.Exists(folderName))
                 {
                     System.IO.Directory.CreateDirectory(folderName);
                 }
 
-                using (var writer = new StreamWriter(path2, false, System.Text.Encoding.UTF8))
+                using (var writer = new StreamWriter(dayListPath, false, System.Text.Encoding.UTF8))
                 {
                     writer.Write(Xml.XmlStringFactory.CreateXmlString(timeTable2));
                 }
@@ -787,26 +787,26 @@ namespace SignageWin.Persistences
             }
             else if (xmlBase is Xml.Codec.Codec)
             {
-                var obj = xmlBase as Xml.Codec.Codec;
+                var xmlCodec = xmlBase as Xml.Codec.Codec;
 
                 var codec = new Entities.Codec
                 {
-                    AudioChannels = obj.AudioChannel,
-                    AudioId = obj.AudioId,
-                    AudioSamplingRate = obj.AudioSamplingRate,
-                    AudioSubId = obj.AudioSubId,
-                    AudioUnsupported = obj.AudioUnSupported,
-                    Duration = obj.Duration,
-                    FileSize = obj.FileSize,
-                    Height = obj.Height,
-                    MediaType = obj.MediaType,
-                    TimeStamp = obj.TimeStamp,
-                    VideoFrameRate = obj.VideoFrameRate,
-                    VideoId = obj.VideoId,
-                    VideoSubId = obj.VideoSubId,
-                    Width = obj.Width,
-                    OrgWidth = obj.OrgWidth,
-                    OrgHeight = obj.OrgHeight,
+                    AudioChannels = xmlCodec.AudioChannel,
+                    AudioId = xmlCodec.AudioId,
+                    AudioSamplingRate = xmlCodec.AudioSamplingRate,
+                    AudioSubId = xmlCodec.AudioSubId,
+                    AudioUnsupported = xmlCodec.AudioUnSupported,
+                    Duration = xmlCodec.Duration,
+                    FileSize = xmlCodec.FileSize,
+                    Height = xmlCodec.Height,
+                    MediaType = xmlCodec.MediaType,
+                    TimeStamp = xmlCodec.TimeStamp,
+                    VideoFrameRate = xmlCodec.VideoFrameRate,
+                    VideoId = xmlCodec.VideoId,
+                    VideoSubId = xmlCodec.VideoSubId,
+                    Width = xmlCodec.Width,
+                    OrgWidth = xmlCodec.OrgWidth,
+                    OrgHeight = xmlCodec.OrgHeight,
                 };
 
                 return codec;
