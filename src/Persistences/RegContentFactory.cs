@@ -768,10 +768,8 @@ namespace SignageWin.Persistences
                 repTimeTableDetail.Save(true);
 
                 // XML出力
-                var timeTable2 = timeTable;
-
                 var folderName = Path.Combine(RootFolder, "info", "day");
-                string dayListPath = Path.Combine(folderName, string.Format("day_{0:D2}.list", timeTable2.SequenceNumber));
+                string dayListPath = Path.Combine(folderName, string.Format("day_{0:D2}.list", timeTable.SequenceNumber));
 
                 if (!System.IO.Directory.Exists(folderName))
                 {
@@ -780,7 +778,7 @@ namespace SignageWin.Persistences
 
                 using (var writer = new StreamWriter(dayListPath, false, System.Text.Encoding.UTF8))
                 {
-                    writer.Write(Xml.XmlStringFactory.CreateXmlString(timeTable2));
+                    writer.Write(Xml.XmlStringFactory.CreateXmlString(timeTable));
                 }
 
                 return schedule;
