@@ -80,15 +80,14 @@ namespace SignageWin.Persistences
             if (xmlBase is Xml.Contents.ContentsBase)
             {
                 var contents = xmlBase as Xml.Contents.ContentsBase;
-                dynamic dynamicContents = xmlBase;
                 fileInfo = new FileInfo(contents.Url);
                 sourceFileName = contents.Url;
                 destinationFileName = Path.Combine(StorageRootPath, RelativePath, ScheduleId.ToString(), "contents"
                                                         , contents.Type,  fileInfo.Name);
                 xmlFileFullPath = Path.Combine(StorageRootPath, RelativePath, ScheduleId.ToString(), "info"
                                                         , "contents", contents.Type
-                                                        , ((!string.IsNullOrEmpty(dynamicContents.Original)
-                                                            && dynamicContents.Original.Equals("true"))
+                                                        , ((!string.IsNullOrEmpty(contents.Original)
+                                                            && contents.Original.Equals("true"))
                                                             ? Path.GetFileNameWithoutExtension(fileInfo.Name) 
                                                             : fileInfo.Name)  + ".info");
                 
