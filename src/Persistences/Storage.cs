@@ -72,8 +72,8 @@ namespace SignageWin.Persistences
 
             if (xmlBase is Xml.Schedule)
             {
-                var p = xmlBase as Xml.Schedule;
-                xmlFileFullPath = Path.Combine(StorageRootPath, RelativePath, ScheduleId.ToString(), "info", "schedule",  p.Day + ".sch");
+                var xmlSchedule = xmlBase as Xml.Schedule;
+                xmlFileFullPath = Path.Combine(StorageRootPath, RelativePath, ScheduleId.ToString(), "info", "schedule",  xmlSchedule.Day + ".sch");
                 return new ScheduleStorage(ScheduleId, xmlFileFullPath);
             }
             
@@ -96,18 +96,18 @@ namespace SignageWin.Persistences
 
             if (xmlBase is Xml.Contents.PlayList)
             {
-                var p = xmlBase as Xml.Contents.PlayList;
+                var xmlPlayList = xmlBase as Xml.Contents.PlayList;
                 try
                 {
                     FilePathConverter converter = new FilePathConverter();
                     xmlFileFullPath = converter.GetFilePath(
                             Path.Combine(StorageRootPath, RelativePath, ScheduleId.ToString(), "info", "playlist"),
-                            p.Name);
+                            xmlPlayList.Name);
                 }
                 catch (ArgumentException)
                 {
                     xmlFileFullPath = Path.Combine(StorageRootPath, RelativePath, ScheduleId.ToString(), "info", "playlist",
-                            DateTime.Parse(p.UpdateTime).ToString("yyyyMMddHHmmss") + ".list");
+                            DateTime.Parse(xmlPlayList.UpdateTime).ToString("yyyyMMddHHmmss") + ".list");
                 }
 
                 return new Storage(ScheduleId, xmlFileFullPath);
