@@ -109,8 +109,6 @@ namespace SignageWin.Persistences.Entities
                     logger.DebugFormat("DB schema version: {0}", currentVersion);
                 }
 
-                var m = this;
-
                 // 指定されたバージョンのスキーマにアップグレード、あるいは、ダウングレードする
                 logger.InfoFormat("DB Schema migrate from {0} to {1}.", currentVersion, Targetversion);
                 // Equal versions fall into the else branch, whose loop condition is false at once,
@@ -124,7 +122,7 @@ namespace SignageWin.Persistences.Entities
                         // of the version being reached: going from 2 to 4 runs Version3.Up, then
                         // Version4.Up.
                         currentVersion++;
-                        var version = m.Versions[currentVersion];
+                        var version = this.Versions[currentVersion];
 
                         // One transaction per version keeps that version's statements and its
                         // SchemaInfoes row together; an exception disposes it uncommitted, rolling
@@ -173,7 +171,7 @@ namespace SignageWin.Persistences.Entities
                     // 3 and then 2.
                     while (Targetversion < currentVersion)
                     {
-                        var version = m.Versions[currentVersion];
+                        var version = this.Versions[currentVersion];
 
                         using (var tr = cn.BeginTransaction())
                         {
