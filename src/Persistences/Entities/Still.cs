@@ -79,7 +79,7 @@ namespace SignageWin.Persistences.Entities
                 // The info file is named after the image without its extension, so a.jpg gives
                 // a.info in the schedule's info/contents/still folder.
                 return SignagePath.Combine(
-                    ((int?)ScheduleId).HasValue ? ((int)ScheduleId).ToString() : "0",
+                    ScheduleId.HasValue ? ((int)ScheduleId).ToString() : "0",
                          "info", "contents", this.GetTypeString(), 
                 System.IO.Path.GetFileNameWithoutExtension(GetFileName()) + ".info");
 

@@ -60,7 +60,7 @@ namespace SignageWin.Persistences.Entities
         public override int GetScheduleId()
         {
             // A timetable without a schedule reports 0 instead of failing on the cast below.
-            if ((int?)ScheduleId == null) return 0;
+            if (ScheduleId == null) return 0;
             return (int)ScheduleId;
         }
 
@@ -73,7 +73,7 @@ namespace SignageWin.Persistences.Entities
             // SequenceNumber is a string, so it goes into the name as stored. Schedule 5 with
             // sequence 03 gives a path combined from 5, info, day and day_03.list.
             return SignagePath.Combine(
-                ((int?)ScheduleId).HasValue ? ScheduleId.ToString() : "0",
+                ScheduleId.HasValue ? ScheduleId.ToString() : "0",
                 "info", "day",
                     string.Format("day_{0:D2}.list", SequenceNumber));
         }

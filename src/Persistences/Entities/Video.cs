@@ -70,7 +70,7 @@ namespace SignageWin.Persistences.Entities
         {
             // Every video of a schedule shares this one path, built from the schedule ID,
             // thumbnail, video and video.png.
-            return SignagePath.Combine(((int?)ScheduleId).HasValue ? ScheduleId.ToString() : "0", 
+            return SignagePath.Combine(ScheduleId.HasValue ? ScheduleId.ToString() : "0", 
                 "thumbnail", this.GetTypeString(), "video.png");
         }
     }
