@@ -110,7 +110,7 @@ namespace SignageWin.Persistences.Xml
             {
                 var scheduleTimeTable = entity as ScheduleTimeTable;
 
-                if (scheduleTimeTable.ScheduleType == ScheduleKind.EveryDay || (int)scheduleTimeTable.ScheduleType == 0)
+                if (scheduleTimeTable.ScheduleType == ScheduleKind.EveryDay || scheduleTimeTable.ScheduleType == ScheduleKind.OnlyOnce)
                 {
                     xmlText = XmlUtility.MakeXmlString(new Schedule
                     {
