@@ -70,11 +70,10 @@ namespace SignageWin.Persistences.Xml.Contents {
 
             } else if (entity is Entities.PlayList) {
                 var plist = entity as Entities.PlayList;
-                var cnt = plist as Content;
                 var playList = new Xml.Contents.PlayList();
-                playList.Id = cnt.Id.ToString();
-                playList.Duration = new Duration(cnt.Duration).ToString("hh\\:mm\\:ss");
-                playList.Name = cnt.Label;
+                playList.Id = plist.Id.ToString();
+                playList.Duration = new Duration(plist.Duration).ToString("hh\\:mm\\:ss");
+                playList.Name = plist.Label;
                 if (string.IsNullOrEmpty(plist.UpdatedAt)) {
                     playList.UpdateTime = System.DateTime.Now.ToString(Common.XmlUtility.GetDateTimeFormat(), System.Globalization.CultureInfo.InvariantCulture);
                 } else {
