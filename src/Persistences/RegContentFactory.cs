@@ -189,8 +189,6 @@ namespace SignageWin.Persistences
         /// <returns></returns>
         public EntityBase CreateEntity(Xml.Common.XmlBase xmlBase, string RootFolder, int scheduleId)
         {
-            var target = new { scheduleId = scheduleId };
-
             Nullable<Int32> scheduleIdOrNull = null;
 
             if (xmlBase is Xml.Contents.Brightness)
@@ -209,7 +207,7 @@ namespace SignageWin.Persistences
                     Original = original,
                     Percentage = int.Parse(xmlBrightness.BrightnessLevel),
 
-                    ScheduleId = target.scheduleId.Equals(0) ? scheduleIdOrNull : target.scheduleId,
+                    ScheduleId = scheduleId.Equals(0) ? scheduleIdOrNull : scheduleId,
                 };
 
                 return entity;
@@ -229,7 +227,7 @@ namespace SignageWin.Persistences
 
                         FileName = xmlContents.Url,
 
-                        ScheduleId = target.scheduleId.Equals(0) ? scheduleIdOrNull : target.scheduleId,
+                        ScheduleId = scheduleId.Equals(0) ? scheduleIdOrNull : scheduleId,
                     };
 
                     return entity;
@@ -245,7 +243,7 @@ namespace SignageWin.Persistences
 
                         FileName = xmlContents.Url,
 
-                        ScheduleId = target.scheduleId.Equals(0) ? scheduleIdOrNull : target.scheduleId,
+                        ScheduleId = scheduleId.Equals(0) ? scheduleIdOrNull : scheduleId,
                     };
 
                     return entity;
@@ -262,7 +260,7 @@ namespace SignageWin.Persistences
                         FileName = xmlContents.Url,                        
                         Original = xmlContents.Original != null && xmlContents.Original.Equals("true"),
 
-                        ScheduleId = target.scheduleId.Equals(0) ? scheduleIdOrNull : target.scheduleId,
+                        ScheduleId = scheduleId.Equals(0) ? scheduleIdOrNull : scheduleId,
                     };
 
                     return entity;
@@ -281,7 +279,7 @@ namespace SignageWin.Persistences
 
                     LiveType = "hdmi",
 
-                    ScheduleId = target.scheduleId.Equals(0) ? scheduleIdOrNull : target.scheduleId,
+                    ScheduleId = scheduleId.Equals(0) ? scheduleIdOrNull : scheduleId,
                 };
 
                 return entity;
@@ -302,7 +300,7 @@ namespace SignageWin.Persistences
 
                     Original = original,
 
-                    ScheduleId = target.scheduleId.Equals(0) ? scheduleIdOrNull : target.scheduleId,
+                    ScheduleId = scheduleId.Equals(0) ? scheduleIdOrNull : scheduleId,
                 };
 
                 return entity;
@@ -337,7 +335,7 @@ namespace SignageWin.Persistences
 
                                 if (contentBase.Type.Equals("video"))
                                 {
-                                    content = repContent.Single(c => c.Name.Equals(name) && c is Video && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(target.scheduleId) : target.scheduleId.Equals(0)));
+                                    content = repContent.Single(c => c.Name.Equals(name) && c is Video && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(scheduleId) : scheduleId.Equals(0)));
                                 }
 
                                 if (contentBase.Type.Equals("still"))
@@ -345,11 +343,11 @@ namespace SignageWin.Persistences
                                     if (contentBase.Original != null && contentBase.Original.Equals("true"))
                                     {
                                         var nameWithoutExtension = Path.GetFileNameWithoutExtension(name);
-                                        content = repContent.Single(c => c.Name.Equals(nameWithoutExtension) && c is Still && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(target.scheduleId) : target.scheduleId.Equals(0)));
+                                        content = repContent.Single(c => c.Name.Equals(nameWithoutExtension) && c is Still && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(scheduleId) : scheduleId.Equals(0)));
                                     }
                                     else
                                     {
-                                        content = repContent.Single(c => c.Name.Equals(name) && c is Still && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(target.scheduleId) : target.scheduleId.Equals(0)));
+                                        content = repContent.Single(c => c.Name.Equals(name) && c is Still && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(scheduleId) : scheduleId.Equals(0)));
                                     }
                                 }
                                 
@@ -371,7 +369,7 @@ namespace SignageWin.Persistences
 
                                 if (live.Type.Equals("live"))
                                 {
-                                    content = repContent.Single(c => c is Entities.Live && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(target.scheduleId) : target.scheduleId.Equals(0)));
+                                    content = repContent.Single(c => c is Entities.Live && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(scheduleId) : scheduleId.Equals(0)));
                                 }
 
                                 detail.Content = content;
@@ -395,7 +393,7 @@ namespace SignageWin.Persistences
                     UpdatedAt = xmlPlayList.UpdateTime,
                     Label = xmlPlayList.Name,
 
-                    ScheduleId = target.scheduleId.Equals(0) ? scheduleIdOrNull : target.scheduleId,
+                    ScheduleId = scheduleId.Equals(0) ? scheduleIdOrNull : scheduleId,
                 };
 
                 return palyList;
@@ -419,7 +417,7 @@ namespace SignageWin.Persistences
                 
                 entity.FixableLoadingTime = xmlEnvironment.SyncPlayMode;
 
-                entity.ScheduleId = target.scheduleId.Equals(0) ? scheduleIdOrNull : target.scheduleId;
+                entity.ScheduleId = scheduleId.Equals(0) ? scheduleIdOrNull : scheduleId;
 
                 return entity;
             }
@@ -436,9 +434,9 @@ namespace SignageWin.Persistences
                     if (!string.IsNullOrEmpty(defaultSetting.BackMiusic.Url)) {
                         var url = defaultSetting.BackMiusic.Url;
 
-                        if (!defaultSetting.BackMiusic.Url.StartsWith(target.scheduleId.ToString()))
+                        if (!defaultSetting.BackMiusic.Url.StartsWith(scheduleId.ToString()))
                         {
-                            url = SignagePath.Combine(target.scheduleId.ToString(), url);
+                            url = SignagePath.Combine(scheduleId.ToString(), url);
                         }
 
                         var absUrl = SignagePath.ConvertRelativeToAbsolutePath(url);
@@ -486,7 +484,7 @@ namespace SignageWin.Persistences
                 entity.PicturePlayTime = new Duration(defaultSetting.Duration.Still).ToInt();
                 entity.PowerPlayTime = new Duration(defaultSetting.Duration.Power).ToInt();
 
-                entity.ScheduleId = target.scheduleId.Equals(0) ? scheduleIdOrNull : target.scheduleId;
+                entity.ScheduleId = scheduleId.Equals(0) ? scheduleIdOrNull : scheduleId;
 
                 return entity;
             }
@@ -504,7 +502,7 @@ namespace SignageWin.Persistences
 
                 Schedule schedule = null;
 
-                if (target.scheduleId == 0)
+                if (scheduleId == 0)
                 {
                     schedule = new Schedule
                     {
@@ -516,7 +514,7 @@ namespace SignageWin.Persistences
                 }
                 else
                 {
-                    schedule = repSchedule.Find(target.scheduleId);
+                    schedule = repSchedule.Find(scheduleId);
                 }
 
                 // パターンのレコードを取得
@@ -591,13 +589,13 @@ namespace SignageWin.Persistences
 
                                 if (contentBase.Type.Equals("still"))
                                 {
-                                    var content = repContent.Single(c => c is Still && c.Label.Equals(contentBase.Label) && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(target.scheduleId) : target.scheduleId.Equals(0)));
+                                    var content = repContent.Single(c => c is Still && c.Label.Equals(contentBase.Label) && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(scheduleId) : scheduleId.Equals(0)));
                                     detail.ContentId = content.Id;
                                     detail.Content = content;
                                 }
                                 else if (contentBase.Type.Equals("video"))
                                 {
-                                    var content = repContent.Single(c => c is Video && c.Name.Equals(name) && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(target.scheduleId) : target.scheduleId.Equals(0)));
+                                    var content = repContent.Single(c => c is Video && c.Name.Equals(name) && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(scheduleId) : scheduleId.Equals(0)));
                                     detail.ContentId = content.Id;
                                     detail.Content = content;
                                 }
@@ -608,7 +606,7 @@ namespace SignageWin.Persistences
                             }
                             else if (itemXmlBase is Xml.Contents.Live)
                             {
-                                var content = repContent.Single(c => c is Entities.Live && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(target.scheduleId) : target.scheduleId.Equals(0)));
+                                var content = repContent.Single(c => c is Entities.Live && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(scheduleId) : scheduleId.Equals(0)));
                                 detail.ContentId = content.Id;
                                 detail.Content = content;
                             }
@@ -656,7 +654,7 @@ namespace SignageWin.Persistences
 
                                 if (contentBase.Type.Equals("audio"))
                                 {
-                                    detail.ContentId = repContent.Single(c => c is Audio && c.Name.Equals(name) && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(target.scheduleId) : target.scheduleId.Equals(0))).Id;
+                                    detail.ContentId = repContent.Single(c => c is Audio && c.Name.Equals(name) && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(scheduleId) : scheduleId.Equals(0))).Id;
                                 }
                                 else
                                 {
@@ -703,9 +701,7 @@ namespace SignageWin.Persistences
 
                             if (itemXmlBase is Xml.Contents.Brightness)
                             {
-                                var contentBase = itemXmlBase as Xml.Contents.Brightness;
-
-                                var content = repContent.Single(c => c is Entities.Brightness && c.Name.Equals(name) && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(target.scheduleId) : target.scheduleId.Equals(0)));
+                                var content = repContent.Single(c => c is Entities.Brightness && c.Name.Equals(name) && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(scheduleId) : scheduleId.Equals(0)));
                                 detail.ContentId = content.Id;
                                 detail.Content = content;
                             }
@@ -749,9 +745,7 @@ namespace SignageWin.Persistences
 
                             if (itemXmlBase is Xml.Contents.Power)
                             {
-                                var contentBase = itemXmlBase as Xml.Contents.Power;
-
-                                var content = repContent.Single(c => c is Entities.Power && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(target.scheduleId) : target.scheduleId.Equals(0)));
+                                var content = repContent.Single(c => c is Entities.Power && (c.ScheduleId.HasValue ? c.ScheduleId.Value.Equals(scheduleId) : scheduleId.Equals(0)));
                                 detail.ContentId = content.Id;
                                 detail.Content = content;
                             }
