@@ -106,21 +106,21 @@ namespace SignageWin.BrowserInterface
                 }
                 EntityBase entity = this.factory.CreateEntity(xml, 0);
                 Storage storage = Storage.CreateInstance(xml, scheduleId, "01");
-                object contentModel = this.factory.CreateRepository(typeof(Content));
+                IRepository<Content> contentModel = this.factory.CreateRepository(typeof(Content)) as IRepository<Content>;
                 #endregion
 
                 #region 削除可能判定チェック :  削除対象のメディアファイルが[非]背景音楽に使われているかチェックする
                 ContentsBase cont = xml as ContentsBase;
 
-                int? schedule_id = null;
+                int? scheduleIdOrNull = null;
                 if (scheduleId > 0)
                 {
-                    schedule_id = scheduleId;
+                    scheduleIdOrNull = scheduleId;
                 }
                 Content content = null;
-                foreach (var obj in ((dynamic)this.factory.CreateRepository(typeof(Content))).ListAll())
+                foreach (var obj in (this.factory.CreateRepository(typeof(Content)) as IRepository<Content>).ListAll())
                 {
-                    if (schedule_id.Equals(((dynamic)obj).ScheduleId) && ((dynamic)obj).GetTypeString().Equals(entity.GetTypeString()))
+                    if (scheduleIdOrNull.Equals(obj.ScheduleId) && obj.GetTypeString().Equals(entity.GetTypeString()))
                     {
                         string comparison = "";
                         if (entity is Brightness)
@@ -133,9 +133,9 @@ namespace SignageWin.BrowserInterface
                             comparison = entity.GetName();
                         }
 
-                        if (((dynamic)obj).Name.Equals(comparison))
+                        if (obj.Name.Equals(comparison))
                         {
-                            content = (Content)obj;
+                            content = obj;
                             break;
                         }
                     }
@@ -219,8 +219,8 @@ namespace SignageWin.BrowserInterface
                 #endregion
 
                 // DBからの削除
-                ((dynamic)contentModel).Remove(content);
-                ((dynamic)contentModel).Save();
+                contentModel.Remove(content);
+                contentModel.Save();
 
                 if (!(entity is Brightness))
                 {
