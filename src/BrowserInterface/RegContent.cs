@@ -116,8 +116,7 @@ namespace SignageWin.BrowserInterface
                 }
 
                 var xml = param[ParameterName.ItemInfo];
-                var txId = factory.BeginTransaction();
-                using (dynamic XmlTransaction = txId)
+                using (var transaction = factory.BeginTransaction())
                 {
                     XmlBase xmlBase = null;
                     try
@@ -231,12 +230,11 @@ namespace SignageWin.BrowserInterface
                     int scheduleId = 0;
                     if (!string.IsNullOrEmpty(param[ParameterName.ScheduleId]))
                     {
-                        dynamic dynamicContent = content;
                         if (!int.TryParse(param[ParameterName.ScheduleId], out scheduleId))
                         {
                             throw new SignageWinException(ErrorCode.InvalidScheduleId, parameters);
                         }
-                        dynamicContent.ScheduleId = scheduleId;
+                        content.ScheduleId = scheduleId;
                     }
 
                     var storage = Storage.CreateInstance(xmlBase, scheduleId, "01");
@@ -252,11 +250,11 @@ namespace SignageWin.BrowserInterface
                     string fileSize = getter.GetProperty("FileSize", StreamKind.General);
                     string duration = getter.GetProperty("Duration", StreamKind.General);
 
-                    int valInt = 0;
-                    if (int.TryParse(fileSize, out valInt))
+                    int fileSizeValue = 0;
+                    if (int.TryParse(fileSize, out fileSizeValue))
                     {
                         // ストレージ残量　チェック
-                        regChecker.CheckDriveSpace(valInt, valInt.ToString());
+                        regChecker.CheckDriveSpace(fileSizeValue, fileSizeValue.ToString());
                     }
 
                     bool isChangeThumb = true;
@@ -284,13 +282,13 @@ namespace SignageWin.BrowserInterface
                             content.GetTypeString(), content.GetFileName(), xml, regChecker);
 
                         string Filename = Path.GetFileName(destFile);
-                        Content existArea = repository.SingleOrDefault(
+                        Content existingContent = repository.SingleOrDefault(
                             c => c is Audio
                             && (scheduleId.Equals(0) ? !c.ScheduleId.HasValue : c.ScheduleId.Value.Equals(scheduleId))
                             && c.Name.Equals(Filename));
-                        if (existArea != null)
+                        if (existingContent != null)
                         {
-                            repository.Remove(existArea);
+                            repository.Remove(existingContent);
                         }
 
                         // サムネイル作成
@@ -310,13 +308,13 @@ namespace SignageWin.BrowserInterface
                             content.GetTypeString(), content.GetFileName(), xml, regChecker);
 
                         string Filename = Path.GetFileName(destFile);
-                        Content existArea = repository.SingleOrDefault(
+                        Content existingContent = repository.SingleOrDefault(
                             c => c is Still
                             && (scheduleId.Equals(0) ? !c.ScheduleId.HasValue : c.ScheduleId.Value.Equals(scheduleId))
                             && c.Name.Equals(Filename));
-                        if (existArea != null)
+                        if (existingContent != null)
                         {
-                            repository.Remove(existArea);
+                            repository.Remove(existingContent);
                         }
 
                         // サムネイル作成
@@ -331,13 +329,13 @@ namespace SignageWin.BrowserInterface
                             content.GetTypeString(), content.GetFileName(), xml, regChecker);
 
                         string Filename = Path.GetFileName(destFile);
-                        Content existArea = repository.SingleOrDefault(
+                        Content existingContent = repository.SingleOrDefault(
                             c => c is Video
                             && (scheduleId.Equals(0) ? !c.ScheduleId.HasValue : c.ScheduleId.Value.Equals(scheduleId))
                             && c.Name.Equals(Filename));
-                        if (existArea != null)
+                        if (existingContent != null)
                         {
-                            repository.Remove(existArea);
+                            repository.Remove(existingContent);
                         }
 
                         // サムネイル作成
@@ -400,7 +398,7 @@ namespace SignageWin.BrowserInterface
                                 codecRep.Save(true);
                                 Storage.CreateXmlFile(codec);
                             }
-                            XmlTransaction.Commit();
+                            transaction.Commit();
                         }
                         catch (DbUpdateException dbue)
                         {
