@@ -65,7 +65,7 @@ namespace SignageWin.BrowserInterface
             pbd.StartPosition = FormStartPosition.CenterScreen;
             OnOutputComplete += new OutputCompleteEventHandler(pbd.ProgressChanged);
             OnTaskComplete += new TaskCompleteEventHandler(pbd.TaskComplete);
-            using (dynamic iCMW = Factory.BeginTransaction())
+            using (var transaction = Factory.BeginTransaction())
             {
                 var outputRepos = Factory.CreateRepository(typeof(Output)) as IRepository<Output>;
                 var outputDetailRepos = Factory.CreateRepository(typeof(OutputDetail)) as IRepository<OutputDetail>;
@@ -131,14 +131,14 @@ namespace SignageWin.BrowserInterface
                     pbd.Title = ProgressBarTitle;
 
                     int index = ProgressBarCaption.IndexOf("${proceeding}");
-                    string caption1 = ProgressBarCaption.Substring(0, index);
-                    string caption2 = ProgressBarCaption.Substring(index);
-                    caption1 = caption1.Replace("<br />", "\n");
-                    caption1 = caption1.Replace("${device_name}", equipment.DeviceName);
-                    caption2 = caption2.Replace("${proceeding}", "(" + outputNo.ToString() + "/" + ProgressBarAllOutputCnt + ")");
+                    string caption = ProgressBarCaption.Substring(0, index);
+                    string proceedingText = ProgressBarCaption.Substring(index);
+                    caption = caption.Replace("<br />", "\n");
+                    caption = caption.Replace("${device_name}", equipment.DeviceName);
+                    proceedingText = proceedingText.Replace("${proceeding}", "(" + outputNo.ToString() + "/" + ProgressBarAllOutputCnt + ")");
                     outputNo++;
-                    pbd.Caption = caption1;
-                    pbd.ProceedingText = caption2;
+                    pbd.Caption = caption;
+                    pbd.ProceedingText = proceedingText;
                     pbd.CancelBtnText = ProgressBarCancelBtnText;
 
                     Action progressBar = () =>
@@ -441,13 +441,13 @@ namespace SignageWin.BrowserInterface
                     }
                     catch (AggregateException ae)
                     {
-                        bool excep = false;
+                        bool isTaskCanceled = false;
                         foreach (var e in ae.InnerExceptions)
                         {
                             //キャンセルされたら
                             if (e.GetType().Name == "TaskCanceledException")
                             {
-                                excep = true;
+                                isTaskCanceled = true;
                             }
                             //SignageWinExceptionが出たらメッセージ表示
                             if (e is SignageWinException)
@@ -455,7 +455,7 @@ namespace SignageWin.BrowserInterface
                                 throw e;
                             }
                         }
-                        if (excep) { throw new TaskCanceledException(projectorId.ToString()); }
+                        if (isTaskCanceled) { throw new TaskCanceledException(projectorId.ToString()); }
                         throw ae;
                     }
                     catch (OperationCanceledException)
@@ -478,7 +478,7 @@ namespace SignageWin.BrowserInterface
                 {
                     Directory.Delete(tmpDirectory, true);
                 }
-                iCMW.Commit();
+                transaction.Commit();
             }            
         }
     
