@@ -510,7 +510,7 @@ namespace SignageWin.BrowserInterface
             if (xmlBase is WeekDay)
             {
                 var dw = xmlBase as WeekDay;
-                dw.SetWeekIdFromFileName(((ScheduleTimeTable)(object)entity).ScheduleExecute);
+                dw.SetWeekIdFromFileName(((ScheduleTimeTable)entity).ScheduleExecute);
             }
             var storage = Storage.CreateInstance(xmlBase, entity.GetScheduleId(), seqNo);
             if (entity is PlayList)
@@ -519,7 +519,7 @@ namespace SignageWin.BrowserInterface
                 var dirName = fileConv.GetDirectoryName(storage.XmlFileFullPath, "playlist");
                 storage.XmlFileFullPath = Path.Combine(dirName, fileName);
             }
-            else if (entity is SignageWin.Persistences.Entities.Still && ((Still)(object)entity).IsOriginal)
+            else if (entity is SignageWin.Persistences.Entities.Still && ((Still)entity).IsOriginal)
             {
                 // still.png は still.info となる為、ファイル名だけ変更しディレクトリは再作成しない
                 var fileName = Path.GetFileNameWithoutExtension(entity.GetName()) + ".info";

@@ -86,7 +86,7 @@ namespace SignageWin.BrowserInterface
                     // divides by zero, and the general catch below turns that into a failure
                     // response.
                     var percentage = 100 * doneDevice / totalDevice;
-                    progress = (int)percentage;
+                    progress = percentage;
                 }
 
                 var output_progress = new XElement("output_progress", progress);

@@ -290,7 +290,7 @@ namespace SignageWin.BrowserInterface
 				result = false;
 				// Looks up the projector named in the exception so its DeviceName can go into the
 				// reply beside its id.
-				Equipment equipment = (Equipment)(factory.CreateRepository(typeof(Equipment)) as IRepository<Equipment>).Find(ex.ProjectorId);
+				Equipment equipment = (factory.CreateRepository(typeof(Equipment)) as IRepository<Equipment>).Find(ex.ProjectorId);
 				XElement element = new XElement("failure_info",
 				                                new XElement("output_to",OutputMediaLAN),
 				                                new XElement("output_id", ex.OutputId),
@@ -364,7 +364,7 @@ namespace SignageWin.BrowserInterface
 							);
 						}
 					}
-					element = (XElement)fpList;
+					element = fpList;
 				}
 				XElement x = new XElement("failure_info", new XElement("output_to",outputTo), element);
 				responseXml = ResponseWebIFXmlFactory.CreateFailXml(ex.ErrorCode, x);
