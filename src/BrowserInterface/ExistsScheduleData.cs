@@ -40,7 +40,7 @@ namespace SignageWin.BrowserInterface
 
         public bool Request(string parameters, out string responseXml)
         {
-            var b = true;
+            var result = true;
             try
             {
                 var p = new Parameter(parameters);
@@ -65,11 +65,11 @@ namespace SignageWin.BrowserInterface
             }
             catch (SignageWinException e)
             {
-                b = false;
+                result = false;
                 responseXml = ResponseWebIFXmlFactory.CreateFailXml(e.ErrorCode);
             }
             logger.Debug(responseXml);
-            return b;
+            return result;
         }
     }
 

@@ -29,7 +29,7 @@ namespace SignageWin.BrowserInterface
 
         public bool Request(string parameters, out string responseXml)
         {
-            var b = true;
+            var result = true;
             try
             {
 
@@ -94,11 +94,11 @@ namespace SignageWin.BrowserInterface
             }
             catch(SignageWinException e)
             {
-                b = false;
+                result = false;
                 responseXml = ResponseWebIFXmlFactory.CreateFailXml(e.ErrorCode);
             }
             logger.Debug(responseXml);
-            return b;
+            return result;
         }
 
         private static bool IsInsideStorage(string path)

@@ -54,7 +54,7 @@ namespace SignageWin.BrowserInterface
         public bool Request(string parameters, out string responseXml)
         {
             var req = new Parameter(parameters);
-            var b = true;
+            var result = true;
             try
             {
                 var scheduleId = 0;
@@ -87,11 +87,11 @@ namespace SignageWin.BrowserInterface
             }
             catch (SignageWinException e)
             {
-                b = false;
+                result = false;
                 responseXml = ResponseWebIFXmlFactory.CreateFailXml(e.ErrorCode);
             }
             logger.Debug(responseXml);
-            return b;
+            return result;
 		}
     }
 }

@@ -56,7 +56,7 @@ namespace SignageWin.BrowserInterface
         public bool Request(string parameters, out string responseXml)
         {
             logger.Debug(parameters);
-            var b = true;
+            var result = true;
             try
             {
                 var req = new Parameter(parameters);
@@ -98,10 +98,10 @@ namespace SignageWin.BrowserInterface
             catch (SignageWinException e)
             {
                 responseXml = ResponseWebIFXmlFactory.CreateFailXml(e.ErrorCode);
-                b = false;
+                result = false;
             }
             logger.Debug(responseXml);
-            return b;
+            return result;
         }
 	}
 }

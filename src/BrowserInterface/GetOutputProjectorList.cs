@@ -56,7 +56,7 @@ namespace SignageWin.BrowserInterface
         }
         public bool Request(string parameters, out string responseXml)
         {
-            var b = true;
+            var result = true;
             try
             {
                 var req = new Parameter(parameters);
@@ -122,10 +122,10 @@ namespace SignageWin.BrowserInterface
             catch(SignageWinException e)
             {
                 responseXml = ResponseWebIFXmlFactory.CreateFailXml(e.ErrorCode);
-                b = false;
+                result = false;
             }
             logger.Debug(responseXml);
-            return b;
+            return result;
         }
     }
 }

@@ -76,7 +76,7 @@ namespace SignageWin.BrowserInterface
         /// <returns>true:処理継続／false:処理終了</returns>
         public bool Request(String parameters, out string responseXml)
         {
-            bool exitFlag = true;
+            bool result = true;
             try
             {
                 Parameter param = new Parameter(parameters);
@@ -238,10 +238,10 @@ namespace SignageWin.BrowserInterface
             catch (SignageWinException e)
             {
                 responseXml = ResponseWebIFXmlFactory.CreateFailXml(e.ErrorCode, null);
-                exitFlag = false;
+                result = false;
             }
             logger.Debug(responseXml);
-            return exitFlag;
+            return result;
         }
         #endregion // メソッド
     }

@@ -59,7 +59,7 @@ namespace SignageWin.BrowserInterface
         /// </returns>
         public bool Request(string parameters, out string responseXml)
         {
-            bool en = true;
+            bool result = true;
             try
             {
                 Parameter request = new Parameter(parameters);
@@ -165,18 +165,18 @@ namespace SignageWin.BrowserInterface
             }
             catch (SignageWinException se)
             {
-                en = false;
+                result = false;
                 // ここにレスポンスがNGの場合を記載する。
                 responseXml = ResponseWebIFXmlFactory.CreateFailXml(se.ErrorCode);
             }
             catch (Exception e)
             {
-                en = false;
+                result = false;
                 // ここにレスポンスがNGの場合を記載する。
                 responseXml = ResponseWebIFXmlFactory.CreateFailXml(ErrorCode.UpdateFailedDetail);
             }
             logger.Debug(responseXml);
-            return en;
+            return result;
         }
 
         /// <summary>
