@@ -90,7 +90,7 @@ namespace SignageWin.BrowserInterface
     /// </summary>
     internal class ExistsScheduleDataForSd : IExistsScheduleData
     {
-        IRepository<Schedule> scheduleRepostiroy;
+        IRepository<Schedule> scheduleRepository;
 
         private string SdRoot { get; set; }
 
@@ -101,7 +101,7 @@ namespace SignageWin.BrowserInterface
 
         public ExistsScheduleDataForSd(string root)
         {
-            scheduleRepostiroy = new Repository<SignageContext, Schedule>();
+            scheduleRepository = new Repository<SignageContext, Schedule>();
             SdRoot = root;
         }
 
@@ -113,7 +113,7 @@ namespace SignageWin.BrowserInterface
                 string sid = File.ReadAllText(ExportInfoFilePath);
                 if (int.TryParse(sid, out id))
                 {
-                    return scheduleRepostiroy.Any(sch => sch.Id.Equals(id));
+                    return scheduleRepository.Any(sch => sch.Id.Equals(id));
                 }
             }
             return false;
@@ -138,9 +138,9 @@ namespace SignageWin.BrowserInterface
             int id;
             if (Exists() && int.TryParse(GetScheduleId(), out id))
             {
-                if (scheduleRepostiroy.Find(id) != null)
+                if (scheduleRepository.Find(id) != null)
                 {
-                    name = scheduleRepostiroy.Find(id).Name;
+                    name = scheduleRepository.Find(id).Name;
 
                 }
                 
