@@ -81,16 +81,16 @@ namespace SignageWin.BrowserInterface
                 xmlBase.WeekId = request[ParameterName.WeekId];
 
                 // Repository,Entityを作る
-                IRepository<ScheduleTimeTable> scheduleTimeTable = this.factory.CreateRepository(typeof(ScheduleTimeTable)) as IRepository<ScheduleTimeTable>;
-                IRepository<TimeTable> timeTable = this.factory.CreateRepository(typeof(TimeTable)) as IRepository<TimeTable>;
+                IRepository<ScheduleTimeTable> scheduleTimeTableRepository = this.factory.CreateRepository(typeof(ScheduleTimeTable)) as IRepository<ScheduleTimeTable>;
+                IRepository<TimeTable> timeTableRepository = this.factory.CreateRepository(typeof(TimeTable)) as IRepository<TimeTable>;
 
                 ScheduleTimeTable timeTableEntity = null;
                 ScheduleKind weekday = ConvertWeekId(request[ParameterName.WeekId]);
-                TimeTable timeTableOnDB = timeTable.Single(t => t.ScheduleId.HasValue
+                TimeTable timeTableOnDB = timeTableRepository.Single(t => t.ScheduleId.HasValue
                     && (t.ScheduleId.Value.Equals(scheduleId) && t.SequenceNumber.Equals(xmlBase.Id)));
-                if (scheduleTimeTable.Any(st => st.ScheduleId.Equals(scheduleId) && st.ScheduleType == weekday))
+                if (scheduleTimeTableRepository.Any(st => st.ScheduleId.Equals(scheduleId) && st.ScheduleType == weekday))
                 {
-                    timeTableEntity = scheduleTimeTable.Single(st => st.ScheduleId.Equals(scheduleId) && st.ScheduleType == weekday);
+                    timeTableEntity = scheduleTimeTableRepository.Single(st => st.ScheduleId.Equals(scheduleId) && st.ScheduleType == weekday);
                     timeTableEntity.TimeTableId = timeTableOnDB.Id;
                     timeTableEntity.TimeTable = timeTableOnDB;
                 }
@@ -103,7 +103,7 @@ namespace SignageWin.BrowserInterface
                         ScheduleExecute = weekday.ToString(),
                         TimeTableId = timeTableOnDB.Id
                     };
-                    scheduleTimeTable.Add(timeTableEntity);
+                    scheduleTimeTableRepository.Add(timeTableEntity);
                 }
                 string xmlString = SignageWin.Persistences.Xml.XmlStringFactory.CreateXmlString(timeTableEntity);
                 Storage storage = Storage.CreateInstance(xmlBase, scheduleId, "01");
@@ -111,7 +111,7 @@ namespace SignageWin.BrowserInterface
                 // ここにレスポンスを設定する。
                 XElement addNode = new XElement("weekly_info_path", xmlBase.ItemInfo);
                 responseXml = ResponseWebIFXmlFactory.CreateSuccessXml(addNode);
-                scheduleTimeTable.Save();
+                scheduleTimeTableRepository.Save();
                 // ここにレスポンスがOKの場合を記載する。
                 return true;
             }

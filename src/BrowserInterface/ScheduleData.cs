@@ -376,12 +376,12 @@ namespace SignageWin.BrowserInterface
             #endregion
             #region playlist file register
             var picRepository = factory.CreateRepository(typeof(PictureEffect)) as IRepository<PictureEffect>;
-            var defRepository = factory.CreateRepository(typeof(ColorSetting)) as IRepository<ColorSetting>;
+            var colorSettingRepository = factory.CreateRepository(typeof(ColorSetting)) as IRepository<ColorSetting>;
             {
                 var playListFolder = new DirectoryInfo(Path.Combine(Root.FullName, "info", "playlist"));
                 if (playListFolder.Exists)
                 {
-                    var pd = factory.CreateRepository(typeof(PlayListDetail)) as SignageWin.Repositories.IRepository<SignageWin.Persistences.Entities.PlayListDetail>;
+                    var playListDetailRepository = factory.CreateRepository(typeof(PlayListDetail)) as SignageWin.Repositories.IRepository<SignageWin.Persistences.Entities.PlayListDetail>;
                     var stillRep = factory.CreateRepository(typeof(Still)) as SignageWin.Repositories.IRepository<SignageWin.Persistences.Entities.Still>;
                     var videoRep = factory.CreateRepository(typeof(Video)) as SignageWin.Repositories.IRepository<SignageWin.Persistences.Entities.Video>;
                     foreach (var plFile in playListFolder.GetFiles())
@@ -442,9 +442,9 @@ namespace SignageWin.BrowserInterface
                                         }
                                     }
                                 }
-                                pd.Add(detail);
+                                playListDetailRepository.Add(detail);
                             }
-                            pd.Save(true);
+                            playListDetailRepository.Save(true);
                             #endregion
 
                             Storage.CreateXmlFile(plEntity);
@@ -453,7 +453,7 @@ namespace SignageWin.BrowserInterface
                 }
             }
             #endregion
-            var timetableDetailRepository = factory.CreateRepository(typeof(Audio)) as IRepository<Audio>;
+            var audioRepository = factory.CreateRepository(typeof(Audio)) as IRepository<Audio>;
 
             #region timetable regist
             if (dayFolder.Exists)
@@ -489,7 +489,7 @@ namespace SignageWin.BrowserInterface
                                 if (!string.IsNullOrEmpty(div.Color))
                                 {
                                     var colorId = int.Parse(div.Color);
-                                    detail.ColorSettingId = defRepository.Single(cs => cs.Id.Equals(colorId)).Id;
+                                    detail.ColorSettingId = colorSettingRepository.Single(cs => cs.Id.Equals(colorId)).Id;
                                 }
                                 if (!string.IsNullOrEmpty(div.BeforeEffect))
                                 {
