@@ -21,7 +21,7 @@ namespace SignageWin.BrowserInterface
 
         private class ErrorCode
         {
-            internal static string NullWeekdayInfo = "NULL_SCHEDULE_ID";
+            internal static string NullScheduleId = "NULL_SCHEDULE_ID";
             internal static string NullWeekInfoPath = "NULL_WEEKDAY_INFO_PATH";
             internal static string InvalidScheduleId = "INVALID_SCHEDULE_ID";
             internal static string InvalidWeekdayInfoPath = "INVALID_WEEKDAY_INFO_PATH";

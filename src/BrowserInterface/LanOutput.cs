@@ -501,14 +501,14 @@ namespace SignageWin.BrowserInterface
                 }
                 catch (AggregateException aggregateEx)
                 {
-                    var TaskCanceledException = false;
+                    var isTaskCanceled = false;
                     SignageWinException ex1 = null;
                     SignageNetworkException ex2 = null;
                     foreach (var ex in aggregateEx.InnerExceptions)
                     {
                         if (ex.GetType().Name == "TaskCanceledException")
                         {
-                            TaskCanceledException = true;
+                            isTaskCanceled = true;
                         }
                         else if (ex.GetType().Name == "SignageWinException")
                         {
@@ -524,10 +524,10 @@ namespace SignageWin.BrowserInterface
                         }
                         if (ex is OperationCanceledException)
                         {
-                            TaskCanceledException = true;
+                            isTaskCanceled = true;
                         }
                     }
-                    if (TaskCanceledException)
+                    if (isTaskCanceled)
                     {
                         throw new TaskCanceledException("1");
                     }
@@ -882,8 +882,8 @@ namespace SignageWin.BrowserInterface
         private static bool CheckArchiveFileSize(List<TarArchive> archives)
         {
             var limitFileSize = long.Parse(ConfigurationManager.AppSettings["LimitTarFileSize"]);
-            var diff = archives.Sum(ar => ar.GetFileSize());
-            if (diff > limitFileSize)
+            var totalSize = archives.Sum(ar => ar.GetFileSize());
+            if (totalSize > limitFileSize)
             {
                 logger.InfoFormat("LimitTarFileSize[{0}]", limitFileSize);
                 return false;

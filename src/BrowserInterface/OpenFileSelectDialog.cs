@@ -207,8 +207,8 @@ namespace SignageWin.BrowserInterface
 
                             if (!allExtension)
                             {
-                                var resultExtensions = new FileInfo(files[i]);
-                                if (!extensionSet.Any(e => resultExtensions.Name.EndsWith(e, StringComparison.OrdinalIgnoreCase)))
+                                var selectedFile = new FileInfo(files[i]);
+                                if (!extensionSet.Any(e => selectedFile.Name.EndsWith(e, StringComparison.OrdinalIgnoreCase)))
                                 {
                                     throw new SignageWinException(ErrorCode.InvalidExtension, files[i]);
                                 }

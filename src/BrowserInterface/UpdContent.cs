@@ -54,7 +54,7 @@ namespace SignageWin.BrowserInterface
             internal static string InvalidAccess = "INVALID_ACCESS";
             internal static string SdRootInvalid = "SD_ROOT_INVALID";
 
-            internal static string UploadFailedInfo = "UPDATE_FAILED_INFO";
+            internal static string UpdateFailedInfo = "UPDATE_FAILED_INFO";
             internal static string InvalidXmlFormat = "INVALID_XML_FORMAT";
 
         }

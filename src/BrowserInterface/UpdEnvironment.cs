@@ -97,7 +97,7 @@ namespace SignageWin.BrowserInterface
                 // Repository取得
                 IRepository<Environment> repo =
                     this.factory.CreateRepository(typeof(Environment)) as IRepository<Environment>;
-                var envDate = repo.Single(env => scheduleId.Equals(0) ? (env.ScheduleId == null) : (env.ScheduleId.Value.Equals(scheduleId)));
+                var envData = repo.Single(env => scheduleId.Equals(0) ? (env.ScheduleId == null) : (env.ScheduleId.Value.Equals(scheduleId)));
 
                 CheckSetValue(entity.DateChangeTime.ToString(), ErrorCode.InvalidEnvironmentInfo, entity.DateChangeTime.ToString());
                 CheckSetValue(entity.StartDayOfWeek.ToString(), ErrorCode.InvalidEnvironmentInfo, entity.StartDayOfWeek.ToString());
@@ -106,11 +106,11 @@ namespace SignageWin.BrowserInterface
                 CheckSetValue(entity.EndTime.ToString(), ErrorCode.InvalidEnvironmentInfo,
                     entity.EndTime.ToString());
 
-                envDate.DateChangeTime = entity.DateChangeTime;
-                envDate.EndTime = entity.EndTime;
-                envDate.StartTime = entity.StartTime;
-                envDate.StartDayOfWeek = entity.StartDayOfWeek;
-                envDate.FixableLoadingTime = entity.FixableLoadingTime;
+                envData.DateChangeTime = entity.DateChangeTime;
+                envData.EndTime = entity.EndTime;
+                envData.StartTime = entity.StartTime;
+                envData.StartDayOfWeek = entity.StartDayOfWeek;
+                envData.FixableLoadingTime = entity.FixableLoadingTime;
 
                 repo.Save();
 

@@ -70,11 +70,11 @@ namespace SignageWin.BrowserInterface.Common
             {
                 // Every .info file in all subfolders counts as one registered content. A missing
                 // folder skips the check entirely.
-                IEnumerable<String> directories = Directory.EnumerateFiles(filePath, "*.info",
+                IEnumerable<String> infoFiles = Directory.EnumerateFiles(filePath, "*.info",
                                             SearchOption.AllDirectories);
                 // The limit is reached at 500. With 499 files present the check passes and one
                 // more can be registered; with 500 it throws.
-                if (directories.Count() >= 500)
+                if (infoFiles.Count() >= 500)
                 {
                     throw new SignageWinException(ErrorCode.OverContensCount, errorMessage);
                 }
@@ -90,11 +90,11 @@ namespace SignageWin.BrowserInterface.Common
             // 登録プレイリスト数がを上回っているか
             if (Directory.Exists(filePath))
             {
-                IEnumerable<String> directories = Directory.EnumerateFiles(filePath, "*.list",
+                IEnumerable<String> listFiles = Directory.EnumerateFiles(filePath, "*.list",
                                             SearchOption.AllDirectories);
                 // Same rule for .list files: 499 existing playlists pass, and 500 throws
                 // OVER_PLAYLIST_COUNT.
-                if (directories.Count() >= 500)
+                if (listFiles.Count() >= 500)
                 {
                     throw new SignageWinException(ErrorCode.OverPlaylistCount, errorMessage);
                 }
