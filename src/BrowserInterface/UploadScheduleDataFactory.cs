@@ -24,7 +24,7 @@ namespace SignageWin.BrowserInterface
             string uploadType = parameter[UploadScheduleData.ParameterName.Upload];
             if (uploadType.Equals("file"))
             {
-                string tarFileName = Path.GetFileName(parameter["upload_file_path"]);
+                string tarFileName = Path.GetFileName(parameter[UploadScheduleData.ParameterName.UploadFilePath]);
                 // Example: "x_3_y.tar" gives "3", which parses as an integer, so the per-day
                 // handler is chosen. A name with no '_' makes the index throw before any handler
                 // is built.

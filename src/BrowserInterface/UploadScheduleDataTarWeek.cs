@@ -26,7 +26,7 @@ namespace SignageWin.BrowserInterface
             // Takes the second '_'-separated segment of the file name. That segment must equal
             // exactly one ScheduleKind name, case-sensitively; if none matches, Single throws and
             // the handler is never created.
-            scheduleExecute = Path.GetFileName(parameter["upload_file_path"]).Split('_')[1];
+            scheduleExecute = Path.GetFileName(parameter[UploadScheduleData.ParameterName.UploadFilePath]).Split('_')[1];
             ScheduleKind[] scheduleKinds = Enum.GetValues(typeof(ScheduleKind)) as ScheduleKind[];
             scheduleKind = scheduleKinds.Single(sk => sk.ToString().Equals(scheduleExecute));
         }
