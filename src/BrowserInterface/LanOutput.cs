@@ -74,7 +74,7 @@ namespace SignageWin.BrowserInterface
         //70万画素コンテンツ判定
         private void ImCompatibleContentsCheck(Output output, IEnumerable<Equipment> projectors)
         {
-            bool flg = false;
+            bool hasVideoAt60Fps = false;
             List<int> imCompatibleProjectorIDs = new List<int>();
             List<string> imCompatibleprojectorNames = new List<string>();
             if (ForceOutput == "true") return;
@@ -88,12 +88,12 @@ namespace SignageWin.BrowserInterface
                     int.TryParse(video_info.Element("video_frame_rate").Value, out frameRateMax);
                     if (frameRateMax == 60)
                     {
-                        flg = true;
+                        hasVideoAt60Fps = true;
                         break;
                     }
                 }
             }
-            if (flg)
+            if (hasVideoAt60Fps)
             {
                 if (!projectors.Any(p => string.IsNullOrEmpty(p.PortNumber)))
                 {
@@ -220,7 +220,7 @@ namespace SignageWin.BrowserInterface
 
             try
             {
-                int No = 1;
+                int projectorNo = 1;
                 List<int> imCompatibleProjectorIDs = new List<int>();
                 List<string> imCompatibleprojectorNames = new List<string>();
                 Dictionary<int, string> relativeVideoMap = new Dictionary<int, string>();
@@ -235,7 +235,7 @@ namespace SignageWin.BrowserInterface
                 var token = cts.Token;
 
                 var projectorTask = new List<Task>();
-                List<threadReport> tr = new List<threadReport>();
+                List<threadReport> threadReports = new List<threadReport>();
                 bool compTarCreate = false;
                 var TarContents = AcquireTarContents(ScheduleId);
                 int SendJobCount = 3;
@@ -272,11 +272,11 @@ namespace SignageWin.BrowserInterface
                         pbd.CancelBtnText = ProgressBarCancelBtnText;
                         pbd.Title = ProgressBarTitle;
 
-                        var _work = ProgressBarCaption.Replace("<br />", ",").Split(',');
-                        _work[2] = _work[2].Replace("${device_name}", "{0}");
-                        pbd.InfomationText = _work[0];
-                        pbd.PreparationText = _work[1];
-                        pbd.DescriptionText = _work[2];
+                        var captionParts = ProgressBarCaption.Replace("<br />", ",").Split(',');
+                        captionParts[2] = captionParts[2].Replace("${device_name}", "{0}");
+                        pbd.InfomationText = captionParts[0];
+                        pbd.PreparationText = captionParts[1];
+                        pbd.DescriptionText = captionParts[2];
 
                         //送信可能確認
                         //送信先プロジェクター一覧
@@ -315,7 +315,7 @@ namespace SignageWin.BrowserInterface
 
                         historyDetail.Status = OutputStatus.Preparing;
 
-                        if (No == 1)
+                        if (projectorNo == 1)
                         {
                             //プログレスバー表示非同期実行
                             var tarTask = Task.Run(() => FormMain.Instance.Invoke(new Action(() =>
@@ -464,9 +464,9 @@ namespace SignageWin.BrowserInterface
                             }
                             finally
                             {
-                                lock (tr)
+                                lock (threadReports)
                                 {
-                                    tr.Add(treport);
+                                    threadReports.Add(treport);
                                 }
                                 if (!token.IsCancellationRequested)
                                 {
@@ -476,18 +476,18 @@ namespace SignageWin.BrowserInterface
                             }
                         }, token);
                         projectorTask.Add(compTask);
-                        No++;
+                        projectorNo++;
                     }
                     // Taskの成功完了を待つ
                     Task.WaitAll(projectorTask.ToArray(), -1, token);
                     detailRepository.Save(true);
                     equipmentRepository.Save(true);
-                    while (tr.Count() != ProjectorIds.Count())
+                    while (threadReports.Count() != ProjectorIds.Count())
                     {
                         token.ThrowIfCancellationRequested();
                     }
                     string exString = string.Empty;
-                    foreach (var rpt in tr)
+                    foreach (var rpt in threadReports)
                     {
                         if (!string.IsNullOrEmpty(rpt.ErrorCode))
                         {
@@ -502,8 +502,8 @@ namespace SignageWin.BrowserInterface
                 catch (AggregateException aggregateEx)
                 {
                     var isTaskCanceled = false;
-                    SignageWinException ex1 = null;
-                    SignageNetworkException ex2 = null;
+                    SignageWinException signageWinException = null;
+                    SignageNetworkException networkException = null;
                     foreach (var ex in aggregateEx.InnerExceptions)
                     {
                         if (ex.GetType().Name == "TaskCanceledException")
@@ -512,15 +512,15 @@ namespace SignageWin.BrowserInterface
                         }
                         else if (ex.GetType().Name == "SignageWinException")
                         {
-                            ex1 = ex as SignageWinException;
+                            signageWinException = ex as SignageWinException;
                         }
                         else if (ex is SignagePreOutputCheckException)
                         {
-                            ex1 = ex as SignagePreOutputCheckException;
+                            signageWinException = ex as SignagePreOutputCheckException;
                         }
                         if (ex is SignageNetworkException)
                         {
-                            ex2 = ex as SignageNetworkException;
+                            networkException = ex as SignageNetworkException;
                         }
                         if (ex is OperationCanceledException)
                         {
@@ -531,13 +531,13 @@ namespace SignageWin.BrowserInterface
                     {
                         throw new TaskCanceledException("1");
                     }
-                    else if (ex2 != null)
+                    else if (networkException != null)
                     {
-                        throw ex2;
+                        throw networkException;
                     }
-                    else if (ex1 != null)
+                    else if (signageWinException != null)
                     {
-                        throw (ex1);
+                        throw (signageWinException);
                     }
                     else
                     {
@@ -603,9 +603,9 @@ namespace SignageWin.BrowserInterface
                 
                 var whenAllTask = Task.WhenAll(uploadTasks);
                 int compCount = 0;
-                foreach (string x in whenAllTask.Result)
+                foreach (string responseText in whenAllTask.Result)
                 {
-                    var doc = XDocument.Parse(x);
+                    var doc = XDocument.Parse(responseText);
                     var result = doc.XPathSelectElement("/response/result/result_cd");
                     if (result != null)
                     {
