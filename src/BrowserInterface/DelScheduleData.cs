@@ -57,23 +57,23 @@ namespace SignageWin.BrowserInterface
                     throw new SignageWinException(ErrorCode.NullScheduleId, parameters);
                 }
 
-                string[] scheduleId = parameter[ParameterName.ScheduleId].Split(',');
+                string[] scheduleIds = parameter[ParameterName.ScheduleId].Split(',');
 
-                int num;
+                int scheduleId;
 
-                foreach (string schedId in scheduleId)
+                foreach (string schedId in scheduleIds)
                 {
-                    if (!int.TryParse(schedId, out num))
+                    if (!int.TryParse(schedId, out scheduleId))
                     {
                         throw new SignageWinException(ErrorCode.InvalidScheduleId, parameters);
                     }
 
-                    Schedule schedule = repository.Find(num);
+                    Schedule schedule = repository.Find(scheduleId);
 
                     repository.Remove(schedule);
 
                     var xml = new Persistences.Xml.Schedule();
-                    var storage = Storage.CreateInstance(xml, num, "01");
+                    var storage = Storage.CreateInstance(xml, scheduleId, "01");
                     storage.DeleteContentFile();
 
                     repository.Save(true);

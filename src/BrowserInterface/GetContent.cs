@@ -73,14 +73,14 @@ namespace SignageWin.BrowserInterface
                     }
         
                     //動画情報（codecフォルダよりコーデック情報をロード）
-                    var codeIf = SignagePath.Combine(Storage.StorageRootPath, Storage.RelativePath, scheduleIDText, "codec/video", contentID + ".cod");
-                    var codeObj = XElement.Load(SignagePath.ConvertToWindowsPath(codeIf));
+                    var codecInfoPath = SignagePath.Combine(Storage.StorageRootPath, Storage.RelativePath, scheduleIDText, "codec/video", contentID + ".cod");
+                    var codecInfo = XElement.Load(SignagePath.ConvertToWindowsPath(codecInfoPath));
         
                     //映像のフレームレートを取得
-                    var FrameRateTmp = 0;
-                    int.TryParse(codeObj.Element("video_frame_rate").Value, out FrameRateTmp);
+                    var frameRate = 0;
+                    int.TryParse(codecInfo.Element("video_frame_rate").Value, out frameRate);
 
-                    if (FrameRateTmp == 60)
+                    if (frameRate == 60)
                     {
                         incompatible = "true";
                     }

@@ -276,10 +276,10 @@ namespace SignageWin.BrowserInterface
 				// The factory picks the concrete output from the parameters. The AbstractOutput
 				// constructor repeats these checks and parses the projector id list, so a bad id
 				// such as "3,,5" fails there with InvalidProjectorId.
-				AbstractOutput u = OutputScheduleDataFactory.Create(parameter, this.factory);
+				AbstractOutput output = OutputScheduleDataFactory.Create(parameter, this.factory);
 				// Runs the whole export before returning, so any failure inside it reaches the
 				// catch blocks below.
-				u.Execute();
+				output.Execute();
 				
 				// Only reached when Execute returned without throwing.
 				responseXml = ResponseWebIFXmlFactory.CreateSuccessXml();
@@ -366,8 +366,8 @@ namespace SignageWin.BrowserInterface
 					}
 					element = fpList;
 				}
-				XElement x = new XElement("failure_info", new XElement("output_to",outputTo), element);
-				responseXml = ResponseWebIFXmlFactory.CreateFailXml(ex.ErrorCode, x);
+				XElement failureInfo = new XElement("failure_info", new XElement("output_to",outputTo), element);
+				responseXml = ResponseWebIFXmlFactory.CreateFailXml(ex.ErrorCode, failureInfo);
 			}
 			catch (OperationCanceledException ex)
 			{

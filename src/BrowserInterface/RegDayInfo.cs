@@ -481,11 +481,11 @@ namespace SignageWin.BrowserInterface
                     var dir = Path.Combine(Storage.StorageRootPath, Storage.RelativePath, scheduleId.ToString(), "info", "day");
                     string day_info_filename = timeTable.GetXmlFilePath();
                     Storage.CreateXmlFile(savedTimeTable);
-                    var poxml = new XElement("day_info_path", day_info_filename);
+                    var dayInfoPathElement = new XElement("day_info_path", day_info_filename);
 
                     trans.Commit();
 
-                    responseXml = ResponseWebIFXmlFactory.CreateSuccessXml(poxml);
+                    responseXml = ResponseWebIFXmlFactory.CreateSuccessXml(dayInfoPathElement);
                 }
             }
             catch (SignageWinException e)

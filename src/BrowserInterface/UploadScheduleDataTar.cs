@@ -187,9 +187,9 @@ namespace SignageWin.BrowserInterface
 
             // Every file of the package is expanded into the same folder, so a later file
             // overwrites a same-named file from an earlier one.
-            foreach (var t in tar.GetAllFiles())
+            foreach (var tarFile in tar.GetAllFiles())
             {
-                ExpandTAR(t, tmpTarPath);
+                ExpandTAR(tarFile, tmpTarPath);
             }
 
             this.LoadFromFolder(new System.IO.DirectoryInfo(tmpTarPath), scheduleName);

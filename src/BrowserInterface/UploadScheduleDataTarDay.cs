@@ -80,11 +80,11 @@ namespace SignageWin.BrowserInterface
 
             // The one-time run is tied to the schedule's first time table, and First throws if the
             // schedule has none.
-            TimeTable ttTmp = this.schedule.TimeTables.First();
+            TimeTable firstTimeTable = this.schedule.TimeTables.First();
             ScheduleTimeTable stt = new ScheduleTimeTable()
             {
                 ScheduleId = this.schedule.Id,
-                TimeTableId = ttTmp.Id,
+                TimeTableId = firstTimeTable.Id,
                 ScheduleType = ScheduleKind.OnlyOnce,
                 ScheduleExecute = this.scheduleExecute
             };

@@ -51,9 +51,9 @@ namespace SignageWin.BrowserInterface
                 //バックアップファイルのパス
                 string backupFile = param[ParameterNames.BackupFilePath];
 
-                IDividedRestoreFile fn = DividedRestoreFileFactory.Create(backupFile);
+                IDividedRestoreFile restoreFile = DividedRestoreFileFactory.Create(backupFile);
 
-                XElement result_info = new XElement("validate_result", !fn.HasMissingNumber());
+                XElement result_info = new XElement("validate_result", !restoreFile.HasMissingNumber());
                 responseXml = ResponseWebIFXmlFactory.CreateSuccessXml(result_info);
 
             }

@@ -29,9 +29,9 @@ namespace SignageWin.BrowserInterface.Common
                 size += fileInfo.Length;
             }
             //フォルダ直下全フォルダを再帰的に操作する
-            foreach (DirectoryInfo dirInfo2 in dirInfo.GetDirectories())
+            foreach (DirectoryInfo subDirInfo in dirInfo.GetDirectories())
             {
-                size += GetDirectoryFileSize(dirInfo2);
+                size += GetDirectoryFileSize(subDirInfo);
             }
             return size;
         }
