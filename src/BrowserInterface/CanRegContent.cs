@@ -120,14 +120,14 @@ namespace SignageWin.BrowserInterface
                 }
                 else
                 {
-                    XDocument responseSucdess = new XDocument(
+                    XDocument failureResponse = new XDocument(
                         new XDeclaration("1.0", "utf-8", null),
                         new XElement("response",
                             new XElement("result",
                                 new XElement("result_cd", false),
                                 new XElement("error_cd", ErrorCode.InvalidContent))));
 
-                    responseSucdess.Save(stringWriter);
+                    failureResponse.Save(stringWriter);
                     responseXml = stringWriter.GetStringBuilder().ToString();
                     result = false;
                 }

@@ -180,7 +180,7 @@ namespace SignageWin.BrowserInterface
                         {
                             var xmlBase = factory.CreateXmlBase(stream) as SignageWin.Persistences.Xml.Day;
 
-                            var wday = new TimeTable()
+                            var dayTimeTable = new TimeTable()
                             {
                                 Name = xmlBase.Name,
                                 ScheduleId = schedule.Id,
@@ -188,10 +188,10 @@ namespace SignageWin.BrowserInterface
                                 OriginalXml = copyStream.ReadToEnd()
                             };
 
-                            timetableRepository.Add(wday);
+                            timetableRepository.Add(dayTimeTable);
                             timetableRepository.Save(true);
 
-                            timetableRelation[dayFile.Name] = wday.Id;
+                            timetableRelation[dayFile.Name] = dayTimeTable.Id;
                         }
                     }
                 }
