@@ -7,7 +7,7 @@ namespace SignageWin.Utilities
 {
     class ThumbnailCreater
     {
-        public static string createThumbnail(string imageFullPath, string thumbnailPath, string errorMessage)
+        public static string createThumbnail(string imageFullPath, string thumbnailPath, string errorCode)
         {
             Image             thumbnail      = null;
             Image             inImg          = null;
@@ -41,7 +41,7 @@ namespace SignageWin.Utilities
             }
             catch (FileNotFoundException)
             {
-                throw new SignageWinException(errorMessage, imageFullPath);
+                throw new SignageWinException(errorCode, imageFullPath);
             }
             catch (Exception)
             {
