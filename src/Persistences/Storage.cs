@@ -124,15 +124,15 @@ namespace SignageWin.Persistences
 
             if (xmlBase is Xml.Contents.Brightness)
             {
-                dynamic xmlBrightness = xmlBase;
-                dynamic thumbnailPath = xmlBrightness.Thumbnail.Replace("/", @"\");
+                var xmlBrightness = xmlBase as Xml.Contents.Brightness;
+                var thumbnailPath = xmlBrightness.Thumbnail.Replace("/", @"\");
                 if (!Path.IsPathRooted(thumbnailPath))
                 {
                     Path.Combine(StorageRootPath, RelativePath, ScheduleId.ToString(), thumbnailPath);
                 }
                 fileInfo = new FileInfo(xmlBrightness.Thumbnail);
                 xmlFileFullPath = Path.Combine(StorageRootPath, RelativePath, ScheduleId.ToString(), "info"
-                                                        , "contents", (string)xmlBrightness.Type,  (string)String.Format("brightness_{0:D3}.info", int.Parse(xmlBrightness.BrightnessLevel)));
+                                                        , "contents", xmlBrightness.Type,  String.Format("brightness_{0:D3}.info", int.Parse(xmlBrightness.BrightnessLevel)));
                 destinationFileName = xmlFileFullPath;
                 
                 return new Storage(ScheduleId, sourceFileName, destinationFileName, xmlFileFullPath);
